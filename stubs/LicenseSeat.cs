@@ -22,6 +22,12 @@ namespace LicenseSeat
     public sealed class License
     {
         public string? DeviceId { get; init; }
+        public DateTime? ExpiresAt { get; init; }
+    }
+
+    public sealed class LicenseSeatException : Exception
+    {
+        public LicenseSeatException(string message) : base(message) { }
     }
 
     public sealed class LicenseSeatClient
@@ -35,5 +41,9 @@ namespace LicenseSeat
 
         /// <summary>The cached licence: there is none.</summary>
         public License? GetCurrentLicense() => null;
+
+        /// <summary>Asks the server to activate the key on this device: it refuses every key.</summary>
+        public License Activate(string licenseKey) =>
+            throw new LicenseSeatException("the licence server refused the key");
     }
 }

@@ -99,7 +99,7 @@ public sealed class FunnelTrianglePanel : UserControl
 
             // Relies on the enum ordering: every level at or after AfterFootprint counts as late.
             var lateStage = stage.Stage >= FunnelStageLevel.AfterFootprint;
-            if (warnZeroTradesLate && lateStage && stage.Trades == 0 && stage.Stage > FunnelStageLevel.Signals)
+            if (warnZeroTradesLate && lateStage && stage.Trades == 0 && stage.Stage > FunnelStageLevel.Raw)
                 sawZeroTrades = true;
 
             var poly = new Polygon
@@ -185,7 +185,7 @@ public sealed class FunnelTrianglePanel : UserControl
     /// </summary>
     private static int StageMetric(FunnelStageMetrics stage)
     {
-        if (stage.Stage == FunnelStageLevel.Signals)
+        if (stage.Stage == FunnelStageLevel.Raw)
             return Math.Max(stage.SignalCount, stage.Trades);
         return Math.Max(stage.Trades, 1);
     }

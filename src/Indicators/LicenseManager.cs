@@ -12,7 +12,7 @@ internal class LicenseResult
     /// <summary>
     /// Offline counts as valid, so a cached licence within the grace period still passes.
     /// </summary>
-    public bool IsValid => Status == LicenseStatus.Active || Status == LicenseStatus.Offline;
+    public bool IsValid => Status == LicenseStatus.Valid || Status == LicenseStatus.Offline;
 }
 
 /// <summary>
@@ -73,6 +73,36 @@ internal static class LicenseManager
         // to the caller.
         try { return Client().GetCurrentLicense()?.DeviceId; }
         catch { return null; }
+    }
+
+    /// <summary>
+    /// Activates the key with the licence server. An empty key fails without asking the server;
+    /// any refusal or error becomes a failed result.
+    /// </summary>
+    internal static LicenseResult Validate(string key)
+    {
+        if (string.IsNullOrWhiteSpace(key))
+            return Fail(LicenseStatus.InvalidKey, "License key is empty.");
+
+        lock (_gate)
+        {
+            try
+            {
+                var license = Client().Activate(key.Trim());
+                _activatedKey = key.Trim();
+                var expiry = license.ExpiresAt ?? DateTime.MaxValue;
+                if (expiry <= DateTime.UtcNow)
+                    return Fail(LicenseStatus.Expired, $"License expired on {expiry:yyyy-MM-dd}.");
+                var daysLeft = license.ExpiresAt == null ? int.MaxValue : (int)(expiry - DateTime.UtcNow).TotalDays;
+                Log($"activated, expires {expiry:yyyy-MM-dd}");
+                return new LicenseResult { Status = LicenseStatus.Valid, Message = "✅ License active", ExpiryDate = expiry, DaysLeft = daysLeft };
+            }
+            catch (Exception ex)
+            {
+                Log("activation failed: " + ex.Message);
+                return Fail(LicenseStatus.InvalidKey, "License activation failed: " + ex.Message);
+            }
+        }
     }
 
     /// <summary>

@@ -82,3 +82,55 @@ public static class ParamVaultCatalog
     public static readonly string[] PickCategories = { "All", "综合最优", "净利最高", "能力均衡" };
     public static readonly string[] SearchStageFilters = { "All", "一阶", "二阶马丁", "二阶凯利" };
 }
+
+/// <summary>What a vault save needs besides the candidate: where and how it was tested.</summary>
+public sealed class ParamVaultSaveContext
+{
+    public ParamSearchCandidateResult Candidate { get; set; } = null!;
+    public string Symbol { get; set; } = "";
+    public string SymbolBucket { get; set; } = "";
+    public string ChartType { get; set; } = "";
+    public string ChartTypeBucket { get; set; } = "";
+    public string ChartParameter { get; set; } = "";
+    public int PeriodDays { get; set; }
+    public DateTime TestedAtLocal { get; set; }
+}
+
+/// <summary>One saved preset, as listed in vault_index.json.</summary>
+public sealed class ParamVaultEntry
+{
+    public string Id { get; set; } = "";
+    public string FileName { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+    public string Symbol { get; set; } = "";
+    public string SymbolBucket { get; set; } = "";
+    public string ChartType { get; set; } = "";
+    public string ChartTypeBucket { get; set; } = "";
+    public string ChartParameter { get; set; } = "";
+    public int PeriodDays { get; set; }
+    public decimal WinRatePct { get; set; }
+    public decimal NetUsd { get; set; }
+    public double CompositeScore { get; set; }
+    public string PickCategory { get; set; } = "";
+    public string? ParentPickCategory { get; set; }
+    public DateTime TestedAtLocal { get; set; }
+    public int TotalTrades { get; set; }
+    public int SearchStage { get; set; } = 1;
+    public string SizingModeLabel { get; set; } = "";
+    public string? Stage2ModeLabel { get; set; }
+}
+
+public sealed class ParamVaultIndex
+{
+    public List<ParamVaultEntry> Entries { get; set; } = new();
+}
+
+public sealed class ParamVaultListFilter
+{
+    public string? SearchText { get; set; }
+    public string? SymbolBucket { get; set; }
+    public string? ChartTypeBucket { get; set; }
+    public string? PickCategory { get; set; }
+    public string? SearchStageFilter { get; set; }
+    public ParamVaultSortMode Sort { get; set; }
+}

@@ -487,7 +487,7 @@ public sealed class ProfileConfirmFloatWindow : Window
 
     private void ApplyWorkloadUi(long gridSize, int maxTrials)
     {
-        var estimate = SearchWorkloadEstimate.Compute(gridSize, maxTrials, _currentBar, estimateRavg: true);
+        var estimate = SearchWorkloadEstimate.Compute(gridSize, maxTrials, _currentBar, useTwoStage: true);
         var text = FormatSearchSpaceLine(gridSize, maxTrials);
         text += estimate.TimeEstimateLine;
         text += estimate.StatusLine;
@@ -584,7 +584,7 @@ public sealed class ProfileConfirmFloatWindow : Window
             // With no calculator the size is 0, which makes the workload estimate run on an empty
             // search space.
             var size = _gridSizeCalc?.Invoke(preview) ?? 0;
-            var workload = SearchWorkloadEstimate.Compute(size, _maxTrials, _currentBar, estimateRavg: true);
+            var workload = SearchWorkloadEstimate.Compute(size, _maxTrials, _currentBar, useTwoStage: true);
 
             // The confirmation prompt appears only at the ConfirmRequired level. Anything other
             // than Yes leaves the dialog open with Confirmed unset.

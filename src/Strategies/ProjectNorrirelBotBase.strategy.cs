@@ -516,7 +516,7 @@ namespace ATAS.Strategies
         /// <summary>License 校验不抛异常——转为 Message="❌ License validation crashed: ..." 并写日志</summary>
         private LicenseResult SafeValidateLicense(string key)
         {
-            try { return LicenseManager.Validate(key); }
+            try { return ATAS.Indicators.LicenseManager.Validate(key); }
             catch (Exception ex)
             {
                 LogStrategy($"[License exception] {ex.GetType().Name}: {ex.Message}");
@@ -613,10 +613,10 @@ namespace ATAS.Strategies
                 _activeTpOrder = null;
                 _liveOrderPending = false;
                 _liveTrade = null;
-                // After a daily-limit halt, a flat position keeps the strategy in StrategyHalted
+                // After a daily-limit halt, a flat position keeps the strategy in Halted
                 // rather than Flat, so no new signal is taken. force: true applies the transition
                 // whatever the current state is.
-                SetRuntimeState(_dailyLimitHit ? TradeRuntimeState.StrategyHalted : TradeRuntimeState.Flat, _dailyLimitHit ? "flat confirmed after halt" : "flat confirmed", force: true);
+                SetRuntimeState(_dailyLimitHit ? TradeRuntimeState.Halted : TradeRuntimeState.Flat, _dailyLimitHit ? "flat confirmed after halt" : "flat confirmed", force: true);
                 _currentTradeId = null;
                 _currentOcoGroupId = null;
                 _protectionSubmittedUtc = DateTime.MinValue;
@@ -803,6 +803,29 @@ namespace ATAS.Strategies
             catch { }
 
             AgentDebugLog("H12", "CancelAllActiveOrders-done", new { reason, cancelledSweep=sweepCancelled.Count, sweepCancelled }, "prot-cancel");
+        }
+
+        /// <summary>
+        /// Cancels one tracked order unless it is already finished or was cancelled earlier in the
+        /// same sweep; each cancel is recorded for the sweep's report.
+        /// </summary>
+        private void CancelTrackedProtectionOrder(Order? order, string tag, HashSet<string> cancelledIds, List<object> sweepCancelled)
+        {
+            if (order == null || IsDoneOrderState(order) || IsCancelledOrderState(order))
+                return;
+            var id = TryGetOrderId(order);
+            if (id != null && !cancelledIds.Add(id))
+                return;
+            try
+            {
+                CancelOrder(order);
+                sweepCancelled.Add(new { tag, id, order.Comment });
+                AddAudit($"CANCEL | {tag} | id={id} | {order.Comment}");
+            }
+            catch (Exception ex)
+            {
+                AddAudit($"CANCEL_FAILED | {tag} | id={id} | {ex.Message}");
+            }
         }
 
         #endregion

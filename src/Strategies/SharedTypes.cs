@@ -83,3 +83,69 @@ public enum BacktestExecutionModel
     [Display(Name = "预测虚拟触发（C4设置）")]
     PredictiveStopOrder,
 }
+
+public enum TradeDirection { Long, Short }
+
+public enum RawSignalDirection { Long, Short }
+
+public enum TradeExit { TakeProfit, StopLoss, BreakEven, TrailingStop, CandleExit, Timeout, SessionEnd }
+
+public enum SizingMode { Fixed, Martingale, Kelly }
+
+/// <summary>
+/// Live order lifecycle; the allowed moves between them are TradeStateTransitions
+/// (SollaRex_CN.cs). Flat is member 0, the state of a new machine.
+/// </summary>
+public enum TradeRuntimeState
+{
+    Flat,
+    SignalDetected,
+    EntrySubmitted,
+    EntryFilled,
+    ProtectionSubmitted,
+    PositionOpen,
+    ExitSubmitted,
+    WaitingFlat,
+    Recovering,
+    Halted,
+    Error,
+}
+
+public enum StrategyRunMode { Backtest, LiveStrict, LivePredictive }
+
+public enum FootprintFilterMode { Off, ImbalanceOnly, AbsorptionOnly, ImbalanceAndAbsorption, ImbalanceOrAbsorption }
+
+public enum DomFilterMode { Off, BlockOpposite, RequireConfirm, BonusScore }
+
+/// <summary>None (member 0) is what an annotation without a cancel reads as.</summary>
+public enum PredictiveCancelReason { None, Expired, FilterInvalid, OppositeBreak, PatternInvalidated, RiskLimit, SessionEnd, SlippageExceeded }
+
+public enum PredictivePendingStatus { Pending, Submitted, Filled, Cancelled, Expired }
+
+public enum PredictiveEntryOrderType { StopMarket, StopLimit }
+
+public enum PredictiveFootprintMode { DisableFootprintForPredictiveEntry, RequireRealtimeReadyOnly, UseC1ToC4Only, UseC1ToC4AndValidateAfterFill }
+
+public enum PredictiveVolumeDeltaScope { C1ToC4PlusPartialC5, DisabledInPredictive }
+
+public enum ProtectiveStopOrderType { StopMarket, StopLimit }
+
+public enum ProtectiveTargetOrderType { Limit }
+
+public enum OcoMode { ClientSide }
+
+public enum SameBarFillPolicy { Conservative, IgnoreAmbiguous, OptimisticTargetFirst }
+
+public enum ExitMode { FixedTpSl, CandleCount, TrailingStop, CandleAndTrail }
+
+public enum StatsWindowMode { Off, Floating }
+
+public enum StatsDisplayMode { Off, Compact, Full }
+
+public enum EquityCurveDisplayMode { Off, EmbeddedBelow, NewPanel }
+
+public enum ProfileConfirmEntryMode { Search, PreviewOnly }
+
+public enum FootprintCheckStatus { Pass, Fail, Reject, DataNotReady }
+
+public enum VwapZone { PlusInner, Plus12, Plus23, PlusBeyond, MinusInner, Minus12, Minus23, MinusBeyond }

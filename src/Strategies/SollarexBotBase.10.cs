@@ -96,7 +96,7 @@ namespace ATAS.Strategies
             // Cancelling before submitting keeps the old SL/TP pair from staying live next to the
             // new one.
             CancelAllActiveOrders("pre-protection " + source);
-            SubmitProtectionOrders(source, forceTakeProfit: true);
+            SubmitProtectionOrders(source, requireActTp: true);
         }
 
         private static bool IsProtectivePriceMismatch(decimal orderPrice, decimal targetPrice, decimal tickSize)
@@ -270,7 +270,7 @@ namespace ATAS.Strategies
                         // Once the position is already flat, leftover orders are cleared. The next
                         // state honours a daily limit hit during the wait.
                         CancelAllActiveOrders("health waiting flat resolved");
-                        SetRuntimeState(_dailyLimitHit ? TradeRuntimeState.DailyHalted : TradeRuntimeState.Flat,
+                        SetRuntimeState(_dailyLimitHit ? TradeRuntimeState.Halted : TradeRuntimeState.Flat,
                             "health waiting flat resolved", true);
                         _liveOrderPending = false;
                     }
@@ -321,9 +321,9 @@ namespace ATAS.Strategies
 
             // ── G. InPosition without protection ──
             if (HasAnyOpenPosition() && _liveTrade != null &&
-                (_runtimeState == TradeRuntimeState.Filled ||
-                 _runtimeState == TradeRuntimeState.Protecting ||
-                 _runtimeState == TradeRuntimeState.BreakEvenActive) &&
+                (_runtimeState == TradeRuntimeState.EntryFilled ||
+                 _runtimeState == TradeRuntimeState.ProtectionSubmitted ||
+                 _runtimeState == TradeRuntimeState.PositionOpen) &&
                 actualLots > 0 && !IsWithinProtectionGracePeriod())
             {
                 HealthCheckProtectionAfterEntry(actualLots);
@@ -389,16 +389,16 @@ namespace ATAS.Strategies
                 _healthStatus = "ERROR";
                 _healthAction = "Entry filled without SL";
                 AddAudit("HEALTH_ERROR | filled without SL | " + _currentTradeId);
-                SubmitProtectionOrders("health post-fill", forceTakeProfit: false);
+                SubmitProtectionOrders("health post-fill", requireActTp: false);
                 return;
             }
-            // A TP is required only in the SLTP exit mode.
-            if (_exitMode == ExitMode.SLTP && !HasWorkingTpOrder())
+            // A TP is required only in the fixed SL/TP exit mode.
+            if (_exitMode == ExitMode.FixedTpSl && !HasWorkingTpOrder())
             {
                 _healthStatus = "WARN";
                 _healthAction = "Entry filled without TP";
                 AddAudit("HEALTH_WARN | filled without TP | " + _currentTradeId);
-                SubmitProtectionOrders("health post-fill TP", forceTakeProfit: false);
+                SubmitProtectionOrders("health post-fill TP", requireActTp: false);
             }
         }
 
@@ -828,7 +828,7 @@ namespace ATAS.Strategies
             ApplyVwapZoneFilter(c4Bar, ref allowLong, ref allowShort);
             ApplyPredictiveFootprintFilters(c4Bar, c1, c2, c3, c4, ref allowLong, ref allowShort);
 
-            if (_domFilterMode != DomFilterMode.Disabled)
+            if (_domFilterMode != DomFilterMode.Off)
             {
                 // The DOM is read for both directions at the current book, not at the C4 bar.
                 ApplyDomFilter(TradeDirection.Long, out bool ok, out _);
@@ -841,7 +841,7 @@ namespace ATAS.Strategies
 
         private void ApplyPredictiveFootprintFilters(int c4Bar, IndicatorCandle c1, IndicatorCandle c2, IndicatorCandle c3, IndicatorCandle c4, ref bool allowLong, ref bool allowShort)
         {
-            if (_footprintFilterMode == FootprintFilterMode.Disabled)
+            if (_footprintFilterMode == FootprintFilterMode.Off)
                 return;
 
             switch (_predictiveFootprintMode)

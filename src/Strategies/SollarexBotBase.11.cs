@@ -8,7 +8,7 @@ public abstract partial class SollarexBotBase : Indicator
 {
     private void ApplyFootprintFiltersC1ToC4(int c4Bar, IndicatorCandle c1, IndicatorCandle c2, IndicatorCandle c3, IndicatorCandle c4, ref bool allowLong, ref bool allowShort)
     {
-        if (_footprintFilterMode == FootprintFilterMode.None)
+        if (_footprintFilterMode == FootprintFilterMode.Off)
             return;
 
         // C1 is c4Bar - 3, C2 is c4Bar - 2, C3 is c4Bar - 1. For example, a C4 at bar 50 checks
@@ -78,7 +78,7 @@ public abstract partial class SollarexBotBase : Indicator
     private FootprintCheckResult CheckFootprintC1ToC4(int c4Bar, TradeDirection direction, IndicatorCandle c4)
     {
         var result = new FootprintCheckResult { BarIndex = c4Bar, Direction = direction };
-        if (_footprintFilterMode == FootprintFilterMode.None)
+        if (_footprintFilterMode == FootprintFilterMode.Off)
         {
             result.Status = FootprintCheckStatus.Pass;
             result.Reason = "FilterOff";
@@ -233,7 +233,7 @@ public abstract partial class SollarexBotBase : Indicator
             _arrowsDown[c4Bar] = c4.High + arrowOffset;
 
         // C4 markers are not drawn here. Delayed C5 markers may draw them later.
-        DrawFootprintMarkersForSignal(c4Bar, dir, drawC4IfPass: false);
+        DrawFootprintMarkersForSignal(c4Bar, dir, delayed: false);
 
         if (IsStrategyRunning())
         {
@@ -311,7 +311,7 @@ public abstract partial class SollarexBotBase : Indicator
             // The flag and runtime state are set before submission. If submission throws, the
             // catch path relies on CancelPredictiveEntry to reset them.
             _liveOrderPending = true;
-            SetRuntimeState(TradeRuntimeState.EntrySubmitted, "predictive stop submitted", log: true);
+            SetRuntimeState(TradeRuntimeState.EntrySubmitted, "predictive stop submitted");
 
             var dir = pending.Direction == TradeDirection.Long ? OrderDirections.Buy : OrderDirections.Sell;
             // StopLimit is used only when a slippage cap above zero is set. Otherwise the order
@@ -554,7 +554,7 @@ public abstract partial class SollarexBotBase : Indicator
         // The state goes back to Flat only if no live trade exists, so an open position keeps its
         // state.
         if (_runtimeState == TradeRuntimeState.EntrySubmitted && _liveTrade == null)
-            SetRuntimeState(TradeRuntimeState.Flat, "predictive cancelled", log: true);
+            SetRuntimeState(TradeRuntimeState.Flat, "predictive cancelled");
         _currentTradeId = null;
         RequestChartRedrawSafe();
     }
@@ -612,7 +612,7 @@ public abstract partial class SollarexBotBase : Indicator
             return;
 
         EnterTrade(fillBar, pending.Direction, fillPrice, pending.StopLoss, tpActual,
-            entryPriceOverride: pending.PredictedEntry);
+            modelEntryForStats: pending.PredictedEntry);
         // The position may close on the same bar it filled.
         TrySimCloseOnBar(fillBar);
 
@@ -732,7 +732,7 @@ public abstract partial class SollarexBotBase : Indicator
         int slip = slippageTicks;
         LogStrategy($"Actual fill vs predicted slippage: {slip} ticks");
         LogStrategy("Protective SL/TP submitted");
-        SetRuntimeState(TradeRuntimeState.EntryFilled, "predictive stop filled", log: true);
+        SetRuntimeState(TradeRuntimeState.EntryFilled, "predictive stop filled");
         // The stop-loss and take-profit are submitted only after _liveTrade exists with the
         // recomputed target.
         SubmitProtectionOrders("predictive entry fill");
@@ -780,7 +780,7 @@ public abstract partial class SollarexBotBase : Indicator
                 SetFootprintStatusCompact($"FP delay wait B{bar}");
                 continue;
             }
-            DrawFootprintMarkersForSignal(bar, dir, drawC4IfPass: true);
+            DrawFootprintMarkersForSignal(bar, dir, delayed: true);
             _drawnFootprintMarkerIds.Add("DELAY-" + markerId);
             LogStrategy($"Delayed marker drawn but no delayed entry | C5 bar={bar} dir={dir}");
 

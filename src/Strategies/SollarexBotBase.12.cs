@@ -159,9 +159,9 @@ namespace ATAS.Strategies
 
             // A failed footprint check still marks the signal as processed, so the same pattern is
             // never re-evaluated on later ticks of the entry bar.
-            if ((int)_funnelStageCap >= (int)FunnelCheckStage.AfterFootprint
+            if ((int)_funnelStageCap >= (int)FunnelStageLevel.AfterFootprint
                 && !FootprintValidatedByEntryFilters()
-                && CheckFootprint(signalBar, direction, c5).Status != FootprintEntryStatus.Pass)
+                && CheckFootprint(signalBar, direction, c5).Status != FootprintCheckStatus.Pass)
             {
                 _processedSignalIds.Add(signalId);
                 return;
@@ -189,11 +189,10 @@ namespace ATAS.Strategies
                 entry,
                 sl,
                 tp,
-                decisionOnSignalBar: null,
                 arrowOffset: arrowOffset);
 
             if (!_silentBacktestMode)
-                DrawFootprintMarkersForSignal(signalBar, direction, showAcceptedOnly: false);
+                DrawFootprintMarkersForSignal(signalBar, direction, delayed: false);
         }
 
         private void LogStrategy(string msg)
@@ -300,7 +299,7 @@ namespace ATAS.Strategies
                     _ignoreStartupPositionUntilFlat = false;
                     _liveOrderPending = false;
                     if (_runtimeState == TradeRuntimeState.Recovering)
-                        SetRuntimeState(TradeRuntimeState.Flat, "startup legacy position now flat", forceLog: true);
+                        SetRuntimeState(TradeRuntimeState.Flat, "startup legacy position now flat");
                 }
 
                 // ── 交易监控 ────────────────────────────────────────────────────
@@ -787,7 +786,7 @@ namespace ATAS.Strategies
             if (_maxMartingaleDebtUsd > 0 && _martingaleDebtUsd > _maxMartingaleDebtUsd)
             {
                 _dailyLimitHit = true;
-                SetRuntimeState(TradeRuntimeState.Halted, "martingale debt cap", forceLog: true);
+                SetRuntimeState(TradeRuntimeState.Halted, "martingale debt cap");
                 AddAudit("HALTED_ENTERED | Martingale debt cap");
                 AddAlert("\u26A0\uFE0F Martingale debt cap reached. Trading halted.");
                 return 0;

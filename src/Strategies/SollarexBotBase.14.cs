@@ -67,7 +67,7 @@ namespace ATAS.Strategies
             rows.Add(("IsRange", _isRangeChart ? "YES ★" : "No"));
             rows.Add(("Run Mode", GetEffectiveRunMode().ToString()));
             // The execution model applies only to backtests, so other run modes show a dash.
-            rows.Add(("BT Exec", GetEffectiveRunMode() == TradingRunMode.Backtest ? _backtestExecutionModel.ToString() : "—"));
+            rows.Add(("BT Exec", GetEffectiveRunMode() == StrategyRunMode.Backtest ? _backtestExecutionModel.ToString() : "—"));
             rows.Add(("Pred FP", _predictiveFootprintMode.ToString()));
             rows.Add(("Pred Vol/D", _predictiveVolumeDeltaScope.ToString()));
             rows.Add(("Pred Ord", _predictiveEntryOrderType.ToString()));

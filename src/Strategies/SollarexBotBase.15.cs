@@ -132,7 +132,7 @@ namespace ATAS.Strategies
                 var type = !string.IsNullOrEmpty(a.CardLabel)
                     ? a.CardLabel
                     : (a.Source == AnnotationSource.Live ? "LIVE" : "MODEL");
-                string runM = a.RunModeUsed == RunMode.Normal ? "" : $" {a.RunModeUsed}";
+                string runM = a.RunModeUsed == StrategyRunMode.Backtest ? "" : $" {a.RunModeUsed}";
                 // Order of precedence: cancelled, then predictive pending, then the exit code, and
                 // only then the open state. Historical open trades show their status name instead
                 // of OPEN.
@@ -193,7 +193,7 @@ namespace ATAS.Strategies
                     context.DrawString($"PreTP {preTp:F2}  +{preTt}t", fontSmall, colTp, baseX, ytB); ytB += rowH;
                     if (a.ActualTakeProfit.HasValue && a.ActTakeProfitTicks.HasValue)
                     { context.DrawString($"ActTP {a.ActualTakeProfit:F2}  +{a.ActTakeProfitTicks}t", fontSmall, System.Drawing.Color.White, baseX, ytB); ytB += rowH; }
-                    if (a.CancelReason != SignalCancelReason.None && !string.IsNullOrEmpty(a.CancelReasonText))
+                    if (a.CancelReason != PredictiveCancelReason.None && !string.IsNullOrEmpty(a.CancelReasonText))
                     { context.DrawString("Why  " + a.CancelReasonText, fontSmall, LabelColor, baseX, ytB); ytB += rowH; }
                 }
 

@@ -795,10 +795,10 @@ namespace ATAS.Strategies
             result.HasHighAbsorption = shortAbsorption;
             result.HasBullishImbalance = longBuyImbalance;
             result.HasBearishImbalance = shortSellImbalance;
-            result.HasAbsorption = direction == TradeDirection.Buy ? longAbsorption : shortAbsorption;
-            result.HasImbalance = direction == TradeDirection.Buy ? longBuyImbalance : shortSellImbalance;
+            result.HasAbsorption = direction == TradeDirection.Long ? longAbsorption : shortAbsorption;
+            result.HasImbalance = direction == TradeDirection.Long ? longBuyImbalance : shortSellImbalance;
 
-            var allowed = (direction == TradeDirection.Buy) ? longOk : shortOk;
+            var allowed = (direction == TradeDirection.Long) ? longOk : shortOk;
             result.Status = allowed ? FootprintCheckStatus.Pass : FootprintCheckStatus.Fail;
             result.Reason = allowed ? "Pass" : "ConditionsNotMet";
 
@@ -875,7 +875,7 @@ namespace ATAS.Strategies
 
                     // The arrow is drawn at queue time so the chart shows the signal while entry
                     // waits for data.
-                    if (direction == TradeDirection.Buy)
+                    if (direction == TradeDirection.Long)
                         _arrowsUp[bar] = c5.Low - arrowOffset;
                     else
                         _arrowsDown[bar] = c5.High + arrowOffset;
@@ -912,7 +912,7 @@ namespace ATAS.Strategies
 
             _lastEntryBar = bar;
 
-            EnterTrade(bar, direction, entry, sl, tp, arrowValueOffset: arrowOffset);
+            EnterTrade(bar, direction, entry, sl, tp, arrowOffset: arrowOffset);
             DrawFootprintMarkersForSignal(bar, direction, false);
         }
 

@@ -79,7 +79,7 @@ namespace ATAS.Strategies
                     pending.FootprintConfirmed = true;
                     if (_drawDelayedFootprintMarkers && !pending.MarkerDrawn)
                     {
-                        DrawFootprintMarkersForSignal(pending.SignalBar, pending.Direction, autoCenter: true);
+                        DrawFootprintMarkersForSignal(pending.SignalBar, pending.Direction, delayed: true);
                         pending.MarkerDrawn = true;
                     }
 
@@ -165,7 +165,7 @@ namespace ATAS.Strategies
 
             // The minimum and maximum stop-tick limits apply only once the funnel cap reaches the
             // sizing stage. A limit of 0 disables that side.
-            if (_funnelStageCap >= EntryFunnelStage.FootprintTradingZoneStatsSizing)
+            if (_funnelStageCap >= FunnelStageLevel.AfterStop)
             {
                 if (_minStopTicks > 0 && slTicks < _minStopTicks) return;
                 if (_maxStopTicks > 0 && slTicks > _maxStopTicks) return;
@@ -180,7 +180,7 @@ namespace ATAS.Strategies
             {
                 // Only a silent backtest capped below the sizing stage forces 1 lot. This lets
                 // earlier funnel stages be counted even when sizing yields nothing.
-                if (_silentBacktestMode && _funnelStageCap < EntryFunnelStage.FootprintTradingZoneStatsSizing)
+                if (_silentBacktestMode && _funnelStageCap < FunnelStageLevel.AfterStop)
                 {
                     lots = 1;
                 }
@@ -257,7 +257,7 @@ namespace ATAS.Strategies
                 TradeId = tradeId,
                 TradeNo = ++_nextTradeNo,
                 Source = IsStrategyRunning() ? AnnotationSource.Live : AnnotationSource.Historical,
-                Status = IsStrategyRunning() ? AnnotationStatus.Working : AnnotationStatus.Closed,
+                Status = IsStrategyRunning() ? AnnotationStatus.EntrySubmitted : AnnotationStatus.Closed,
                 EntryBar = bar,
                 EntryTime = GetCandle(bar).Time,
                 Direction = dir,
@@ -477,19 +477,17 @@ namespace ATAS.Strategies
             // trigger a resubmit.
             if (runtimeState == TradeRuntimeState.Flat
                 || runtimeState == TradeRuntimeState.ExitSubmitted
-                || runtimeState == TradeRuntimeState.WaitingFlat
-                || runtimeState == TradeRuntimeState.CancelingAllOrders
-                || runtimeState == TradeRuntimeState.ProtectionUnknown)
+                || runtimeState == TradeRuntimeState.WaitingFlat)
                 return false;
 
             ClearStaleProtectiveOrderRefs();
             bool missingSlOrder = !HasWorkingSlOrder();
-            bool missingTpOrder = _exitMode == ExitMode.Models && !HasWorkingTpOrder();
+            bool missingTpOrder = _exitMode == ExitMode.FixedTpSl && !HasWorkingTpOrder();
             var tick = GetTickSize();
             // The actual TP takes priority once it is set above zero. Otherwise the planned TP is
             // used.
             decimal tradeTp = _liveTrade.ActualTakeProfit > 0m ? _liveTrade.ActualTakeProfit : _liveTrade.TakeProfit;
-            bool tpPriceMismatch = _exitMode == ExitMode.Models
+            bool tpPriceMismatch = _exitMode == ExitMode.FixedTpSl
                 && HasWorkingTpOrder()
                 && tradeTp > 0m
                 && IsProtectivePriceMismatch(GetWorkingTpPrice(), tradeTp, tick);
@@ -607,7 +605,7 @@ namespace ATAS.Strategies
 
             // Nothing is submitted if the SL is working and either TPs are not used or the working
             // TP already matches the target.
-            if (hasWorkingSlOrder && (_exitMode != ExitMode.Models || (hasWorkingTpOrder && tpPriceMatchesTarget)))
+            if (hasWorkingSlOrder && (_exitMode != ExitMode.FixedTpSl || (hasWorkingTpOrder && tpPriceMatchesTarget)))
             {
                 SetRuntimeState(TradeRuntimeState.ProtectionSubmitted, "protection already present");
                 AgentDebugLog("H4", "SubmitProtectionOrders-skip", new
@@ -629,7 +627,7 @@ namespace ATAS.Strategies
 
             bool slSubmitted = hasWorkingSlOrder;
             // In non-model exit modes the TP counts as done, because no TP order is ever placed.
-            bool tpSubmitted = hasWorkingTpOrder || _exitMode != ExitMode.Models;
+            bool tpSubmitted = hasWorkingTpOrder || _exitMode != ExitMode.FixedTpSl;
 
             if (!hasWorkingSlOrder)
             {
@@ -651,7 +649,7 @@ namespace ATAS.Strategies
             }
 
             // TP 仅在模型出场模式下挂载。
-            if (_exitMode == ExitMode.Models && !hasWorkingTpOrder)
+            if (_exitMode == ExitMode.FixedTpSl && !hasWorkingTpOrder)
             {
                 try
                 {
@@ -669,7 +667,7 @@ namespace ATAS.Strategies
                     AddAudit($"TP_FAILED | {source} | {ex.Message}");
                 }
             }
-            else if (_exitMode != ExitMode.Models)
+            else if (_exitMode != ExitMode.FixedTpSl)
             {
                 tpSubmitted = true;
                 AddAudit($"TP_SKIPPED | {source} | ExitMode={_exitMode}");
@@ -697,7 +695,7 @@ namespace ATAS.Strategies
         {
             if (_liveTrade == null) return "PROTECTION: n/a";
             bool sl = HasWorkingSlOrder();
-            bool tp = _exitMode == ExitMode.Models ? HasWorkingTpOrder() : true;
+            bool tp = _exitMode == ExitMode.FixedTpSl ? HasWorkingTpOrder() : true;
             if (sl && tp) return "PROTECTION: SL+TP OK";
             if (sl) return "PROTECTION: SL OK, TP pending";
             if (tp) return "PROTECTION: TP OK, SL pending";

@@ -37,7 +37,7 @@ namespace ATAS.Strategies
             // the trade. A Long trade is sold, and any other direction is bought.
             var dir = pos != 0m
                 ? (pos > 0m ? OrderDirections.Sell : OrderDirections.Buy)
-                : (_liveTrade?.Direction == SignalDirection.Long
+                : (_liveTrade?.Direction == TradeDirection.Long
                     ? OrderDirections.Sell
                     : OrderDirections.Buy);
             // The position is truncated to whole contracts and then raised to at least one. For

@@ -35,7 +35,7 @@ namespace ATAS.Strategies
                 _liveTrade.ExitOrderSubmitted = true;
             }
             AddAudit("SESSION_FORCE_FLAT | live flatten submitted");
-            SetRuntimeState(TradeRuntimeState.ExitSubmitted, "Session End", autoTradeDisabled: true);
+            SetRuntimeState(TradeRuntimeState.ExitSubmitted, "Session End");
             // The pending flag and the 10-second entry lock keep IsLiveEntryBlocked returning true
             // until the broker reports flat.
             _liveOrderPending     = true;
@@ -106,15 +106,11 @@ namespace ATAS.Strategies
 
             // Every state in which an order or fill may still be in flight blocks entry. Error
             // also blocks, so a faulted cycle cannot reopen on its own.
-            if (_runtimeState is TradeRuntimeState.PendingEntry or
+            if (_runtimeState is TradeRuntimeState.EntrySubmitted or
                                TradeRuntimeState.EntryFilled or
                                TradeRuntimeState.ExitSubmitted or
                                TradeRuntimeState.WaitingFlat or
-                               TradeRuntimeState.LimitWaitingFill or
-                               TradeRuntimeState.LimitEntryPending or
-                               TradeRuntimeState.MarketFallbackPending or
-                               TradeRuntimeState.PartialEntryContinuing or
-                               TradeRuntimeState.RestartReconcile or
+                               TradeRuntimeState.Recovering or
                                TradeRuntimeState.Error)
             {
                 reason = $"Runtime={_runtimeState}";
@@ -552,7 +548,7 @@ namespace ATAS.Strategies
             }
             AddAudit($"EXIT_REQUESTED | Reason={reason} | Type={exitType}");
 
-            SetRuntimeState(TradeRuntimeState.ExitSubmitted, reason, autoTradeDisabled: true);
+            SetRuntimeState(TradeRuntimeState.ExitSubmitted, reason);
             _liveOrderPending     = true;
             _entryLockUntilUtc = DateTime.UtcNow.AddSeconds(10);
             CancelAllActiveOrders("exit requested " + reason);

@@ -2,6 +2,7 @@ using System;
 using System.Text.Json;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
@@ -326,7 +327,7 @@ namespace ATAS.Strategies
             var modeLabel = dims.Mode == SizingMode.Martingale ? "马丁" : "Kelly";
             return new SizingStage2ResultBundle
             {
-                Stage = dims.Mode == SizingMode.Martingale ? ParamSearchStage.MartingaleStage2 : ParamSearchStage.KellyStage2,
+                Stage = dims.Mode == SizingMode.Martingale ? ParamSearchStage.Phase2Martingale : ParamSearchStage.Phase2Kelly,
                 Mode = dims.Mode,
                 Best = best,
                 TopTrials = trials.OrderByDescending(t => t.Score).Take(10).ToList(),
@@ -409,12 +410,14 @@ namespace ATAS.Strategies
             if (app?.Dispatcher == null)
                 return;
 
-            SizingStage2ConfigDialog.DialogResult dialogResult = null;
+            SizingStage2ConfirmResult dialogResult = null;
             // The dialog must run on the UI thread. Invoke blocks until it closes, so dialogResult
             // is set before the next check.
             app.Dispatcher.Invoke(() =>
             {
-                dialogResult = SizingStage2ConfigDialog.Show(mode, preset);
+                var dialog = new SizingStage2ConfirmFloatWindow(mode, preset);
+                dialog.ShowDialog();
+                dialogResult = dialog.Result;
             });
 
             if (dialogResult == null || !dialogResult.Confirmed)
@@ -580,5 +583,87 @@ namespace ATAS.Strategies
             new(() => TradingSessionPresets.ApplyFullDayVwapWindow(SessionUtcOffsetHours.UtcPlus8));
 
         private static readonly List<FootprintLevel> EmptyFootprintLevelList = new();
+
+        // ======================= 扫参结果 JSON 持久化 =======================
+
+        /// <summary>Path of the JSON file the last search wrote; null until one is written.</summary>
+        private string? _lastParamSearchResultFilePath;
+
+        private string _strategyStatus = "";
+
+        /// <summary>Latest progress or status line of a background job (stage-2 search).</summary>
+        [Browsable(false)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public string StrategyStatus
+        {
+            get => _strategyStatus;
+            private set => _strategyStatus = value ?? "";
+        }
+
+        private static string RenderParamSearchJson(ParamSearchResultBundle bundle)
+            => JsonSerializer.Serialize(bundle, new JsonSerializerOptions { WriteIndented = true });
+
+        private static bool TryWriteParamSearchJsonFile(string path, string json)
+        {
+            try
+            {
+                System.IO.File.WriteAllText(path, json, System.Text.Encoding.UTF8);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Attaches the stage-2 result to the candidate in memory and writes it into the candidate
+        /// of the persisted result document. False when no result file exists or the document does
+        /// not hold that candidate.
+        /// </summary>
+        private bool TryUpdatePersistedParamSearchCandidateStage2(int candidateIndex, SizingStage2ResultBundle stage2, string json)
+        {
+            TryAttachParamSearchCandidateStage2(candidateIndex, stage2);
+            var path = _lastParamSearchResultFilePath;
+            if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path))
+                return false;
+            try
+            {
+                var doc = System.Text.Json.Nodes.JsonNode.Parse(json);
+                if (doc?["Candidates"] is not System.Text.Json.Nodes.JsonArray candidates || candidateIndex < 0 || candidateIndex >= candidates.Count)
+                    return false;
+                var key = stage2.Mode == SizingMode.Martingale ? nameof(ParamSearchCandidateResult.MartingaleStage2) : nameof(ParamSearchCandidateResult.KellyStage2);
+                candidates[candidateIndex]![key] = JsonSerializer.SerializeToNode(stage2);
+                return TryWriteParamSearchJsonFile(path, doc.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private void TryAttachParamSearchCandidateStage2(int candidateIndex, SizingStage2ResultBundle stage2)
+        {
+            var last = _lastParamSearchResultBundle;
+            if (last?.Candidates == null || candidateIndex < 0 || candidateIndex >= last.Candidates.Length)
+                return;
+            if (stage2.Mode == SizingMode.Martingale)
+                last.Candidates[candidateIndex].MartingaleStage2 = stage2;
+            else
+                last.Candidates[candidateIndex].KellyStage2 = stage2;
+        }
+    }
+
+    /// <summary>Tells the open results window that a candidate's stage-2 result is ready.</summary>
+    internal static class ParamSearchResultGuiNotify
+    {
+        /// <summary>The results window on screen, set when it is shown.</summary>
+        internal static ParamSearchFloatWindow? Window { get; set; }
+
+        public static void NotifyMartingaleStage2Finished(int candidateIndex, SizingStage2ResultBundle result)
+            => Window?.RefreshSizingCards(candidateIndex);
+
+        public static void NotifyKellyStage2Finished(int candidateIndex, SizingStage2ResultBundle result)
+            => Window?.RefreshSizingCards(candidateIndex);
     }
 }

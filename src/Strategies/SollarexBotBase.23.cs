@@ -725,6 +725,52 @@ public abstract partial class SollarexBotBase : Indicator
         public int TradeNumber { get; set; }
     }
 
+    public enum AiSearchOptimizerMode { Adaptive }
+
+    public enum AiSearchCandidateMode { Percentile, Sigma }
+
+    public enum AiSearchParameterSourceMode { AutoFromChart, GridList, ManualCartesian }
+
+    private sealed class DomPriceLevel
+    {
+        public decimal Price { get; set; }
+        public decimal Volume { get; set; }
+        public int OrderCount { get; set; }
+    }
+
+    private sealed class DomStrengthPoint
+    {
+        public int BarIndex { get; set; }
+        public decimal BidStrength { get; set; }
+        public decimal AskStrength { get; set; }
+        public decimal NetStrength { get; set; }
+        public DateTime Timestamp { get; set; }
+    }
+
+    /// <summary>One row of the reconciliation bars CSV.</summary>
+    private sealed class ReconciliationExportBarRow
+    {
+        public int BarIndex { get; set; }
+        public DateTime DateTimeUtc { get; set; }
+        public DateTime DateTimeGMT8 { get; set; }
+        public decimal Open { get; set; }
+        public decimal High { get; set; }
+        public decimal Low { get; set; }
+        public decimal Close { get; set; }
+        public decimal Volume { get; set; }
+        public decimal Delta { get; set; }
+        public string OhlcSource { get; set; } = "";
+        public int FootprintLevelCount { get; set; }
+        public int ExportSessionSegmentId { get; set; }
+        public int VwapSessionSegmentId { get; set; }
+        public bool IsInExportSession { get; set; }
+        public bool IsInVwapSession { get; set; }
+        public decimal VWAP { get; set; }
+        public decimal VWAP_SD { get; set; }
+        public decimal VWAP_Z { get; set; }
+        public string VWAP_Zone { get; set; } = "";
+    }
+
     private sealed class DomSnapshot
     {
         public DateTime Timestamp { get; set; }

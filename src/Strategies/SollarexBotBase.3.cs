@@ -91,11 +91,11 @@ namespace ATAS.Strategies
                 AssignDimensionCandidates(
                     volumeStats,
                     volumeSamples,
-                    higherIsStricter: true,
+                    strictHigher: true,
                     sigmaSteps,
                     percentileSteps,
-                    minClamp: 0m,
-                    maxClamp: null);
+                    floor: 0m,
+                    cap: null);
             else
                 volumeStats.Candidates = ParseDecimalList(_aiSearchMinVolumeList);
             // Every dimension must end with at least one candidate. If neither the chart nor the
@@ -107,11 +107,11 @@ namespace ATAS.Strategies
                 AssignDimensionCandidates(
                     deltaLongStats,
                     deltaLongSamples,
-                    higherIsStricter: true,
+                    strictHigher: true,
                     sigmaSteps,
                     percentileSteps,
-                    minClamp: null,
-                    maxClamp: null);
+                    floor: null,
+                    cap: null);
             else
                 deltaLongStats.Candidates = ParseDecimalList(_aiSearchDeltaLongList);
             if (deltaLongStats.Candidates.Count == 0)
@@ -123,11 +123,11 @@ namespace ATAS.Strategies
                 AssignDimensionCandidates(
                     deltaShortStats,
                     deltaShortSamples,
-                    higherIsStricter: false,
+                    strictHigher: false,
                     sigmaSteps,
                     percentileSteps,
-                    minClamp: 0m,
-                    maxClamp: null);
+                    floor: 0m,
+                    cap: null);
             else
                 deltaShortStats.Candidates = ParseDecimalList(_aiSearchDeltaShortList);
             if (deltaShortStats.Candidates.Count == 0)
@@ -191,7 +191,7 @@ namespace ATAS.Strategies
                         // check keeps an empty list from dividing by zero.
                         return fpSignals.Count == 0 ? 0 : 100.0 * passed / fpSignals.Count;
                     },
-                    higherIsStricter: true);
+                    strictHigher: true);
                 imbalanceRatioStats.PassRateNotes = ComputeImbalanceRatioPassNotes(
                     fpSignals,
                     imbalanceRatioStats.Candidates,
@@ -209,11 +209,11 @@ namespace ATAS.Strategies
                     AssignDimensionCandidates(
                         imbalanceVolumeStats,
                         imbalanceVolumeGridValues,
-                        higherIsStricter: true,
+                        strictHigher: true,
                         sigmaSteps,
                         percentileSteps,
-                        minClamp: 0m,
-                        maxClamp: null);
+                        floor: 0m,
+                        cap: null);
                     // Keeps 0 ("no minimum") as the first candidate, so the search can always try
                     // the filter switched off.
                     if (!imbalanceVolumeStats.Candidates.Contains(0))
@@ -243,7 +243,7 @@ namespace ATAS.Strategies
                         });
                         return fpSignals.Count == 0 ? 0 : 100.0 * passed / fpSignals.Count;
                     },
-                    higherIsStricter: true);
+                    strictHigher: true);
                 imbalanceVolumeStats.PassRateNotes = ComputeMinImbalanceVolPassNotes(
                     fpSignals,
                     imbalanceVolumeStats.Candidates,
@@ -256,11 +256,11 @@ namespace ATAS.Strategies
                     AssignDimensionCandidates(
                         absorptionVolumeStats,
                         absorptionVolumeSamples,
-                        higherIsStricter: true,
+                        strictHigher: true,
                         sigmaSteps,
                         percentileSteps,
-                        minClamp: 0m,
-                        maxClamp: null);
+                        floor: 0m,
+                        cap: null);
                 else
                     absorptionVolumeStats.Candidates = new List<decimal> { _minAbsorptionVolume };
 
@@ -283,7 +283,7 @@ namespace ATAS.Strategies
                             ProfileMaxAbsorptionZoneVolumeForSignal(s, edge) >= minAbsThreshold);
                         return fpSignals.Count == 0 ? 0 : 100.0 * passed / fpSignals.Count;
                     },
-                    higherIsStricter: true);
+                    strictHigher: true);
                 absorptionEdgeStats.PassRateNotes = ComputeAbsorptionEdgePassNotes(
                     fpSignals,
                     absorptionEdgeStats.Candidates,
@@ -299,11 +299,11 @@ namespace ATAS.Strategies
                     AssignDimensionCandidates(
                         absorptionCloseRejectStats,
                         closeRejectSamples,
-                        higherIsStricter: true,
+                        strictHigher: true,
                         sigmaSteps,
                         percentileSteps,
-                        minClamp: 0m,
-                        maxClamp: 100m);
+                        floor: 0m,
+                        cap: 100m);
                 }
                 else
                 {
@@ -320,11 +320,11 @@ namespace ATAS.Strategies
                         absorptionCloseRejectStats.Candidates = CollapseUniformPassRateCandidates(
                             absorptionCloseRejectStats.Candidates,
                             closeRejectSamples,
-                            higherIsStricter: true);
+                            strictHigher: true);
                         absorptionCloseRejectStats.PassRateNotes = FormatPassRateNotes(
                             closeRejectSamples,
                             absorptionCloseRejectStats.Candidates,
-                            higherIsStricter: true);
+                            strictHigher: true);
                     }
                 }
             }

@@ -123,6 +123,50 @@ namespace ATAS.Strategies
         }
 
         /// <summary>
+        /// One row per profiled dimension: its stats, the signals with the smallest and largest
+        /// sample, the candidates and their pass rates. No row is added when the dimension has
+        /// neither stats nor candidates.
+        /// </summary>
+        private void AddProfileDimensionRow(
+            List<ProfileDimensionRowModel> rows,
+            string key,
+            string displayName,
+            DimensionStats? stats,
+            Func<RawSignalFeature, decimal> sample,
+            List<RawSignalFeature> signals,
+            Func<RawSignalFeature?, string> formatSample,
+            List<decimal> candidates,
+            bool editable,
+            bool strictHigher)
+        {
+            if (stats == null && candidates.Count == 0)
+                return;
+
+            var (minSignal, maxSignal) = SignalExtremes(signals, sample);
+            var sourceValues = signals.Select(sample).ToList();
+            var candidatesText = JoinCandidates(candidates);
+            rows.Add(new ProfileDimensionRowModel
+            {
+                Key = key,
+                DisplayName = displayName,
+                StatsLine = stats?.FormatStatsLine() ?? "—",
+                AnchorNote = BuildAnchorNote(stats),
+                MinSampleText = formatSample(minSignal),
+                MaxSampleText = formatSample(maxSignal),
+                CandidatesText = candidatesText,
+                PassRateNotes = !string.IsNullOrEmpty(stats?.PassRateNotes)
+                    ? stats!.PassRateNotes
+                    : ProfileDimensionRowModel.ComputePassRateNotes(candidatesText, sourceValues, strictHigher),
+                StrictHigher = strictHigher,
+                SourceValues = sourceValues,
+                Editable = editable
+            });
+        }
+
+        /// <summary>The absorption edge is judged by the zone volume it captures.</summary>
+        private static decimal GetAbsorptionEdgeSampleValue(RawSignalFeature s) => s.AbsorptionZoneVolume;
+
+        /// <summary>
         /// Deep enough copy that editing the clone's candidate lists never changes the source
         /// lists. Stats entries are copied by key, but the values themselves are shared.
         /// </summary>
@@ -380,7 +424,7 @@ namespace ATAS.Strategies
             // source uses the manual lists.
             if (_aiSearchParameterSource != AiSearchParameterSourceMode.AutoFromChart)
                 return BuildManualDimensions();
-            return BuildChartProfile(gate: true);
+            return BuildChartProfile(allowManualFallback: true);
         }
 
         private AiSearchSetupState CaptureAiSearchSetupState()

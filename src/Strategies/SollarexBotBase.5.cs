@@ -251,7 +251,7 @@ namespace ATAS.Strategies
                 return _confirmedDimensions;
             }
 
-            if (_aiSearchParameterSource == AiSearchParameterSource.ManualCartesian)
+            if (_aiSearchParameterSource == AiSearchParameterSourceMode.ManualCartesian)
             {
                 var cart = BuildManualDimensions();
                 return cart.Dimensions;

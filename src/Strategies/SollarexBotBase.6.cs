@@ -46,7 +46,7 @@ namespace ATAS.Strategies
 				MaxLookaheadBars = Math.Max(1, ParseInt(lookText, MaxLookaheadBars));
 				appliedCount++;
 			}
-			if (cfg.TryGetValue(nameof(SideMode), out var sideModeText))
+			if (cfg.TryGetValue(nameof(ParamSearchTrialConfig.SideMode), out var sideModeText))
 			{
 				// Any side mode other than LongOnly or ShortOnly enables both sides.
 				var sideMode = sideModeText.Trim();
@@ -54,7 +54,7 @@ namespace ATAS.Strategies
 				EnableShort = !sideMode.Equals("LongOnly", StringComparison.OrdinalIgnoreCase);
 				appliedCount++;
 			}
-			if (cfg.TryGetValue(nameof(VwapMode), out var vwapModeText))
+			if (cfg.TryGetValue(nameof(ParamSearchTrialConfig.VwapMode), out var vwapModeText))
 			{
 				ApplyVwapMode(vwapModeText);
 				appliedCount++;
@@ -696,8 +696,8 @@ namespace ATAS.Strategies
 
 			var netList = results.Select(r => (double)(double)r.NetUsd).ToList();
 			var wrList = results.Select(r => (double)r.WinRatePct).ToList();
-			var ddList = results.Select(r => r.MaxDrawdownPct).ToList();
-			var evList = results.Select(r => r.EvUsdPerTrade).ToList();
+			var ddList = results.Select(r => (double)r.MaxDrawdownUsd).ToList();
+			var evList = results.Select(r => (double)r.EvAllTicks).ToList();
 			var stList = results.Select(r => r.StabilityScore).ToList();
 			var tradeList = results.Select(r => (double)r.TotalTrades).ToList();
 

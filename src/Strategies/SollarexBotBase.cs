@@ -372,8 +372,8 @@ namespace ATAS.Strategies
         private DateTime _paramSearchStartUtc;
         private int _paramSearchGlobalTotal;
 
-        private SignalFunnelCounters _funnelCounters = SignalFunnelCounters.Empty;
-        private FunnelStageLevel _funnelStageCap = FunnelStageLevel.Full;
+        private SignalFunnelCounters _funnelCounters = new();
+        private FunnelStageLevel _funnelStageCap = FunnelStageLevel.Trades;
         private ParamSearchTrialResult _lastBestTrialResult;
         private ParamSearchResultBundle _lastParamSearchResultBundle;
         private List<DiverseAlternativePick> _lastReportAlternatives;

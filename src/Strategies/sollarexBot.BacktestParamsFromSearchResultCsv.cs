@@ -639,6 +639,10 @@ namespace ATAS.Strategies
             }
         }
 
+        /// <summary>One CSV cell: numbers in invariant culture, then quoted as ParamCsv does.</summary>
+        private static string Csv(object? value)
+            => ParamCsv(value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "");
+
         /// <summary>
         /// Quotes are doubled first, then the value is wrapped only when it holds a comma or line
         /// break; null becomes an empty quoted field.

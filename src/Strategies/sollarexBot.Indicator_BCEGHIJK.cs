@@ -17,8 +17,6 @@ using OFT.Rendering.Context;
 using OFT.Rendering.Tools;
 using ATAS.DataFeedsCore;
 using Iterator = ATAS.Indicators.Iterator;
-using AgentBacktestGuard = ATAS.Strategies.sollarexBotAgentBacktestGuard;
-using SollarexBacktestWindow = ATAS.Strategies.sollarexBotBacktestWindow;
 
 namespace ATAS.Strategies
 {
@@ -211,7 +209,7 @@ namespace ATAS.Strategies
                         if (dd > maxDd)
                             maxDd = dd;
                         if (_paramSearchActive && bar > startBar && (bar - startBar) % uiPumpInterval == 0)
-                            PumpUi(force: true);
+                            PumpUi();
                     }
                 }
                 finally
@@ -396,12 +394,12 @@ namespace ATAS.Strategies
             }
             // Unlike the other stages, this counter stays at zero when the footprint filter mode
             // is None, even though the signal goes on.
-            if (count && _footprintFilterMode != FootprintFilterMode.None)
+            if (count && _footprintFilterMode != FootprintFilterMode.Off)
                 _funnelCounters.AfterFootprint++;
 
             // The DOM filter is not tied to any funnel stage, so it applies even under a capped
             // stage and has no counter of its own.
-            if (_domFilterMode != DomFilterMode.None)
+            if (_domFilterMode != DomFilterMode.Off)
             {
                 ApplyDomFilter(TradeDirection.Long, out var domAllowLong, out _);
                 if (!domAllowLong)
@@ -466,6 +464,7 @@ namespace ATAS.Strategies
                         (idx, mode) => SaveStage2ToVault(idx, mode),
                         idx => ExportBacktestBundleFromUi(idx),
                         () => MarginPerContract > 0m);
+                    ParamSearchResultGuiNotify.Window = _paramSearchWindow;
                     _paramSearchWindow.Show();
                     _paramSearchWindow.Activate();
                     var windowRef = _paramSearchWindow;
@@ -547,14 +546,14 @@ namespace ATAS.Strategies
                     // checked again on the UI thread.
                     if (!ParamSearchWindowIsUsable)
                         return;
-                    _paramSearchWindow!.UpdateProgress(done, total, detail, timing);
+                    _paramSearchWindow!.SetProgress(done, total, detail, timingLine: timing);
                 }, DispatcherPriority.Background);
             else
                 app.Dispatcher.Invoke(() =>
                 {
                     if (!ParamSearchWindowIsUsable)
                         return;
-                    _paramSearchWindow!.UpdateProgress(done, total, detail, timing);
+                    _paramSearchWindow!.SetProgress(done, total, detail, timingLine: timing);
                 }, DispatcherPriority.Background);
         }
 
@@ -568,14 +567,14 @@ namespace ATAS.Strategies
                 {
                     if (!ParamSearchWindowIsUsable)
                         return;
-                    _paramSearchWindow!.UpdateDiagnostics(text);
+                    _paramSearchWindow!.SetDiagnostics(text);
                 }, DispatcherPriority.Background);
             else
                 app.Dispatcher.Invoke(() =>
                 {
                     if (!ParamSearchWindowIsUsable)
                         return;
-                    _paramSearchWindow!.UpdateDiagnostics(text);
+                    _paramSearchWindow!.SetDiagnostics(text);
                 }, DispatcherPriority.Background);
         }
 
@@ -592,14 +591,14 @@ namespace ATAS.Strategies
                 {
                     if (!ParamSearchWindowIsUsable)
                         return;
-                    _paramSearchWindow!.UpdateFunnel(funnel, configHint, endBar);
+                    _paramSearchWindow!.SetTop1Funnel(funnel, configHint, endBar);
                 }, DispatcherPriority.Background);
             else
                 app.Dispatcher.Invoke(() =>
                 {
                     if (!ParamSearchWindowIsUsable)
                         return;
-                    _paramSearchWindow!.UpdateFunnel(funnel, configHint, endBar);
+                    _paramSearchWindow!.SetTop1Funnel(funnel, configHint, endBar);
                 }, DispatcherPriority.Background);
         }
 
@@ -674,6 +673,10 @@ namespace ATAS.Strategies
         private static bool IsSameTrial(ParamSearchTrialResult? a, ParamSearchTrialResult? b)
             => ReferenceEquals(a, b);
 
+        /// <summary>Min-max position of value within the population; 0.5 when it has no spread.</summary>
+        private static double NormalizeScore(double value, List<double> population, bool higherIsBetter)
+            => population.Count == 0 ? 0.5 : NormalizeMetric(value, population.Min(), population.Max(), higherIsBetter);
+
         private RadarAxisScore[] BuildTrialRadarScores(
             ParamSearchTrialResult trial,
             IReadOnlyList<ParamSearchTrialResult> allTrials,
@@ -692,7 +695,7 @@ namespace ATAS.Strategies
             // The trade-count sweet spot is centred on the median trade count across all trials,
             // with a width of 35% of it and never less than 10.
             double tradeSigma = Math.Max(10.0, tradeTarget * 0.35);
-            var tradeSweetVals = tradeVals.Select(v => CalcTradeCountSweetSpotScore(v, tradeTarget, tradeSigma)).ToList();
+            var tradeSweetVals = tradeVals.Select(v => CalcTradeCountSweetSpotScore((int)Math.Round(v), tradeTarget, tradeSigma)).ToList();
             double tradeSweetScore = CalcTradeCountSweetSpotScore(trial.TotalTrades, tradeTarget, tradeSigma);
             return new[]
             {

@@ -82,10 +82,9 @@ namespace ATAS.Strategies
             if (_liveTrade == null && !HasAnyOpenPosition())
                 return false;
 
-            // Never touch live broker state while orphan detection or recovery is in progress.
+            // Never touch live broker state while recovery is in progress.
             var rs = _runtimeState;
-            if (rs == TradeRuntimeState.BrokerOrphanDetected ||
-                rs == TradeRuntimeState.Recovering)
+            if (rs == TradeRuntimeState.Recovering)
                 return false;
 
             // Already handled this bar — avoid double-close from backtest + live OnCalculate.

@@ -680,24 +680,24 @@ namespace ATAS.Strategies
         {
             var list = new List<Dictionary<string, object>>();
 
-            void Add(string label, EquityPreviewSnapshot? preview, bool optimized)
+            void Add(string label, SizingModePreview? preview, bool optimized)
             {
                 if (preview == null) return;
                 var item = new Dictionary<string, object>
                 {
                     ["label"] = label,
                     ["optimized"] = optimized,
-                    ["net_usd"] = preview.EquityNetUsd,
-                    ["max_drawdown_usd"] = preview.EquityMaxDrawdownUsd,
-                    ["win_rate_pct"] = preview.EquityWinRatePct,
+                    ["net_usd"] = preview.NetUsd,
+                    ["max_drawdown_usd"] = preview.MaxDrawdownUsd,
+                    ["win_rate_pct"] = preview.WinRatePct,
                     ["final_equity"] = preview.FinalEquity,
                 };
                 // Margin keys are added only when they are positive, so their absence in the JSON
                 // means zero.
-                if (preview.PeakLotVolume > 0m)
-                    item["peak_lots"] = preview.PeakLotVolume;
-                if (preview.PeakRequiredMarginUsd > 0m)
-                    item["peak_margin_usd"] = preview.PeakRequiredMarginUsd;
+                if (preview.PeakLots > 0)
+                    item["peak_lots"] = preview.PeakLots;
+                if (preview.PeakMarginUsd > 0m)
+                    item["peak_margin_usd"] = preview.PeakMarginUsd;
                 if (preview.MarginBlockedEntries > 0)
                     item["margin_blocked_entries"] = preview.MarginBlockedEntries;
                 list.Add(item);
