@@ -712,6 +712,100 @@ namespace ATAS.Strategies
         private readonly ValueDataSeries _tpShort;
         private readonly ValueDataSeries _actTpLong;
         private readonly ValueDataSeries _actTpShort;
+
+        protected SollarexBotBase()
+        {
+            _silentTrialTrades = new List<SilentTrialTrade>();
+            _sessions = new List<TradingSession>();
+            _footprintLevelsCache = new Dictionary<int, List<FootprintLevel>>();
+            _footprintMarkers = new List<FootprintMarker>();
+            _pendingFootprintSignals = new List<PendingFootprintSignal>();
+            _processedSignalIds = new HashSet<string>();
+            _drawnFootprintMarkerIds = new HashSet<string>();
+            _tradeState = new TradeStateMachine();
+            _submittedEntryBars = new HashSet<int>();
+            _submittedEntryBarQueue = new Queue<int>();
+            _lossStreakLenCounts = new Dictionary<int, int>();
+            _doublingDates = new List<DateTime>();
+            _doublingBars = new List<int>();
+            _kellyWindow = new Queue<bool>();
+            _vwapBarsByIndex = new Dictionary<int, VwapBarData>();
+            _vwapAccumulator = new VwapAccumulator();
+            _historicalAnnotations = new List<SignalAnnotation>();
+            _liveAnnotations = new List<SignalAnnotation>();
+            _domStrengthHistory = new Queue<DomStrengthPoint>();
+
+            // Every plot is handed to the host, which draws the indicator's DataSeries.
+            _vwapPlot = AddSeries("VWAP");
+            _vwapUpper1 = AddSeries("VWAP +1σ");
+            _vwapUpper2 = AddSeries("VWAP +2σ");
+            _vwapUpper3 = AddSeries("VWAP +3σ");
+            _vwapLower1 = AddSeries("VWAP -1σ");
+            _vwapLower2 = AddSeries("VWAP -2σ");
+            _vwapLower3 = AddSeries("VWAP -3σ");
+            _vwapSdPlot = AddSeries("VWAP σ");
+            _equityPlot = AddSeries("Equity");
+            _arrowsUp = AddSeries("Long signal");
+            _arrowsDown = AddSeries("Short signal");
+            _longEntry = AddSeries("Long entry");
+            _shortEntry = AddSeries("Short entry");
+            _slLong = AddSeries("Long SL");
+            _tpLong = AddSeries("Long TP");
+            _slShort = AddSeries("Short SL");
+            _tpShort = AddSeries("Short TP");
+            _actTpLong = AddSeries("Long actual TP");
+            _actTpShort = AddSeries("Short actual TP");
+
+            // Defaults the setters name for a null or out-of-range value.
+            _session1Start = "21:30";
+            _session1End = "04:00";
+            _session2Start = "09:30";
+            _session2End = "16:00";
+            _session3Start = "00:00";
+            _session3End = "08:00";
+            _vwapSessionStart = "06:00";
+            _vwapSessionEnd = "05:00";
+            _absorptionEdgePct = 25m;
+            // The lowest values the setters accept, so settings the host never sets stay valid.
+            _riskRewardRatio = 1.0m;
+            _maxLookaheadBars = 1;
+            _trendCandleTicks = 1;
+            _reversalCandleTicks = 1;
+            _predictiveOrderExpiryBars = 1;
+            _reversalCandlesRequired = 1;
+            _trailingStopTicks = 1;
+            _lotSize = 1;
+            _pricePerTick = 0.01m;
+            _healthCheckIntervalSeconds = 1;
+            _waitingFlatTimeoutSeconds = 1;
+            _exitSubmittedTimeoutSeconds = 1;
+            _kellyLookback = 2;
+            _kellyMaxRiskPct = 0.1m;
+            _maxMartingaleLots = 1;
+            _vwapStd1 = _vwapStd2 = _vwapStd3 = 0.01m;
+            _imbalanceRatioPct = 100m;
+            _stackedImbalanceLevels = 1;
+            _imbalanceLookbackBars = 1;
+            _absorptionLookbackBars = 1;
+            _footprintRetryIntervalMs = 50;
+            _maxFootprintRetryCount = 1;
+            _footprintRetryRecentBars = 1;
+            _domDepthLevels = 3;
+            _domLargeOrderThreshold = 50m;
+            _domImbalanceRatio = 2.0m;
+            _tradeLineWidth = 1;
+            _lineLength = 1;
+            _autoCompactThreshold = 1;
+            _sessionWallUtcOffset = BotLocale.DefaultSessionUtcOffset;
+            ApplyAiSearchSetupState(new AiSearchSetupState());
+        }
+
+        private ValueDataSeries AddSeries(string name)
+        {
+            var series = new ValueDataSeries(name);
+            DataSeries.Add(series);
+            return series;
+        }
         private DomFilterMode _domFilterMode;
         private int _domDepthLevels;
         private decimal _domLargeOrderThreshold;
