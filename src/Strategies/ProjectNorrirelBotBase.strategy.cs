@@ -219,6 +219,15 @@ namespace ATAS.Strategies
         [Browsable(false)]
         [EditorBrowsable(EditorBrowsableState.Never)]
         [Parameter]
+        public bool ExportCompareTradesCsv
+        {
+            get => _exportCompareTradesCsv;
+            set => _exportCompareTradesCsv = value;
+        }
+
+        [Browsable(false)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        [Parameter]
         public string CompareTradesExportFolder
         {
             get => _compareTradesExportFolder;
@@ -273,10 +282,62 @@ namespace ATAS.Strategies
         [Browsable(false)]
         [EditorBrowsable(EditorBrowsableState.Never)]
         [Parameter]
+        public bool ExportReconciliationNow
+        {
+            get => _exportReconciliationNow;
+            set
+            {
+                // One-shot: a manual export runs and the value goes back to false at once.
+                if (!value) { _exportReconciliationNow = false; return; }
+                _exportReconciliationNow = true;
+                RunReconciliationExport(forceManual: true);
+                _exportReconciliationNow = false;
+            }
+        }
+
+        [Browsable(false)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        [Parameter]
+        public string ReconciliationExportLastResult
+        {
+            get => _reconciliationExportLastResult;
+            private set => _reconciliationExportLastResult = value ?? "";
+        }
+
+        [Browsable(false)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        [Parameter]
         public string ParameterDocumentCsvPath
         {
             get => _parameterDocumentCsvPath;
             set => _parameterDocumentCsvPath = value ?? "";
+        }
+
+        [Browsable(false)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        [Parameter]
+        public bool ApplyParameterDocumentCsvNow
+        {
+            get => _applyParameterDocumentCsvNow;
+            set
+            {
+                // One-shot: the CSV at ParameterDocumentCsvPath is applied, its message kept, and
+                // the value goes back to false at once.
+                if (!value) { _applyParameterDocumentCsvNow = false; return; }
+                _applyParameterDocumentCsvNow = true;
+                var ok = TryApplyParameterDocumentCsv(ParameterDocumentCsvPath, out var message);
+                ParameterDocumentCsvLastResult = $"{DateTime.Now:HH:mm:ss} | {(ok ? "OK" : "FAIL")} | {message}";
+                _applyParameterDocumentCsvNow = false;
+            }
+        }
+
+        [Browsable(false)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        [Parameter]
+        public string ParameterDocumentCsvLastResult
+        {
+            get => _parameterDocumentCsvLastResult;
+            private set => _parameterDocumentCsvLastResult = value ?? "";
         }
 
         [Browsable(false)]

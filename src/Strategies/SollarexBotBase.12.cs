@@ -398,6 +398,10 @@ namespace ATAS.Strategies
                     && !_paramSearchActive && !_silentBacktestMode)
                     PushToFloatWindow();
 
+                // The last bar closes the history pass; the automatic export runs once per run.
+                if (bar == CurrentBar)
+                    RunReconciliationExport();
+
                 if (ShowDomStrengthChart)
                     CaptureAndRecordDomStrength(bar);
 

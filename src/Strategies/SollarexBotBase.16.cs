@@ -254,11 +254,13 @@ namespace ATAS.Strategies
         }
         void AddAlert(string msg)
         {
+            SendAlert(msg);
         }
 
         void AddAudit(string msg)
         {
             var ts = DateTime.UtcNow;
+            WriteLog($"{ts:yyyy-MM-dd HH:mm:ss.fff} | {msg}");
         }
 
         // ============ DOM过滤方法 ============

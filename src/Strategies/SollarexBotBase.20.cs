@@ -68,7 +68,7 @@ namespace ATAS.Strategies
 
         bool IsStrategyRunning()
         {
-            return false;
+            return TradingManager?.Portfolio != null && TradingManager.Security != null;
         }
 
         /// <summary>

@@ -556,25 +556,27 @@ namespace ATAS.Strategies
 
         private void OpenOrder(Order order)
         {
+            TradingManager?.OpenOrder(order);
         }
 
         private void CancelOrder(Order order)
         {
+            TradingManager?.CancelOrder(order);
         }
 
-        private Portfolio Portfolio => null;
+        private Portfolio Portfolio => TradingManager?.Portfolio;
 
-        private Security Security => null;
+        private Security Security => TradingManager?.Security;
 
-        private System.Collections.Generic.IEnumerable<Order> Orders => System.Array.Empty<Order>();
+        private System.Collections.Generic.IEnumerable<Order> Orders => TradingManager?.Orders ?? System.Array.Empty<Order>();
 
-        private decimal CurrentPosition => 0m;
+        private decimal CurrentPosition => TradingManager?.Position.Volume ?? 0m;
 
         private bool CanProcess(int bar) => true;
 
-        private StrategyStates State => default;
+        private StrategyStates State => HostState;
 
-        private decimal ShrinkPrice(decimal price) => price;
+        private decimal ShrinkPrice(decimal price) => AlignPriceToTick(price, GetTickSize());
 
         private static readonly Lazy<(string Asia, string Europe, string NyAm, string IxicLast, string Gc, string Cl)> DefaultEsSessions =
             new(() => TradingSessionPresets.ApplyEsPresets(SessionUtcOffsetHours.UtcPlus8));
@@ -618,14 +620,14 @@ namespace ATAS.Strategies
 
         /// <summary>
         /// Attaches the stage-2 result to the candidate in memory and writes it into the candidate
-        /// of the persisted result document. False when no result file exists or the document does
-        /// not hold that candidate.
+        /// of the persisted result document. False when no result file path is known or the
+        /// document does not hold that candidate.
         /// </summary>
         private bool TryUpdatePersistedParamSearchCandidateStage2(int candidateIndex, SizingStage2ResultBundle stage2, string json)
         {
             TryAttachParamSearchCandidateStage2(candidateIndex, stage2);
             var path = _lastParamSearchResultFilePath;
-            if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path))
+            if (string.IsNullOrWhiteSpace(path))
                 return false;
             try
             {

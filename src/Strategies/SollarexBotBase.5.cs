@@ -362,6 +362,7 @@ namespace ATAS.Strategies
                 }
 
                 _startAiParamSearchNow = true;
+                RunAiParamSearch();
                 // The flag is raised and lowered in the same setter, so reading it back always
                 // yields false and the property editor acts as a momentary button; the two writes
                 // must stay in this order.

@@ -483,7 +483,7 @@ namespace ATAS.Strategies
 
 		/// <summary>
 		/// When the space fits the budget every config is returned, as a copy. Otherwise configs
-		/// are drawn at random without repeats, keyed by their summary text, and the same seed
+		/// are drawn at random without repeats, keyed by all their settings, and the same seed
 		/// gives the same sample.
 		/// </summary>
 		private List<ParamSearchTrialConfig> SampleTrials(List<ParamSearchTrialConfig> space, int budget, int seed)
@@ -503,7 +503,7 @@ namespace ATAS.Strategies
 			{
 				guard++;
 				var cfg = space[rng.Next(space.Count)];
-				var sig = cfg.Summary();
+				var sig = string.Join("|", cfg.ToConfigDictionary().Values);
 				if (seen.Add(sig))
 					result.Add(cfg);
 			}

@@ -359,6 +359,252 @@ namespace ATAS.Strategies
             return Math.Max(0, endBar - maxBars + 1);
         }
 
+        /// <summary>
+        /// The AI search behind StartAiParamSearchNow: guards, search space and workload, silent
+        /// trials with progress and cancel, scoring with the minimum-trade gate, Top 1 plus two
+        /// diverse alternatives, the result JSON and the results window. Window calls are
+        /// best-effort, so the sweep also runs where no window can be shown.
+        /// </summary>
+        private void RunAiParamSearch()
+        {
+            void Ui(Action update)
+            {
+                try
+                {
+                    update();
+                }
+                catch
+                {
+                    /* window updates are best-effort; the search goes on without them */
+                }
+            }
+
+            if (!IsLicenseActive)
+            {
+                AiParamSearchLastResult = "FAIL: License inactive";
+                AddAlert("AI 扫参失败：License 无效");
+                return;
+            }
+
+            if (IsStrategyRunning())
+            {
+                AiParamSearchLastResult = "FAIL: Strategy running";
+                AddAlert("AI 扫参失败：请先停止策略");
+                return;
+            }
+
+            // The same 20-bar floor as the profile preview and ResolveAiSearchEndBar.
+            if (CurrentBar < 20)
+            {
+                AiParamSearchLastResult = "FAIL: Not enough bars";
+                AddAlert("AI 扫参失败：K 线数量不足");
+                return;
+            }
+
+            var parityChecked = false;
+            try
+            {
+                var dims = ResolveSearchDimensions(out var profileNote);
+                var endBar = ResolveAiSearchEndBar();
+                var startBar = ResolveAiSearchStartBar(endBar);
+                List<ParamSearchTrialConfig> space;
+                if (dims.GridSize <= 2000)
+                    space = BuildSearchSpaceFromDimensions(dims);
+                else
+                {
+                    // Grids past 2000 combinations are sampled, not enumerated: each trial draws
+                    // one candidate index per dimension.
+                    var rng = new Random(endBar);
+                    var counts = dims.DimensionCounts().ToArray();
+                    space = Enumerable.Range(0, _aiSearchMaxTrials)
+                        .Select(_ => BuildTrialConfigFromIndices(dims, counts.Select(c => rng.Next(c)).ToArray()))
+                        .ToList();
+                }
+
+                if (space.Count == 0)
+                {
+                    AiParamSearchLastResult = "FAIL: Empty search space";
+                    AddAlert("AI 扫参失败：参数空间为空");
+                    return;
+                }
+
+                // Bars each trial replays; the minimum-trade gate scales with this share of endBar.
+                var barLimit = endBar - startBar + 1;
+                var workload = SearchWorkloadEstimate.Compute(dims.GridSize, _aiSearchMaxTrials, CurrentBar, useTwoStage: true, trialBarCount: barLimit);
+                // Only a workload that needs confirmation opens the prompt; the others start at once.
+                if (!workload.AllowsStartWithoutPrompt && !TryAcceptSearchWorkload(workload))
+                    return;
+
+                var weights = ParseScoreWeights();
+                // Without a confirmed profile the search capital is what the confirm dialog offers.
+                if (_aiSearchInitialCapital <= 0m)
+                    _aiSearchInitialCapital = _initialCapital > 0m ? _initialCapital : 10000m;
+                // Seeded by the end bar, so the same chart draws the same sample.
+                var trials = SampleTrials(space, _aiSearchMaxTrials, endBar);
+
+                _paramSearchCancelRequested = false;
+                _paramSearchActive = true;
+                _paramSearchStartUtc = DateTime.UtcNow;
+                _paramSearchGlobalTotal = trials.Count;
+                _pendingBestFunnelConfig = null;
+                _lastBestTrialResult = null;
+                _lastParamSearchResultBundle = null;
+                _lastParamSearchResultFilePath = null;
+
+                Ui(ShowParamSearchWindow);
+                Ui(() => UpdateParamSearchDiagnostics(
+                    $"Grid={dims.GridSize} Trials={trials.Count} Dims=[{string.Join(",", GetDimensionSizesForLog(dims))}] " +
+                    $"MinTrades={FormatMinTradesForLog()} {weights.FormatCompact()} Bars={startBar}-{endBar}\n{profileNote}"));
+                Ui(() => UpdateParamSearchProgress(0, trials.Count, "初始化扫参引擎，请稍候…"));
+
+                var results = new List<ParamSearchTrialResult>();
+                ParamSearchTrialResult? leader = null;
+                for (var i = 0; i < trials.Count && !_paramSearchCancelRequested; i++)
+                {
+                    var r = RunSilentBacktestTrial(trials[i], endBar);
+                    results.Add(r);
+                    // Scores exist only for a whole batch, so while the sweep runs the leader is
+                    // the highest net among trials that pass the trade minimum.
+                    if (MeetsMinTradeThreshold(r, barLimit, endBar) && (leader == null || r.NetUsd > leader.NetUsd))
+                    {
+                        leader = r;
+                        MaybeRefreshBestFunnel(leader, i);
+                    }
+
+                    var done = i + 1;
+                    Ui(() => UpdateParamSearchProgress(done, trials.Count, $"{r.Config.Summary()} · Trades={r.TotalTrades} Net=${r.NetUsd:F0}"));
+                    Ui(() => PumpUi());
+                }
+
+                var cancelled = _paramSearchCancelRequested;
+                if (!cancelled && _pendingBestFunnelConfig != null)
+                {
+                    var funnelConfig = _pendingBestFunnelConfig;
+                    var funnel = RunStagedFunnelPreview(funnelConfig, endBar);
+                    Ui(() => UpdateParamSearchFunnel(funnel, funnelConfig.Summary(), endBar));
+                }
+
+                if (results.Count == 0)
+                {
+                    AiParamSearchLastResult = $"{DateTime.Now:HH:mm:ss} | CANCEL: no trial completed";
+                    Ui(EnsureParamSearchWindowFinalized);
+                    return;
+                }
+
+                ScoreAndGateTrials(results, weights, barLimit, endBar);
+                var ranked = results
+                    .Where(t => !double.IsNegativeInfinity(t.CompositeScore))
+                    .OrderByDescending(t => t.CompositeScore)
+                    .ToList();
+                if (ranked.Count == 0)
+                {
+                    AiParamSearchLastResult = $"{DateTime.Now:HH:mm:ss} | FAIL: 无达标组合 (trials={results.Count} MinTrades={FormatMinTradesForLog()})";
+                    if (cancelled)
+                        Ui(EnsureParamSearchWindowFinalized);
+                    else
+                        Ui(() => CloseParamSearchWindow("无达标组合", false));
+                    return;
+                }
+
+                foreach (var t in ranked)
+                    ComputeConfidence(t);
+                var best = ranked[0];
+                VerifySilentVsRecalculateParity(best.Config, best);
+                parityChecked = true;
+
+                // Alternative A has the highest net, B the most even radar; both differ from Top 1
+                // and from each other. Overlap is the share of config values equal to Top 1's.
+                var topConfig = best.Config.ToConfigDictionary();
+                double OverlapWithTop1(ParamSearchTrialResult t) =>
+                    t.Config.ToConfigDictionary().Count(kv => topConfig[kv.Key] == kv.Value) / (double)topConfig.Count;
+                var alternatives = new List<DiverseAlternativePick>();
+                var netPick = ranked.Where(t => !IsSameTrial(t, best)).OrderByDescending(t => t.NetUsd).FirstOrDefault();
+                if (netPick != null)
+                {
+                    var netRadar = BuildTrialRadarScores(netPick, results, weights);
+                    alternatives.Add(new DiverseAlternativePick
+                    {
+                        Trial = netPick,
+                        Radar = netRadar,
+                        OverlapWithTop1 = OverlapWithTop1(netPick),
+                        SelectionReason = $"净利最高 · Net=${netPick.NetUsd:F0} · Score={netPick.CompositeScore:F1} · 均衡分={RadarBalanceScore(netRadar) * 100:F1}",
+                    });
+                    var balPick = ranked
+                        .Where(t => !IsSameTrial(t, best) && !IsSameTrial(t, netPick))
+                        .Select(t => (Trial: t, Radar: BuildTrialRadarScores(t, results, weights)))
+                        .OrderByDescending(p => RadarBalanceScore(p.Radar))
+                        .FirstOrDefault();
+                    if (balPick.Trial != null)
+                    {
+                        alternatives.Add(new DiverseAlternativePick
+                        {
+                            Trial = balPick.Trial,
+                            Radar = balPick.Radar,
+                            OverlapWithTop1 = OverlapWithTop1(balPick.Trial),
+                            SelectionReason = $"能力最均衡 · 均衡分={RadarBalanceScore(balPick.Radar) * 100:F1} · Score={balPick.Trial.CompositeScore:F1} · Net=${balPick.Trial.NetUsd:F0}",
+                        });
+                    }
+                }
+
+                var success = !cancelled;
+                var detailLine = $"Trials={results.Count}/{trials.Count} Qualified={ranked.Count} MinTrades={FormatMinTradesForLog()} Bars={startBar}-{endBar}";
+                var bundle = BuildParamSearchResultBundle(best, results, alternatives, endBar, weights, success, detailLine);
+                _lastReportAlternatives = alternatives;
+                _lastBestTrialResult = best;
+                _lastParamSearchResultBundle = bundle;
+
+                // The bundle's JSON goes next to the other exports; stage-2 results are written
+                // into it later.
+                var jsonNote = "";
+                try
+                {
+                    var folder = ResolveReconciliationExportFolder();
+                    Directory.CreateDirectory(folder);
+                    var path = Path.Combine(folder, $"ai_search_result_{DateTime.Now:yyyyMMdd_HHmmss}.json");
+                    if (TryWriteParamSearchJsonFile(path, RenderParamSearchJson(bundle)))
+                    {
+                        _lastParamSearchResultFilePath = path;
+                        jsonNote = "\nJSON: " + path;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    AddAlert($"导出失败: {ex.Message}");
+                }
+
+                var summary = $"{best.Config.Summary()} Score={best.CompositeScore:F1} Net=${best.NetUsd:F0} WR={best.WinRatePct:F1}% Trades={best.TotalTrades} {best.ConfidenceLabel}";
+                AiParamSearchLastResult = $"{DateTime.Now:HH:mm:ss} | {(success ? "DONE" : "CANCELLED")} | {detailLine}\nTop1 {summary}{jsonNote}";
+                if (success)
+                {
+                    AddAlert($"AI 扫参完成 — {best.Config.Summary()} Net=${best.NetUsd:F0}");
+                    Ui(() => CloseParamSearchWindow(bundle, summary, true));
+                }
+                else
+                {
+                    // A stopped search shows its partial results under the stopped title.
+                    Ui(EnsureParamSearchWindowFinalized);
+                }
+            }
+            catch (Exception ex)
+            {
+                AiParamSearchLastResult = $"{DateTime.Now:HH:mm:ss} | ERROR: {ex.Message}";
+                AddAlert($"AI 扫参异常: {ex.Message}");
+                Ui(() => CloseParamSearchWindow(ex.Message, false));
+            }
+            finally
+            {
+                if (_paramSearchActive)
+                {
+                    _paramSearchActive = false;
+                    // The parity check replayed the chart under the Top 1 config; one more replay
+                    // under the restored settings puts the chart back.
+                    if (parityChecked)
+                        RecalculateValues();
+                    Ui(FinalizeParamSearchVisualState);
+                }
+            }
+        }
+
         private bool TryAcceptSearchWorkload(SearchWorkloadEstimate workload)
         {
             if (workload.Level == SearchWorkloadLevel.ConfirmRequired)
@@ -734,7 +980,7 @@ namespace ATAS.Strategies
             foreach (var row in comparison)
             {
                 var margin = row.TryGetValue("peak_lots", out var pl)
-                    ? $" Peak={pl}lots Margin=${row["peak_margin_usd"]} Blocked={row["margin_blocked_entries"]}"
+                    ? $" Peak={pl}lots Margin=${row.GetValueOrDefault("peak_margin_usd", 0m)} Blocked={row.GetValueOrDefault("margin_blocked_entries", 0)}"
                     : "";
                 sb.AppendLine($"- {row["label"]} (opt={row["optimized"]}): Net=${row["net_usd"]} DD=${row["max_drawdown_usd"]} WR={row["win_rate_pct"]}% Final=${row["final_equity"]}{margin}");
             }
