@@ -656,16 +656,22 @@ namespace ATAS.Strategies
         }
     }
 
-    /// <summary>Tells the open results window that a candidate's stage-2 result is ready.</summary>
+    /// <summary>
+    /// Tells the open results windows that a candidate's stage-2 result is ready. Called on the UI
+    /// thread.
+    /// </summary>
     internal static class ParamSearchResultGuiNotify
     {
-        /// <summary>The results window on screen, set when it is shown.</summary>
-        internal static ParamSearchFloatWindow? Window { get; set; }
-
         public static void NotifyMartingaleStage2Finished(int candidateIndex, SizingStage2ResultBundle result)
-            => Window?.RefreshSizingCards(candidateIndex);
+            => RefreshOpenWindows(candidateIndex);
 
         public static void NotifyKellyStage2Finished(int candidateIndex, SizingStage2ResultBundle result)
-            => Window?.RefreshSizingCards(candidateIndex);
+            => RefreshOpenWindows(candidateIndex);
+
+        private static void RefreshOpenWindows(int candidateIndex)
+        {
+            foreach (var window in Application.Current?.Windows.OfType<ParamSearchFloatWindow>() ?? Enumerable.Empty<ParamSearchFloatWindow>())
+                window.RefreshSizingCards(candidateIndex);
+        }
     }
 }

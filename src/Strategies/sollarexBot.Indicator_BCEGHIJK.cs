@@ -464,7 +464,6 @@ namespace ATAS.Strategies
                         (idx, mode) => SaveStage2ToVault(idx, mode),
                         idx => ExportBacktestBundleFromUi(idx),
                         () => MarginPerContract > 0m);
-                    ParamSearchResultGuiNotify.Window = _paramSearchWindow;
                     _paramSearchWindow.Show();
                     _paramSearchWindow.Activate();
                     var windowRef = _paramSearchWindow;
