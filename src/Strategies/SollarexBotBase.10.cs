@@ -36,9 +36,10 @@ namespace ATAS.Strategies
                 IsProtectivePriceMismatch(GetWorkingTpPrice(), _liveTrade.ActualTakeProfit, tickSize);
 
             // Protection is resubmitted if the entry or target moved, if the working TP is at the
-            // wrong price, or if either leg is missing. SubmitProtectionAfterFill cancels all
-            // active orders first, so both legs are always rebuilt together.
-            if (entryChanged || tpChanged || tpMismatch || !HasWorkingSlOrder() || !HasWorkingTpOrder())
+            // wrong price, or if a leg the exit mode places is missing (only FixedTpSl places a TP).
+            // SubmitProtectionAfterFill cancels all active orders first, so both legs are always
+            // rebuilt together.
+            if (entryChanged || tpChanged || tpMismatch || !HasWorkingSlOrder() || (_exitMode == ExitMode.FixedTpSl && !HasWorkingTpOrder()))
                 SubmitProtectionAfterFill(source + "-reprotect");
 
             // Only EntrySubmitted moves forward to EntryFilled. A later refresh from a position

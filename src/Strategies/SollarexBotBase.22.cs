@@ -572,7 +572,7 @@ namespace ATAS.Strategies
 
         private decimal CurrentPosition => TradingManager?.Position.Volume ?? 0m;
 
-        private bool CanProcess(int bar) => true;
+        private bool CanProcess(int bar) => bar == CurrentBar && State == StrategyStates.Regular;
 
         private StrategyStates State => HostState;
 

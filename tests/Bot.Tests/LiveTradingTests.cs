@@ -79,6 +79,32 @@ public class LiveTradingTests
     }
 
     [Fact]
+    public void CalculatedHistoryNeverTradesLiveOnlyTheNewestLiveBarMay()
+    {
+        var (bot, host, _) = Live();
+        bool CanProcess(int bar) => (bool)Harness.Call(bot, "CanProcess", bar)!;
+
+        host.Calculate();
+        Assert.DoesNotContain(Enumerable.Range(0, 6), CanProcess);
+
+        host.AddBar(Harness.Candle(6, 100.5m, 101m, 100.25m, 100.75m));
+        host.Calculate();
+        Assert.Equal(new[] { 6 }, Enumerable.Range(0, 7).Where(CanProcess));
+    }
+
+    [Fact]
+    public void TrailingStopModeSendsOneStopAndNoTargetPerFill()
+    {
+        var (bot, _, account) = Live(settings: b => b.ExitMode = ExitMode.TrailingStop);
+
+        Signal(bot);
+
+        Assert.Equal(1m, account!.Position.Volume);
+        Assert.Single(account.Orders, o => (o.Comment ?? "").Contains("|SL|"));
+        Assert.DoesNotContain(account.Orders, o => (o.Comment ?? "").Contains("|TP|"));
+    }
+
+    [Fact]
     public void WithoutAccountNothingIsSentAndTheTradeIsSimulated()
     {
         var (bot, host, _) = Live(attach: false);
