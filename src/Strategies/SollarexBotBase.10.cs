@@ -514,6 +514,9 @@ namespace ATAS.Strategies
             ClearAllSignalArrows();
             _nextTradeNo = 0;
             _vwapWarmedFromHistory = false;
+            _vwapCustomSegId = int.MinValue;
+            ResetVwapState();
+            _domStrengthHistory.Clear();
             _startupStateSynced = false;
             _longWins = _longLosses = _shortWins = _shortLosses = 0;
             _longSumWinTicks = _longSumLossTicks = 0;

@@ -52,10 +52,11 @@ public sealed class VwapAccumulator
             return false;
 
         vwap = SumPV / SumV;
-        // Sum(P²V) minus (Sum PV)²/Sum V, clamped at zero because decimal rounding or uneven
-        // Add/Remove can leave a tiny negative.
+        // Sum(P²V) minus (Sum PV)²/Sum V. Decimal rounding leaves a remainder of either sign in
+        // the last digits of the sums (a single bar gave σ 3.8e-11), and uneven Add/Remove can
+        // leave a tiny negative, so anything within that is clamped to zero.
         var variance = SumP2V - SumPV * SumPV / SumV;
-        if (variance < decimal.Zero)
+        if (variance <= SumP2V * 1e-20m)
             variance = default;
 
         // Example: volumes 1 and 1 at prices 10 and 12 give vwap 11, variance 244 - 242 = 2,

@@ -174,5 +174,11 @@ public class HelperTests
         acc.TryGetVwapAndSd(out vwap, out sd);
         Assert.Equal(12.5m, vwap);
         Assert.Equal(Math.Sqrt(2.75), (double)sd, 10);
+
+        // A session's first bar has no spread, whatever remainder the decimal sums leave.
+        var first = new VwapAccumulator();
+        first.Add((4511.75m + 4490.25m + 4500m) / 3m, 7m);
+        first.TryGetVwapAndSd(out _, out sd);
+        Assert.Equal(0m, sd);
     }
 }

@@ -270,6 +270,31 @@ public class RenderDomTests
     }
 
     [Fact]
+    public void RecalculatingStartsTheVwapAndDomHistoryAfresh()
+    {
+        var (bot, host) = Harness.Create(TwoTrades());
+        Harness.Licensed(bot);
+        bot.ShowVwap = true;
+        Book(host, "even");
+        var vwap = Harness.Get<ValueDataSeries>(bot, "_vwapPlot");
+        List<decimal> Pass()
+        {
+            host.Calculate();
+            for (int bar = 0; bar < host.Candles.Count; bar++)
+            {
+                Harness.Call(bot, "ProcessSilentBacktestBar", bar);
+                Harness.Call(bot, "CaptureAndRecordDomStrength", bar);
+            }
+            return Enumerable.Range(0, host.Candles.Count).Select(b => vwap[b]).ToList();
+        }
+
+        var first = Pass();
+        Assert.Equal(first, Pass());
+        Assert.Equal(Enumerable.Range(0, host.Candles.Count),
+            ((System.Collections.IEnumerable)Harness.Get<object>(bot, "_domStrengthHistory")).Cast<object>().Select(p => Harness.Get<int>(p, "BarIndex")));
+    }
+
+    [Fact]
     public void DomStrengthChartDrawsTheRecordedHistory()
     {
         var (bot, host) = Chart((b, _) => { b.ShowTradeLabels = false; b.ShowDomStrengthChart = true; });
