@@ -767,8 +767,6 @@ namespace ATAS.Strategies
             _vwapSessionEnd = "05:00";
             _absorptionEdgePct = 25m;
             // The lowest values the setters accept, so settings the host never sets stay valid.
-            _riskRewardRatio = 1.0m;
-            _maxLookaheadBars = 1;
             _trendCandleTicks = 1;
             _reversalCandleTicks = 1;
             _predictiveOrderExpiryBars = 1;
@@ -782,9 +780,6 @@ namespace ATAS.Strategies
             _kellyLookback = 2;
             _kellyMaxRiskPct = 0.1m;
             _maxMartingaleLots = 1;
-            _vwapStd1 = _vwapStd2 = _vwapStd3 = 0.01m;
-            _imbalanceRatioPct = 100m;
-            _stackedImbalanceLevels = 1;
             _imbalanceLookbackBars = 1;
             _absorptionLookbackBars = 1;
             _footprintRetryIntervalMs = 50;
@@ -798,6 +793,24 @@ namespace ATAS.Strategies
             _autoCompactThreshold = 1;
             _sessionWallUtcOffset = BotLocale.DefaultSessionUtcOffset;
             ApplyAiSearchSetupState(new AiSearchSetupState());
+
+            // A new chart trades and draws at once: the AI search setup's defaults (both sides of
+            // SideModes "LongShort", the first Lookahead/RR/imbalance/stacked values), the bands
+            // ±1σ/2σ/3σ their names give, tick-value detection, closed historical trades shown,
+            // and a readable label in visible colours.
+            _enableLong = _enableShort = true;
+            _maxLookaheadBars = 20;
+            _riskRewardRatio = 1.0m;
+            _imbalanceRatioPct = 200m;
+            _stackedImbalanceLevels = 2;
+            (_vwapStd1, _vwapStd2, _vwapStd3) = (1m, 2m, 3m);
+            _autoDetectTickValue = true;
+            _showHistoricalTradeCards = _showClosedTradeCards = true;
+            LabelSize = 10;
+            LabelColor = Color.White;
+            (VwapLineColor, VwapBandColor) = (Color.Orange, Color.Gray);
+            (LongArrowColor, ShortArrowColor) = (Color.LimeGreen, Color.Red);
+            (EntryLineColor, SlLineColor, TpLineColor) = (Color.DodgerBlue, Color.Red, Color.LimeGreen);
         }
 
         private ValueDataSeries AddSeries(string name)

@@ -47,12 +47,12 @@ public class CandidateActionTests : IDisposable
     [InlineData("SideMode", "LongOnly", "10|11111000")]
     [InlineData("SideMode", "ShortOnly", "01|11111000")]
     [InlineData("SideMode", "LongShort", "11|11111000")]
-    [InlineData("VwapMode", "VwapOff", "00|01111111")]
-    [InlineData("VwapMode", "VwapAllAllowed", "00|11111111")]
-    [InlineData("VwapMode", "VwapTrend", "00|11001100")]
-    [InlineData("VwapMode", "VwapMeanReversion", "00|10000011")]
-    [InlineData("VwapMode", "Custom", "00|11111000")]
-    [InlineData("VwapMode", "Unknown", "00|11111111")]
+    [InlineData("VwapMode", "VwapOff", "11|01111111")]
+    [InlineData("VwapMode", "VwapAllAllowed", "11|11111111")]
+    [InlineData("VwapMode", "VwapTrend", "11|11001100")]
+    [InlineData("VwapMode", "VwapMeanReversion", "11|10000011")]
+    [InlineData("VwapMode", "Custom", "11|11111000")]
+    [InlineData("VwapMode", "Unknown", "11|11111111")]
     public void SideAndVwapModesSetTheirFlags(string key, string value, string expected)
     {
         var (bot, _) = Bot();

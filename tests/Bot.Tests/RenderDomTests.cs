@@ -81,6 +81,21 @@ public class RenderDomTests
         Assert.Null(Cell(ctx, "── Stats ──"));
     }
 
+    [Fact]
+    public void AnIndicatorWithNoSettingsTradesBothSidesAndShowsThemReadably()
+    {
+        var (bot, host) = Harness.Create(TwoTrades());
+        Harness.Licensed(bot);
+        host.Calculate();
+        for (int bar = 0; bar < host.Candles.Count; bar++)
+            Harness.Call(bot, "ProcessSilentBacktestBar", bar);
+
+        var hud = host.Render().Records[0];
+        Assert.StartsWith("3+2  Trades:2  W:1  L:1", hud.Text);
+        Assert.True(hud.Bounds.Height > 0);
+        Assert.Equal(255, hud.Color.A);
+    }
+
     [Theory]
     [InlineData(StatsDisplayMode.Compact, 10000, "Trades", "2 / WR 50.0%")]
     [InlineData(StatsDisplayMode.Compact, 10000, "Profit %", null)]

@@ -146,13 +146,13 @@ public class SignalBacktestTests
 
     [Theory]
     [InlineData(null, false)]
-    [InlineData("VwapPlusBeyondLong", true)]
-    [InlineData("VwapPlusBeyondShort", false)]
-    [InlineData("VwapPlus23Long", false)]
+    [InlineData("VwapPlus23Long", true)]
+    [InlineData("VwapPlus23Short", false)]
+    [InlineData("VwapPlusBeyondLong", false)]
     public void VwapZoneFilterLetsThroughOnlyTheZoneAndSideAllowed(string? allowed, bool trades)
     {
-        // With the default σ levels (0.01 .. 0.03) C5's close, well above the session VWAP, lies
-        // in the zone beyond +3σ.
+        // With the default σ levels (1, 2, 3) C5's close, above the session VWAP, lies in the
+        // zone between +2σ and +3σ.
         var bot = Bot(Pattern(), b =>
         {
             b.EnableVwapFilter = true;

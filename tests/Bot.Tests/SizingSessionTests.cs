@@ -167,7 +167,7 @@ public class SizingSessionTests
     public void TickValueAndMarginAreDetectedFromTheInstrument(string instrument, double margin, double tickValue, double detectedMargin)
     {
         var bot = Bot(b => b.MarginPerContract = (decimal)margin, instrument);
-        bot.AutoDetectTickValue = true;
+        Harness.Call(bot, "TryAutoDetectTickValue"); // detection is on by default; OnCalculate runs it once the instrument is known
         Assert.Equal(((decimal)tickValue, (decimal)detectedMargin), (bot.PricePerTick, bot.MarginPerContract));
     }
 }
