@@ -111,24 +111,97 @@ public enum TradeRuntimeState
     Error,
 }
 
-public enum StrategyRunMode { Backtest, LiveStrict, LivePredictive }
+public enum StrategyRunMode
+{
+    [Display(Name = "历史回测")]
+    Backtest,
 
-public enum FootprintFilterMode { Off, ImbalanceOnly, AbsorptionOnly, ImbalanceAndAbsorption, ImbalanceOrAbsorption }
+    [Display(Name = "确认信号（仅C5收盘）")]
+    LiveStrict,
 
-public enum DomFilterMode { Off, BlockOpposite, RequireConfirm, BonusScore }
+    [Display(Name = "预测信号（C4触发）")]
+    LivePredictive,
+}
+
+public enum FootprintFilterMode
+{
+    [Display(Name = "关闭")]
+    Off,
+
+    [Display(Name = "仅失衡")]
+    ImbalanceOnly,
+
+    [Display(Name = "仅吸收")]
+    AbsorptionOnly,
+
+    [Display(Name = "失衡 且 吸收")]
+    ImbalanceAndAbsorption,
+
+    [Display(Name = "失衡 或 吸收")]
+    ImbalanceOrAbsorption,
+}
+
+public enum DomFilterMode
+{
+    [Display(Name = "关闭")]
+    Off,
+
+    [Display(Name = "阻止反向")]
+    BlockOpposite,
+
+    [Display(Name = "要求确认")]
+    RequireConfirm,
+
+    [Display(Name = "加分模式")]
+    BonusScore,
+}
 
 /// <summary>None (member 0) is what an annotation without a cancel reads as.</summary>
 public enum PredictiveCancelReason { None, Expired, FilterInvalid, OppositeBreak, PatternInvalidated, RiskLimit, SessionEnd, SlippageExceeded }
 
 public enum PredictivePendingStatus { Pending, Submitted, Filled, Cancelled, Expired }
 
-public enum PredictiveEntryOrderType { StopMarket, StopLimit }
+public enum PredictiveEntryOrderType
+{
+    [Display(Name = "虚拟止损市价")]
+    StopMarket,
 
-public enum PredictiveFootprintMode { DisableFootprintForPredictiveEntry, RequireRealtimeReadyOnly, UseC1ToC4Only, UseC1ToC4AndValidateAfterFill }
+    [Display(Name = "虚拟止损限价（限制滑点）")]
+    StopLimit,
+}
 
-public enum PredictiveVolumeDeltaScope { C1ToC4PlusPartialC5, DisabledInPredictive }
+public enum PredictiveFootprintMode
+{
+    [Display(Name = "预测模式禁用Footprint")]
+    DisableFootprintForPredictiveEntry,
 
-public enum ProtectiveStopOrderType { StopMarket, StopLimit }
+    [Display(Name = "仅要求实时数据就绪")]
+    RequireRealtimeReadyOnly,
+
+    [Display(Name = "仅使用C1-C4")]
+    UseC1ToC4Only,
+
+    [Display(Name = "C1-C4入场 + 成交后验证C5")]
+    UseC1ToC4AndValidateAfterFill,
+}
+
+public enum PredictiveVolumeDeltaScope
+{
+    [Display(Name = "C1-C4 + 部分C5（形成中）")]
+    C1ToC4PlusPartialC5,
+
+    [Display(Name = "预测模式禁用")]
+    DisabledInPredictive,
+}
+
+public enum ProtectiveStopOrderType
+{
+    [Display(Name = "止损市价")]
+    StopMarket,
+
+    [Display(Name = "止损限价")]
+    StopLimit,
+}
 
 public enum ProtectiveTargetOrderType { Limit }
 
@@ -138,11 +211,38 @@ public enum SameBarFillPolicy { Conservative, IgnoreAmbiguous, OptimisticTargetF
 
 public enum ExitMode { FixedTpSl, CandleCount, TrailingStop, CandleAndTrail }
 
-public enum StatsWindowMode { Off, Floating }
+public enum StatsWindowMode
+{
+    [Display(Name = "关闭")]
+    Off,
 
-public enum StatsDisplayMode { Off, Compact, Full }
+    [Display(Name = "浮窗")]
+    Floating,
+}
 
-public enum EquityCurveDisplayMode { Off, EmbeddedBelow, NewPanel }
+public enum StatsDisplayMode
+{
+    [Display(Name = "关闭")]
+    Off,
+
+    [Display(Name = "紧凑")]
+    Compact,
+
+    [Display(Name = "完整")]
+    Full,
+}
+
+public enum EquityCurveDisplayMode
+{
+    [Display(Name = "关闭")]
+    Off,
+
+    [Display(Name = "嵌入")]
+    EmbeddedBelow,
+
+    [Display(Name = "独立面板")]
+    NewPanel,
+}
 
 public enum ProfileConfirmEntryMode { Search, PreviewOnly }
 

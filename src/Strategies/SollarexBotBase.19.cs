@@ -626,7 +626,7 @@ namespace ATAS.Strategies
             SetRuntimeState(TradeRuntimeState.ProtectionSubmitted, "submitting protection");
 
             bool slSubmitted = hasWorkingSlOrder;
-            // In non-model exit modes the TP counts as done, because no TP order is ever placed.
+            // In exit modes other than FixedTpSl the TP counts as done, as no TP order is placed.
             bool tpSubmitted = hasWorkingTpOrder || _exitMode != ExitMode.FixedTpSl;
 
             if (!hasWorkingSlOrder)

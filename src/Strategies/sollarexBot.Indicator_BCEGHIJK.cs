@@ -393,7 +393,7 @@ namespace ATAS.Strategies
                 }
             }
             // Unlike the other stages, this counter stays at zero when the footprint filter mode
-            // is None, even though the signal goes on.
+            // is Off, even though the signal goes on.
             if (count && _footprintFilterMode != FootprintFilterMode.Off)
                 _funnelCounters.AfterFootprint++;
 

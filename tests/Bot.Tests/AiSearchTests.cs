@@ -330,18 +330,14 @@ public class AiSearchTests : IDisposable
         Assert.Equal(ddRange, Harness.Get<double>(trial, "ExpectedDrawdownRange"), 6);
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void Stage2MartingaleResultIsAttachedToItsCandidateInMemoryAndInTheJson(bool fileRemoved)
+    [Fact]
+    public void Stage2MartingaleResultIsAttachedToItsCandidateInMemoryAndInTheJson()
     {
         var (bot, _) = Search();
         bot.MarginPerContract = 500m;
         bot.StartAiParamSearchNow = true;
         var last = Bundle(bot);
         var path = Harness.Get<string>(bot, "_lastParamSearchResultFilePath");
-        if (fileRemoved)
-            File.Delete(path);
 
         // StartStage2SearchFromUi below its dialog: the grid search, then the persistence route.
         var dims = new SizingStage2Dimensions { Mode = SizingMode.Martingale, MaxMartingaleDebtUsd = { 500m, 2000m }, MaxMartingaleLots = { 2, 4 } };

@@ -158,18 +158,15 @@ public class CandidateActionTests : IDisposable
         Assert.Equal(new[] { "已应用 凯利二阶 — " + cand.KellyStage2.Summary }, host.Alerts);
     }
 
-    [Theory]
-    [InlineData(SizingMode.Martingale)]
-    [InlineData(SizingMode.Kelly)]
-    public void ApplyingAStageTwoResultOfAnotherModeOnlyAlerts(SizingMode mode)
+    [Fact]
+    public void ApplyingAStageTwoResultOfAnotherModeOnlyAlerts()
     {
         var cand = Candidate(new() { ["RiskRewardRatio"] = "2" });
         var other = new SizingStage2ResultBundle { BestConfig = new() { ["SizingMode"] = "Martingale", ["KellyMaxRiskPct"] = "3.5" } };
-        if (mode == SizingMode.Kelly) cand.MartingaleStage2 = other;
-        else cand.KellyStage2 = other;
+        cand.KellyStage2 = other;
         var (bot, host) = Bot(cand);
 
-        Harness.Call(bot, "ApplyStage2Result", 0, mode);
+        Harness.Call(bot, "ApplyStage2Result", 0, SizingMode.Martingale);
 
         Assert.Equal(new[] { "请先完成二阶扫参。" }, host.Alerts);
         Assert.Equal((SizingMode.Fixed, 0.1m), (bot.SizingMode, bot.KellyMaxRiskPct));

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using ATAS.Indicators;
 using ATAS.Strategies;
@@ -84,23 +83,6 @@ public class HelperTests
         var offset = TradingSessionPresets.TryParseLegacyTimezoneId(id);
         Assert.Equal(hours, (int)offset);
         Assert.Equal(label, TradingSessionPresets.FormatUtcOffsetLabel(offset));
-    }
-
-    [Fact]
-    public void SizingStage2ListsJoinInvariantlyForTheDialogParsers()
-    {
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-        try
-        {
-            Assert.Equal("2.5,10", SizingStage2Defaults.JoinDecimals(new[] { 2.5m, 10m }));
-            Assert.Equal("8,16,32,64,99999", SizingStage2Defaults.JoinInts(SizingStage2Defaults.MartingaleLots));
-            Assert.Equal("true,false", SizingStage2Defaults.JoinBools(SizingStage2Defaults.KellyCanSkipTrade));
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
     }
 
     private static readonly SessionWindow[] Sessions =

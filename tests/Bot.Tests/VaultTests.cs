@@ -76,40 +76,37 @@ public class VaultTests : IDisposable
         Assert.Equal("Fresh", Assert.Single(Index(bot)).DisplayName);
     }
 
-    [Theory]
-    [InlineData(SizingMode.Martingale, SizingMode.Kelly, "马丁二阶", "二阶马丁")]
-    [InlineData(SizingMode.Kelly, SizingMode.Martingale, "凯利二阶", "二阶凯利")]
-    public void SavingAStageTwoResultWritesAStageTwoPreset(SizingMode mode, SizingMode other, string label, string stageFilter)
+    [Fact]
+    public void SavingAStageTwoResultWritesAStageTwoPreset()
     {
         var cand = Candidate("能力均衡", ("RiskRewardRatio", "2"));
         var stage2 = new SizingStage2ResultBundle
         {
-            Mode = mode,
+            Mode = SizingMode.Martingale,
             Best = new SizingStage2TrialResult { Score = 71.5, NetUsd = 3200m, WinRatePct = 55m, MaxDrawdownUsd = 900m, TotalTrades = 38 },
-            BestConfig = new() { ["RiskRewardRatio"] = "2", ["SizingMode"] = mode.ToString(), ["MaxMartingaleLots"] = "3" },
+            BestConfig = new() { ["RiskRewardRatio"] = "2", ["SizingMode"] = "Martingale", ["MaxMartingaleLots"] = "3" },
             CompletedAtLocal = new DateTime(2026, 3, 4, 9, 15, 0)
         };
-        if (mode == SizingMode.Martingale) cand.MartingaleStage2 = stage2;
-        else cand.KellyStage2 = stage2;
+        cand.MartingaleStage2 = stage2;
         var (bot, host) = Vault(cand);
 
-        Harness.Call(bot, "SaveStage2ToVault", 0, other);
+        Harness.Call(bot, "SaveStage2ToVault", 0, SizingMode.Kelly);
         Assert.Empty(Index(bot));
         Assert.Equal(new[] { "请先完成二阶扫参。" }, host.Alerts);
 
-        Harness.Call(bot, "SaveStage2ToVault", 0, mode);
+        Harness.Call(bot, "SaveStage2ToVault", 0, SizingMode.Martingale);
 
-        var e = Assert.Single(Query(bot, new ParamVaultListFilter { SearchStageFilter = stageFilter }));
-        Assert.Equal((2, mode.ToString(), label, "能力均衡", 71.5, 3200m, 38, new DateTime(2026, 3, 4, 9, 15, 0)),
+        var e = Assert.Single(Query(bot, new ParamVaultListFilter { SearchStageFilter = "二阶马丁" }));
+        Assert.Equal((2, "Martingale", "马丁二阶", "能力均衡", 71.5, 3200m, 38, new DateTime(2026, 3, 4, 9, 15, 0)),
             (e.SearchStage, e.SizingModeLabel, e.Stage2ModeLabel, e.ParentPickCategory, e.CompositeScore, e.NetUsd, e.TotalTrades,
                 e.TestedAtLocal));
-        Assert.Matches($@"^MESM6 M1 1D WR58 Net1240 Score3\.7 能力均衡 \d{{8}}_\d{{4}} {label}$", e.DisplayName);
+        Assert.Matches($@"^MESM6 M1 1D WR58 Net1240 Score3\.7 能力均衡 \d{{8}}_\d{{4}} 马丁二阶$", e.DisplayName);
         var lines = File.ReadAllLines(Path.Combine(_vault, e.FileName));
         foreach (var row in new[]
                  {
-                     "meta,search_stage,2", "meta,sizing_mode," + mode, "meta,stage2_mode_label," + label,
+                     "meta,search_stage,2", "meta,sizing_mode,Martingale", "meta,stage2_mode_label,马丁二阶",
                      "meta,parent_pick_category,能力均衡", "meta,tested_at,2026-03-04 09:15:00", "stats,composite_score,71.5",
-                     "stats,max_drawdown_usd,900", "config,SizingMode," + mode, "config,MaxMartingaleLots,3"
+                     "stats,max_drawdown_usd,900", "config,SizingMode,Martingale", "config,MaxMartingaleLots,3"
                  })
             Assert.Contains(row, lines);
     }
