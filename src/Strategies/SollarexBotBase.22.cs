@@ -2,7 +2,6 @@ using System;
 using System.Text.Json;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
@@ -448,9 +447,8 @@ namespace ATAS.Strategies
                             return;
                         app.Dispatcher.Invoke(() =>
                         {
-                            var msg = $"{(mode == SizingMode.Martingale ? "马丁二阶" : "凯利二阶")} {done}/{total} {label}";
                             // 搜索中只刷新 UI 进度，避免后台线程触发 BarsUpdate 导致 ATAS NullRef。
-                            StrategyStatus = msg;
+                            ParamSearchResultGuiNotify.NotifyStage2Progress(done, total, label);
                         });
                     });
 
@@ -486,6 +484,10 @@ namespace ATAS.Strategies
                     // Failures are reported on the UI thread because the background task has no
                     // other channel back to the user.
                     app.Dispatcher.Invoke(() => AddAlert("二阶扫参失败: " + ex.Message));
+                }
+                finally
+                {
+                    app.Dispatcher.Invoke(ParamSearchResultGuiNotify.NotifyStage2Ended);
                 }
             });
         }
@@ -591,17 +593,6 @@ namespace ATAS.Strategies
         /// <summary>Path of the JSON file the last search wrote; null until one is written.</summary>
         private string? _lastParamSearchResultFilePath;
 
-        private string _strategyStatus = "";
-
-        /// <summary>Latest progress or status line of a background job (stage-2 search).</summary>
-        [Browsable(false)]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        public string StrategyStatus
-        {
-            get => _strategyStatus;
-            private set => _strategyStatus = value ?? "";
-        }
-
         private static string RenderParamSearchJson(ParamSearchResultBundle bundle)
             => JsonSerializer.Serialize(bundle, new JsonSerializerOptions { WriteIndented = true });
 
@@ -668,10 +659,27 @@ namespace ATAS.Strategies
         public static void NotifyKellyStage2Finished(int candidateIndex, SizingStage2ResultBundle result)
             => RefreshOpenWindows(candidateIndex);
 
+        /// <summary>Shows a stage-2 grid's progress on the results windows' stage-2 line.</summary>
+        public static void NotifyStage2Progress(int completed, int total, string detail)
+        {
+            foreach (var window in OpenWindows())
+                window.SetStage2Progress(completed, total, detail);
+        }
+
+        /// <summary>Clears the stage-2 line when the grid ends, however it ends.</summary>
+        public static void NotifyStage2Ended()
+        {
+            foreach (var window in OpenWindows())
+                window.ClearStage2Progress();
+        }
+
         private static void RefreshOpenWindows(int candidateIndex)
         {
-            foreach (var window in Application.Current?.Windows.OfType<ParamSearchFloatWindow>() ?? Enumerable.Empty<ParamSearchFloatWindow>())
+            foreach (var window in OpenWindows())
                 window.RefreshSizingCards(candidateIndex);
         }
+
+        private static IEnumerable<ParamSearchFloatWindow> OpenWindows()
+            => Application.Current?.Windows.OfType<ParamSearchFloatWindow>() ?? Enumerable.Empty<ParamSearchFloatWindow>();
     }
 }

@@ -467,6 +467,11 @@ public abstract partial class SollarexBotBase : Indicator
         public bool ShowFootprintMarkers;
         public decimal InitialCapital;
         public SizingMode SizingMode;
+        public int MaxMartingaleLots;
+        public decimal MaxMartingaleDebtUsd;
+        public decimal KellyMaxRiskPct;
+        public int KellyLookbackTrades;
+        public bool KellyCanSkipTrade;
     }
 
     /// <summary>

@@ -610,7 +610,10 @@ namespace ATAS.Strategies
                 _sizingMode = mode;
                 ApplyTrialConfigSilent(phase1Cfg);
                 if (sizingOverrides is { Count: > 0 })
-                    ApplyConfigDictionarySilent(sizingOverrides);
+                {
+                    using (SuppressRecalculateScope())
+                        ApplyConfigDictionarySilent(sizingOverrides);
+                }
 
                 var result = RunSilentBacktestTrial(phase1Cfg, endBar);
                 var equity = BuildEquityCurveFromSilentTrades(capital);

@@ -50,7 +50,12 @@ namespace ATAS.Strategies
                 ShowTradeLabels = _showTradeLabels,
                 ShowFootprintMarkers = _showFootprintMarkers,
                 InitialCapital = _initialCapital,
-                SizingMode = _sizingMode
+                SizingMode = _sizingMode,
+                MaxMartingaleLots = _maxMartingaleLots,
+                MaxMartingaleDebtUsd = _maxMartingaleDebtUsd,
+                KellyMaxRiskPct = _kellyMaxRiskPct,
+                KellyLookbackTrades = _kellyLookback,
+                KellyCanSkipTrade = _kellyCanSkipTrade
             };
         }
 
@@ -92,6 +97,11 @@ namespace ATAS.Strategies
             _showFootprintMarkers = snap.ShowFootprintMarkers;
             _initialCapital = snap.InitialCapital;
             _sizingMode = snap.SizingMode;
+            _maxMartingaleLots = snap.MaxMartingaleLots;
+            _maxMartingaleDebtUsd = snap.MaxMartingaleDebtUsd;
+            _kellyMaxRiskPct = snap.KellyMaxRiskPct;
+            _kellyLookback = snap.KellyLookbackTrades;
+            _kellyCanSkipTrade = snap.KellyCanSkipTrade;
         }
 
         private bool FunnelStageAtLeast(FunnelStageLevel stage) => _funnelStageCap >= stage;

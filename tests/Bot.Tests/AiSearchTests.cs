@@ -359,4 +359,34 @@ public class AiSearchTests : IDisposable
         Assert.Equal(stage2.Best.NetUsd, read.Candidates[1].MartingaleStage2!.Best.NetUsd);
         Assert.Equal(last.Candidates[2].Summary.NetUsd, read.Candidates[2].Summary.NetUsd);
     }
+
+    /// <summary>Counts the host's calculations of the chart.</summary>
+    private sealed class CountRecalculations : SollaRex_CN
+    {
+        public int Count;
+
+        protected override void OnRecalculate()
+        {
+            Count++;
+            base.OnRecalculate();
+        }
+    }
+
+    [Fact]
+    public void Stage2GridLeavesTheChartSettingsAndAsksForNoRecalculation()
+    {
+        var (bot, _) = Search(custom: new CountRecalculations());
+        bot.MarginPerContract = 500m;
+        bot.StartAiParamSearchNow = true;
+        var before = (bot.SizingMode, bot.MaxMartingaleLots, bot.MaxMartingaleDebtUsd);
+        var counter = (CountRecalculations)bot;
+        counter.Count = 0;
+
+        var dims = new SizingStage2Dimensions { Mode = SizingMode.Martingale, MaxMartingaleDebtUsd = { 200m, 5000m }, MaxMartingaleLots = { 1, 3 } };
+        var stage2 = (SizingStage2ResultBundle)Harness.Call(bot, "RunSizingStage2Search", Bundle(bot).Candidates[0], dims, null)!;
+
+        Assert.Equal(4, stage2.TopTrials.Count);
+        Assert.Equal(before, (bot.SizingMode, bot.MaxMartingaleLots, bot.MaxMartingaleDebtUsd));
+        Assert.Equal(0, counter.Count);
+    }
 }
