@@ -729,7 +729,7 @@ public abstract partial class SollarexBotBase : Indicator
 
     public enum AiSearchCandidateMode { Percentile, Sigma }
 
-    public enum AiSearchParameterSourceMode { AutoFromChart, GridList, ManualCartesian }
+    public enum AiSearchParameterSourceMode { AutoFromChart, ManualCartesian }
 
     private sealed class DomPriceLevel
     {

@@ -21,7 +21,7 @@ namespace ATAS.Strategies
 
         private bool _profileConfirmWorkloadAcknowledged;
 
-        private AiSearchParameterSourceMode _aiSearchParameterSource = AiSearchParameterSourceMode.GridList;
+        private AiSearchParameterSourceMode _aiSearchParameterSource = AiSearchParameterSourceMode.ManualCartesian;
 
         [Browsable(false), EditorBrowsable(EditorBrowsableState.Never)]
         [Parameter]

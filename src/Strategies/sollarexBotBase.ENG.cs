@@ -360,25 +360,12 @@ namespace ATAS.Strategies
         }
 
         /// <summary>
-        /// The AI search behind StartAiParamSearchNow: guards, search space and workload, silent
-        /// trials with progress and cancel, scoring with the minimum-trade gate, Top 1 plus two
-        /// diverse alternatives, the result JSON and the results window. Window calls are
-        /// best-effort, so the sweep also runs where no window can be shown.
+        /// The AI search behind StartAiParamSearchNow: guards, then the setup dialog. Preview only
+        /// opens the profile confirm dialog alone; start confirms the profile and searches the
+        /// confirmed dimensions.
         /// </summary>
         private void RunAiParamSearch()
         {
-            void Ui(Action update)
-            {
-                try
-                {
-                    update();
-                }
-                catch
-                {
-                    /* window updates are best-effort; the search goes on without them */
-                }
-            }
-
             if (!IsLicenseActive)
             {
                 AiParamSearchLastResult = "FAIL: License inactive";
@@ -401,10 +388,41 @@ namespace ATAS.Strategies
                 return;
             }
 
+            if (!TryShowAiSearchSetupDialog(out var previewOnly))
+                return;
+            if (previewOnly)
+            {
+                RunProfilePreview(skipSetup: true);
+                return;
+            }
+            if (TryConfirmProfileForSearch(out var dims, out var profileNote))
+                RunAiParamSearch(dims, profileNote);
+        }
+
+        /// <summary>
+        /// The search over confirmed dimensions: search space and workload, silent trials with
+        /// progress and cancel, scoring with the minimum-trade gate, Top 1 plus two diverse
+        /// alternatives, the result JSON, the results window and Top 1 on the chart. Window calls
+        /// are best-effort, so the sweep also runs where no window can be shown.
+        /// </summary>
+        private void RunAiParamSearch(ParamSearchDimensions dims, string profileNote)
+        {
+            void Ui(Action update)
+            {
+                try
+                {
+                    update();
+                }
+                catch
+                {
+                    /* window updates are best-effort; the search goes on without them */
+                }
+            }
+
             var parityChecked = false;
+            Dictionary<string, string>? top1Config = null;
             try
             {
-                var dims = ResolveSearchDimensions(out var profileNote);
                 var endBar = ResolveAiSearchEndBar();
                 var startBar = ResolveAiSearchStartBar(endBar);
                 List<ParamSearchTrialConfig> space;
@@ -431,8 +449,9 @@ namespace ATAS.Strategies
                 // Bars each trial replays; the minimum-trade gate scales with this share of endBar.
                 var barLimit = endBar - startBar + 1;
                 var workload = SearchWorkloadEstimate.Compute(dims.GridSize, _aiSearchMaxTrials, CurrentBar, useTwoStage: true, trialBarCount: barLimit);
-                // Only a workload that needs confirmation opens the prompt; the others start at once.
-                if (!workload.AllowsStartWithoutPrompt && !TryAcceptSearchWorkload(workload))
+                // Only a workload that needs confirmation opens the prompt, and only when the
+                // profile confirm dialog has not acknowledged it; the others start at once.
+                if (!workload.AllowsStartWithoutPrompt && !_profileConfirmWorkloadAcknowledged && !TryAcceptSearchWorkload(workload))
                     return;
 
                 var weights = ParseScoreWeights();
@@ -578,6 +597,8 @@ namespace ATAS.Strategies
                 {
                     AddAlert($"AI 扫参完成 — {best.Config.Summary()} Net=${best.NetUsd:F0}");
                     Ui(() => CloseParamSearchWindow(bundle, summary, true));
+                    // The results window shows Top 1 as already applied.
+                    top1Config = bundle.Candidates[0].Config;
                 }
                 else
                 {
@@ -596,9 +617,12 @@ namespace ATAS.Strategies
                 if (_paramSearchActive)
                 {
                     _paramSearchActive = false;
-                    // The parity check replayed the chart under the Top 1 config; one more replay
-                    // under the restored settings puts the chart back.
-                    if (parityChecked)
+                    // A successful search puts Top 1 on the chart. Otherwise the parity check
+                    // replayed the chart under the Top 1 config; one more replay under the
+                    // restored settings puts the chart back.
+                    if (top1Config != null)
+                        ApplyConfigBatchAndRecalculateOnce(top1Config);
+                    else if (parityChecked)
                         RecalculateValues();
                     Ui(FinalizeParamSearchVisualState);
                 }

@@ -94,6 +94,16 @@ public class AiSearchTests : IDisposable
         bot.AiSearchDeltaShortList = "1000";
     }
 
+    /// <summary>
+    /// StartAiParamSearchNow below its setup and profile confirm dialogs (WPF): the search over the
+    /// profile that TryConfirmProfileForSearch shows, confirmed as it stands.
+    /// </summary>
+    private static void Run(SollarexBotBase bot)
+    {
+        var profile = Harness.Call(bot, "BuildProfileForConfirm")!;
+        Harness.Call(bot, "RunAiParamSearch", Harness.Get<object>(profile, "Dimensions"), Harness.Get<string>(profile, "Summary"));
+    }
+
     private static ParamSearchResultBundle Bundle(SollarexBotBase bot) =>
         Harness.Get<ParamSearchResultBundle>(bot, "_lastParamSearchResultBundle");
 
@@ -149,9 +159,8 @@ public class AiSearchTests : IDisposable
     public void SearchRunsToTop1AndTwoAlternativesReportsItWritesJsonAndExportsTop1Csv()
     {
         var (bot, host) = Search();
-        bot.StartAiParamSearchNow = true;
+        Run(bot);
 
-        Assert.False(bot.StartAiParamSearchNow);
         Assert.False(Harness.Get<bool>(bot, "_paramSearchActive"));
         var bundle = Bundle(bot);
         Assert.Equal(new[] { ParamSearchPickRole.Top1, ParamSearchPickRole.AlternativeA, ParamSearchPickRole.AlternativeB },
@@ -188,6 +197,18 @@ public class AiSearchTests : IDisposable
         Assert.All(rows, r => Assert.Equal(bestConfig[r[1]], r[2]));
     }
 
+    [Fact]
+    public void SuccessfulSearchLeavesTop1OnTheChart()
+    {
+        var (bot, _) = Search();
+        bot.RiskRewardRatio = 1.5m;
+        Run(bot);
+
+        var top = Bundle(bot).Candidates[0];
+        var chart = (Dictionary<string, string>)Harness.Call(Harness.Call(bot, "CaptureCurrentTrialConfig")!, "ToConfigDictionary")!;
+        Assert.All(chart, kv => Assert.Equal(top.Config[kv.Key], kv.Value));
+    }
+
     [Theory]
     [InlineData("1,2,3", 3)]
     [InlineData("1,2", 2)]
@@ -196,7 +217,7 @@ public class AiSearchTests : IDisposable
     {
         var (bot, _) = Search();
         ManualGrid(bot, rrList);
-        bot.StartAiParamSearchNow = true;
+        Run(bot);
 
         var candidates = Bundle(bot).Candidates;
         Assert.Equal(3, candidates.Length);
@@ -224,7 +245,11 @@ public class AiSearchTests : IDisposable
         }
         if (guard == "trades")
             bot.AiSearchMinTotalTrades = 1000;
-        bot.StartAiParamSearchNow = true;
+        // The first three guards stop StartAiParamSearchNow before its dialogs.
+        if (guard is "space" or "trades")
+            Run(bot);
+        else
+            bot.StartAiParamSearchNow = true;
 
         Assert.StartsWith(result, bot.AiParamSearchLastResult.Split(" | ").Last());
         if (alert != null)
@@ -250,7 +275,7 @@ public class AiSearchTests : IDisposable
     {
         var (bot, _) = Search(custom: new CancelDuringSearch());
         ManualGrid(bot, "1,1.5,2,2.5,3,3.5");
-        bot.StartAiParamSearchNow = true;
+        Run(bot);
 
         // The trials run in list order; the one that asked to cancel still finishes.
         Assert.Contains("CANCELLED | Trials=3/6", bot.AiParamSearchLastResult);
@@ -337,7 +362,7 @@ public class AiSearchTests : IDisposable
     {
         var (bot, _) = Search();
         bot.MarginPerContract = 500m;
-        bot.StartAiParamSearchNow = true;
+        Run(bot);
         var last = Bundle(bot);
         var path = Harness.Get<string>(bot, "_lastParamSearchResultFilePath");
         if (fileRemoved)
