@@ -113,46 +113,46 @@ public enum TradeRuntimeState
 
 public enum StrategyRunMode
 {
-    [Display(Name = "历史回测")]
+    [Display(Name = BotLocale.Enum_Backtest)]
     Backtest,
 
-    [Display(Name = "确认信号（仅C5收盘）")]
+    [Display(Name = BotLocale.Enum_Live_Strict_C6_open_confirm)]
     LiveStrict,
 
-    [Display(Name = "预测信号（C4触发）")]
+    [Display(Name = BotLocale.Enum_Live_Predictive_C4_stop_entry)]
     LivePredictive,
 }
 
 public enum FootprintFilterMode
 {
-    [Display(Name = "关闭")]
+    [Display(Name = BotLocale.Enum_Off)]
     Off,
 
-    [Display(Name = "仅失衡")]
+    [Display(Name = BotLocale.Enum_Imbalance_Only)]
     ImbalanceOnly,
 
-    [Display(Name = "仅吸收")]
+    [Display(Name = BotLocale.Enum_Absorption_Only)]
     AbsorptionOnly,
 
-    [Display(Name = "失衡 且 吸收")]
+    [Display(Name = BotLocale.Enum_Imbalance_AND_Absorption)]
     ImbalanceAndAbsorption,
 
-    [Display(Name = "失衡 或 吸收")]
+    [Display(Name = BotLocale.Enum_Imbalance_OR_Absorption)]
     ImbalanceOrAbsorption,
 }
 
 public enum DomFilterMode
 {
-    [Display(Name = "关闭")]
+    [Display(Name = BotLocale.Enum_Dom_Off)]
     Off,
 
-    [Display(Name = "阻止反向")]
+    [Display(Name = BotLocale.Enum_Dom_BlockOpposite)]
     BlockOpposite,
 
-    [Display(Name = "要求确认")]
+    [Display(Name = BotLocale.Enum_Dom_RequireConfirm)]
     RequireConfirm,
 
-    [Display(Name = "加分模式")]
+    [Display(Name = BotLocale.Enum_Dom_BonusScore)]
     BonusScore,
 }
 
@@ -163,43 +163,43 @@ public enum PredictivePendingStatus { Pending, Submitted, Filled, Cancelled, Exp
 
 public enum PredictiveEntryOrderType
 {
-    [Display(Name = "虚拟止损市价")]
+    [Display(Name = BotLocale.Enum_Stop_Market)]
     StopMarket,
 
-    [Display(Name = "虚拟止损限价（限制滑点）")]
+    [Display(Name = BotLocale.Enum_Stop_Limit_cap_slippage)]
     StopLimit,
 }
 
 public enum PredictiveFootprintMode
 {
-    [Display(Name = "预测模式禁用Footprint")]
+    [Display(Name = BotLocale.Enum_Disable_Footprint_For_Predictive)]
     DisableFootprintForPredictiveEntry,
 
-    [Display(Name = "仅要求实时数据就绪")]
+    [Display(Name = BotLocale.Enum_Require_Realtime_Ready_Only)]
     RequireRealtimeReadyOnly,
 
-    [Display(Name = "仅使用C1-C4")]
+    [Display(Name = BotLocale.Enum_Use_C1_C4_Only)]
     UseC1ToC4Only,
 
-    [Display(Name = "C1-C4入场 + 成交后验证C5")]
+    [Display(Name = BotLocale.Enum_C1_C4_Entry_Validate_C5_After_Fill)]
     UseC1ToC4AndValidateAfterFill,
 }
 
 public enum PredictiveVolumeDeltaScope
 {
-    [Display(Name = "C1-C4 + 部分C5（形成中）")]
+    [Display(Name = BotLocale.Enum_C1_C4_Partial_C5_forming_bar)]
     C1ToC4PlusPartialC5,
 
-    [Display(Name = "预测模式禁用")]
+    [Display(Name = BotLocale.Enum_Disabled_In_Predictive)]
     DisabledInPredictive,
 }
 
 public enum ProtectiveStopOrderType
 {
-    [Display(Name = "止损市价")]
+    [Display(Name = BotLocale.Prop_Stop_Market)]
     StopMarket,
 
-    [Display(Name = "止损限价")]
+    [Display(Name = BotLocale.Prop_Stop_Limit)]
     StopLimit,
 }
 
@@ -213,34 +213,34 @@ public enum ExitMode { FixedTpSl, CandleCount, TrailingStop, CandleAndTrail }
 
 public enum StatsWindowMode
 {
-    [Display(Name = "关闭")]
+    [Display(Name = BotLocale.Enum_StatsWindow_Off)]
     Off,
 
-    [Display(Name = "浮窗")]
+    [Display(Name = BotLocale.Enum_StatsWindow_Floating)]
     Floating,
 }
 
 public enum StatsDisplayMode
 {
-    [Display(Name = "关闭")]
+    [Display(Name = BotLocale.Enum_Off)]
     Off,
 
-    [Display(Name = "紧凑")]
+    [Display(Name = BotLocale.Enum_Compact)]
     Compact,
 
-    [Display(Name = "完整")]
+    [Display(Name = BotLocale.Enum_Full)]
     Full,
 }
 
 public enum EquityCurveDisplayMode
 {
-    [Display(Name = "关闭")]
+    [Display(Name = BotLocale.Prop_Off)]
     Off,
 
-    [Display(Name = "嵌入")]
+    [Display(Name = BotLocale.Prop_Embedded)]
     EmbeddedBelow,
 
-    [Display(Name = "独立面板")]
+    [Display(Name = BotLocale.Prop_New_Panel)]
     NewPanel,
 }
 

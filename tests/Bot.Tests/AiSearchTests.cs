@@ -398,7 +398,7 @@ public class AiSearchTests : IDisposable
     {
         var (bot, _) = Search(custom: new CountRecalculations());
         bot.MarginPerContract = 500m;
-        bot.StartAiParamSearchNow = true;
+        Run(bot);
         var before = (bot.SizingMode, bot.MaxMartingaleLots, bot.MaxMartingaleDebtUsd);
         var counter = (CountRecalculations)bot;
         counter.Count = 0;
