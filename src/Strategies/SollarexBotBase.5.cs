@@ -166,7 +166,8 @@ namespace ATAS.Strategies
             if (!outcome.Accepted || outcome.Dimensions == null) return false;
             _profileConfirmWorkloadAcknowledged = outcome.WorkloadAcknowledged;
             dims = outcome.Dimensions;
-            return true;
+            // 确认并保存 keeps the confirmed profile; only 确认并开始扫参 starts the search.
+            return outcome.StartSearch;
         }
 
         private string FormatProfileSummary(

@@ -32,7 +32,7 @@ public class LiveTradingTests
     /// <summary>A licensed long-only bot on the pattern chart; settings are applied before the host attaches, as a template load does.</summary>
     private static (SollaRex_CN Bot, ChartHost Host, TradingManager? Account) Live(bool attach = true, Action<SollaRex_CN>? settings = null)
     {
-        var bot = new SollaRex_CN { EnableLong = true };
+        var bot = new SollaRex_CN { EnableShort = false };
         settings?.Invoke(bot);
         var host = new ChartHost(bot, BullPattern(), "ES", 0.25m, "M1");
         Harness.Licensed(bot);
