@@ -160,11 +160,11 @@ namespace ATAS.Strategies
             maxStrength += margin;
             range = maxStrength - minStrength;
 
-            // scale is the share of the padded range that lies above zero, which places the zero
-            // line. Example: min -100 and max 300 give range 400 and margin 40. The padded range
-            // is -140..340 (480), so scale is 340/480, about 0.71, and with chartH 100 the zero
-            // line sits about 70 px above the bottom.
-            decimal scale = maxStrength / range;
+            // scale is the share of the padded range that lies below zero, which places the zero
+            // line on the lines' scale. Example: min -100 and max 300 give range 400 and margin 40.
+            // The padded range is -140..340 (480), so scale is 140/480, about 0.29, and with
+            // chartH 100 the zero line sits about 29 px above the bottom.
+            decimal scale = -minStrength / range;
             int zeroY = chartBt - (int)(scale * chartH);
 
             var zeroLine = new RenderPen(Color.FromArgb(80, 128, 128, 128), 1);

@@ -330,5 +330,9 @@ public class RenderDomTests
         Assert.Contains("NET:-72", texts);
         // Bid, ask and net lines between the 18 points, plus the zero line.
         Assert.Equal(3 * 17 + 1, ctx.Records.Count(r => r.Kind == "line"));
+        // NET is 98 - 10 x bar, so on the net line's scale the zero line lies between bars 9 and 10.
+        var zeroY = ctx.Records.Single(r => r.Kind == "line" && r.Color == System.Drawing.Color.FromArgb(80, 128, 128, 128)).Bounds.Y;
+        var net9To10 = ctx.Records.Where(r => r.Kind == "line" && r.Color == System.Drawing.Color.FromArgb(160, 160, 160, 170)).ElementAt(9).Bounds;
+        Assert.InRange(zeroY, net9To10.Top, net9To10.Bottom + 1); // + 1 for the pixel rounding
     }
 }
