@@ -94,6 +94,9 @@ public sealed class EquityCurvePanel : FrameworkElement
             dc.DrawText(statsFt, new Point(4, 14));
         }
 
+        // Too small for the pads (64 px wide or 46 px high at most): the title stays, the plot is skipped.
+        if (plotW <= 0 || plotH <= 0) return;
+
         // Both curves feed the min/max so the overlay never runs off the plot, even when it spans
         // a wider equity range.
         var allPoints = _points.Concat(_overlayPoints).ToList();

@@ -66,6 +66,7 @@ public sealed class FunnelTrianglePanel : UserControl
             _hintText.Text = string.IsNullOrWhiteSpace(configHint)
                 ? "Funnel shown after search completes…"
                 : configHint;
+            _hintText.Foreground = LabelBrush;
             return;
         }
 

@@ -341,6 +341,8 @@ public sealed class ProfileConfirmFloatWindow : Window
         {
             _startSearchButton = MakeButton("确认并开始扫参", () => TryConfirm(true), accent: true);
             buttonBar.Children.Add(_startSearchButton);
+            // Run again now the button exists, so an initial heavy workload gets its tooltip.
+            ApplyWorkloadUi(initialGridSize, maxTrials);
         }
         Grid.SetRow(buttonBar, 2);
         root.Children.Add(buttonBar);
@@ -463,6 +465,8 @@ public sealed class ProfileConfirmFloatWindow : Window
 
     private void ScheduleGridRefresh()
     {
+        // Start alone leaves a running timer's due time unchanged; Stop first so each edit restarts it.
+        _gridDebounce.Stop();
         _gridDebounce.Start();
     }
 

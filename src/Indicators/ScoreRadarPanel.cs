@@ -17,7 +17,7 @@ public sealed class ScoreRadarPanel : FrameworkElement
     }
 
     private static readonly Brush GridBrush = BrushFrom("#30363D");
-    private static readonly Brush FillBrush = BrushFrom("#388BFD33");
+    private static readonly Brush FillBrush = BrushFrom("#33388BFD");
     private static readonly Brush StrokeBrush = BrushFrom("#58A6FF");
     private static readonly Brush LabelBrush = BrushFrom("#8B949E");
     private static readonly Brush ValueBrush = BrushFrom("#E6EDF3");
