@@ -572,7 +572,7 @@ public static class BotLocale
         public const string Float_Stage2Short = "二阶";
         public const string Float_Stage1Short = "一阶";
         public const string Float_RenamePresetFmt = "重命名档案（当前：{0}）";
-        public const string Float_DeleteConfirmFmt = "确定删除此档案？\\n\\n{0}";
+        public const string Float_DeleteConfirmFmt = "确定删除此档案？\n\n{0}";
         public const string Float_DeleteConfirmTitle = "确认删除";
         public const string Float_None = "无";
         public const string Float_MartingaleShort = "马丁";

@@ -404,7 +404,7 @@ namespace ATAS.Strategies
             return a.ExitType switch
             {
                 TradeExit.TakeProfit => ($"PnL   +{ticksPerLot}t{lotsPart}{dollarPart}", colWin),
-                TradeExit.CandleExit => ($"PnL   {ticksPerLot:+0;-0}t CE{lotsPart}{dollarPart}", colWin),
+                TradeExit.CandleExit => ($"PnL   {ticksPerLot:+0;-0}t CE{lotsPart}{dollarPart}", ticksPerLot < 0 ? colLoss : colWin),
                 TradeExit.TrailingStop => ($"PnL   {ticksPerLot:+0;-0}t TR{lotsPart}{dollarPart}", colTrail),
                 TradeExit.StopLoss => ($"PnL   {ticksPerLot}t SL{lotsPart}{dollarPart}", colLoss),
                 TradeExit.BreakEven => ($"PnL   {ticksPerLot:+0;-0}t BE{dollarPart}", colBe),

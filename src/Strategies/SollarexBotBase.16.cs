@@ -619,9 +619,10 @@ namespace ATAS.Strategies
 
             var snapshot = CaptureDomSnapshot();
             // When no snapshot is available, only RequireConfirm blocks entry. BlockOpposite and
-            // BonusScore let the trade through.
+            // BonusScore let the trade through, the latter with no bonus.
             if (snapshot == null)
             {
+                _domBonusScore = 0;
                 if (_domFilterMode == DomFilterMode.RequireConfirm)
                 {
                     allow = false;

@@ -208,8 +208,7 @@ namespace ATAS.Strategies
             var comment = order.Comment ?? "";
 
             // An indexed comment carrying a foreign trade id during Flat or SignalDetected is not
-            // matched by this branch. It then still matches at the "3+2" prefix check that
-            // follows.
+            // matched by this branch, nor by the legacy "3+2 " prefix check that follows.
             if (comment.Contains("3+2|", StringComparison.OrdinalIgnoreCase))
             {
                 if (!string.IsNullOrWhiteSpace(_currentTradeId) &&
@@ -228,7 +227,7 @@ namespace ATAS.Strategies
                 }
             }
 
-            if (comment.StartsWith("3+2", StringComparison.OrdinalIgnoreCase))
+            if (comment.StartsWith("3+2 ", StringComparison.OrdinalIgnoreCase))
                 return true;
 
             if (protectivePrice.HasValue && protectivePrice.Value > 0m)

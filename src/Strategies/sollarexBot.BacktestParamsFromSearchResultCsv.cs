@@ -644,8 +644,8 @@ namespace ATAS.Strategies
             => ParamCsv(value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "");
 
         /// <summary>
-        /// Quotes are doubled first, then the value is wrapped only when it holds a comma or line
-        /// break; null becomes an empty quoted field.
+        /// Quotes are doubled first, then the value is wrapped only when it holds a comma, quote or
+        /// line break; null becomes an empty quoted field.
         /// </summary>
         private static string ParamCsv(string value)
         {
@@ -653,7 +653,7 @@ namespace ATAS.Strategies
                 return "\"\"";
             if (value.Contains('"'))
                 value = value.Replace("\"", "\"\"");
-            if (value.Contains(',') || value.Contains('\n') || value.Contains('\r'))
+            if (value.Contains(',') || value.Contains('"') || value.Contains('\n') || value.Contains('\r'))
                 return "\"" + value + "\"";
             return value;
         }
