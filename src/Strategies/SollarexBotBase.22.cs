@@ -460,12 +460,12 @@ namespace ATAS.Strategies
                     var json = RenderParamSearchJson(last);
 #pragma warning disable CA1416
                     // Persistence tries three routes in turn: update the stored candidate,
-                    // otherwise rewrite the last result file, otherwise attach the result in
-                    // memory.
+                    // otherwise rewrite the last result file from the bundle, which now holds the
+                    // result, otherwise attach the result in memory.
                     if (!TryUpdatePersistedParamSearchCandidateStage2(candidateIndex, bundle, json))
                     {
                         if (!string.IsNullOrWhiteSpace(_lastParamSearchResultFilePath))
-                            TryWriteParamSearchJsonFile(_lastParamSearchResultFilePath!, json);
+                            TryWriteParamSearchJsonFile(_lastParamSearchResultFilePath!, RenderParamSearchJson(last));
                         else
                             TryAttachParamSearchCandidateStage2(candidateIndex, bundle);
                     }

@@ -415,6 +415,14 @@ namespace ATAS.Strategies
             if (dimensions.RiskRewardRatio.Count == 0) dimensions.RiskRewardRatio.Add(_riskRewardRatio);
             if (dimensions.MaxLookaheadBars.Count == 0) dimensions.MaxLookaheadBars.Add(_maxLookaheadBars);
             if (dimensions.StackedImbalanceLevels.Count == 0) dimensions.StackedImbalanceLevels.Add(_stackedImbalanceLevels);
+            if (dimensions.ImbalanceRatioPct.Count == 0) dimensions.ImbalanceRatioPct.Add(_imbalanceRatioPct);
+            if (dimensions.MinImbalanceVolume.Count == 0) dimensions.MinImbalanceVolume.Add(_minImbalanceVolume);
+            if (dimensions.AbsorptionEdgePct.Count == 0) dimensions.AbsorptionEdgePct.Add(_absorptionEdgePct);
+            if (dimensions.MinAbsorptionVolume.Count == 0) dimensions.MinAbsorptionVolume.Add(_minAbsorptionVolume);
+            if (dimensions.AbsorptionCloseRejectPct.Count == 0) dimensions.AbsorptionCloseRejectPct.Add(_absorptionCloseRejectPct);
+            if (dimensions.MinTotalVolume.Count == 0) dimensions.MinTotalVolume.Add(_minTotalVolume);
+            if (dimensions.DeltaLongMin.Count == 0) dimensions.DeltaLongMin.Add(_deltaLongMinThreshold);
+            if (dimensions.DeltaShortMax.Count == 0) dimensions.DeltaShortMax.Add(_deltaShortMaxThreshold);
             foreach (var m in ParseStrList(_aiSearchFpModes))
                 if (Enum.TryParse<FootprintFilterMode>(m, true, out var fp))
                     dimensions.FootprintModes.Add(fp);

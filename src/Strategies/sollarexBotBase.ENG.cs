@@ -792,7 +792,7 @@ namespace ATAS.Strategies
             result.ConfidenceText = string.Format(
                 "WR {0:F1}% ME={1:F1}% (95%CI [{2:F1}%-{3:F1}%])\nn={4} SE={5:F2}% Reliability={6:F0}%",
                 result.WinRatePct, mePct, result.WinRateLowerBound, result.WinRateUpperBound,
-                n, spread * 100, (1 - mePct / 100) * 100);
+                n, spread * 100, result.ScoreReliability * 100);
         }
 
         /// <summary>Verify that the silent bypass produces the same metrics as RecalculateValues for a given config.</summary>

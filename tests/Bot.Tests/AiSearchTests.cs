@@ -227,6 +227,21 @@ public class AiSearchTests : IDisposable
             candidates.Take(available).Select(c => decimal.Parse(c.Config["RiskRewardRatio"])).OrderBy(v => v));
     }
 
+    [Fact]
+    public void ManualSearchTakesTheCurrentSettingForAnEmptyNumericList()
+    {
+        var (bot, _) = Search();
+        ManualGrid(bot, "2");
+        bot.AiSearchMinVolumeList = bot.AiSearchDeltaLongList = bot.AiSearchDeltaShortList = bot.AiSearchImbalanceRatioList = "";
+        bot.AiSearchMinImbalanceVolumeList = bot.AiSearchAbsorptionEdgePctList = bot.AiSearchMinAbsorptionVolumeList = bot.AiSearchAbsorptionCloseRejectPctList = "";
+        var chart = (Dictionary<string, string>)Harness.Call(Harness.Call(bot, "CaptureCurrentTrialConfig")!, "ToConfigDictionary")!;
+        Run(bot);
+
+        var top = Bundle(bot).Candidates[0];
+        Assert.All(new[] { "MinTotalVolume", "DeltaLongMinThreshold", "DeltaShortMaxThreshold", "ImbalanceRatioPct", "MinImbalanceVolume",
+            "AbsorptionEdgePct", "MinAbsorptionVolume", "AbsorptionCloseRejectPct" }, k => Assert.Equal(chart[k], top.Config[k]));
+    }
+
     [Theory]
     [InlineData("licence", "FAIL: License inactive", "AI 扫参失败：License 无效")]
     [InlineData("running", "FAIL: Strategy running", "AI 扫参失败：请先停止策略")]
