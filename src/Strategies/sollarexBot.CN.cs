@@ -616,7 +616,7 @@ namespace ATAS.Strategies
                 }
 
                 var result = RunSilentBacktestTrial(phase1Cfg, endBar);
-                var equity = BuildEquityCurveFromSilentTrades(capital);
+                var equity = BuildEquityCurveFromSilentTrades(capital, result.NetUsd);
                 return new SizingModePreview
                 {
                     Mode = mode,

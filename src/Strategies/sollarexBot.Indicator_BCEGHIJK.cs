@@ -620,7 +620,7 @@ namespace ATAS.Strategies
             _pendingBestFunnelConfig = best.Config;
         }
 
-        private List<EquityCurvePoint> BuildEquityCurveFromSilentTrades(decimal initialCapital)
+        private List<EquityCurvePoint> BuildEquityCurveFromSilentTrades(decimal initialCapital, decimal trialNetUsd)
         {
             var points = new List<EquityCurvePoint>
             {
@@ -635,14 +635,15 @@ namespace ATAS.Strategies
                 points.Add(new EquityCurvePoint { TradeIndex = idx, Equity = running });
             }
 
-            // When no trade list was recorded but P&L moved, one synthetic point keeps the curve
-            // from being a single flat point.
-            if (points.Count == 1 && _netDollarPnL != 0m)
+            // When no trade list was recorded but the trial's P&L moved, one synthetic point keeps
+            // the curve from being a single flat point. The trial's net is passed in, because the
+            // trial has already restored the chart's own P&L.
+            if (points.Count == 1 && trialNetUsd != 0m)
             {
                 points.Add(new EquityCurvePoint
                 {
                     TradeIndex = 1,
-                    Equity = initialCapital + _netDollarPnL
+                    Equity = initialCapital + trialNetUsd
                 });
             }
 
@@ -658,8 +659,8 @@ namespace ATAS.Strategies
                 // The preview forces fixed sizing so curves of different candidates are
                 // comparable; the snapshot puts the caller's sizing back.
                 _sizingMode = SizingMode.Fixed;
-                RunSilentBacktestTrial(cfg, endBar);
-                return BuildEquityCurveFromSilentTrades(capital);
+                var result = RunSilentBacktestTrial(cfg, endBar);
+                return BuildEquityCurveFromSilentTrades(capital, result.NetUsd);
             }
             finally
             {
