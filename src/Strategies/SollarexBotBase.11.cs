@@ -489,8 +489,8 @@ public abstract partial class SollarexBotBase : Indicator
         }
 
         // Expiry never fires on the setup bar itself, even when the expiry bar count is 0.
-        if (bar >= pending.ExpiryBar && bar > pending.SetupBar)
-            CancelPredictiveEntry(PredictiveCancelReason.Expired, $"bar>={pending.ExpiryBar}");
+        if (bar > pending.ExpiryBar && bar > pending.SetupBar)
+            CancelPredictiveEntry(PredictiveCancelReason.Expired, $"bar>{pending.ExpiryBar}");
     }
 
     private void TryCancelPredictiveEntryOnOppositeBreak(int bar, PendingPredictiveEntry pending)

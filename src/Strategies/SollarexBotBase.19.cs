@@ -801,11 +801,12 @@ namespace ATAS.Strategies
             _liveTrade.SlOrder = null;
             // Short=Buy, Long=Sell
             OrderDirections exitDir = _liveTrade.Direction == TradeDirection.Long ? OrderDirections.Sell : OrderDirections.Buy;
-            // The break-even stop uses the planned Lots, not ActualFilledLots, and it bypasses the
-            // reduce-only path.
-            var beOrder = BuildSlOrder(exitDir, _liveTrade.Direction, targetStopPrice, _liveTrade.Lots); // BE/SL
-            beOrder.Comment = BuildOrderComment("BE-SL", _liveTrade.Direction, _liveTrade.Lots);
-            SubmitOrderExact(beOrder, _liveTrade.Lots);
+            // The break-even stop is sized like the protection, to the filled lots, and it bypasses
+            // the reduce-only path.
+            int lots = Math.Max(1, _liveTrade.ActualFilledLots > 0 ? _liveTrade.ActualFilledLots : GetActualLots());
+            var beOrder = BuildSlOrder(exitDir, _liveTrade.Direction, targetStopPrice, lots); // BE/SL
+            beOrder.Comment = BuildOrderComment("BE-SL", _liveTrade.Direction, lots);
+            SubmitOrderExact(beOrder, lots);
             _liveTrade.SlOrder = beOrder;
             _activeSlOrder = beOrder;
             _liveTrade.StopLoss = targetStopPrice;
@@ -827,10 +828,11 @@ namespace ATAS.Strategies
             _liveTrade.SlOrder = null;
 
             OrderDirections slDir = _liveTrade.Direction == TradeDirection.Long ? OrderDirections.Sell : OrderDirections.Buy;
-            // The trailing stop is resized to the planned Lots, not the filled quantity.
-            var slOrder = BuildSlOrder(slDir, _liveTrade.Direction, newSlPrice, _liveTrade.Lots);
-            slOrder.Comment = BuildOrderComment("TR-SL", _liveTrade.Direction, _liveTrade.Lots);
-            SubmitOrderExact(slOrder, _liveTrade.Lots);
+            // The trailing stop is sized like the protection, to the filled lots.
+            int lots = Math.Max(1, _liveTrade.ActualFilledLots > 0 ? _liveTrade.ActualFilledLots : GetActualLots());
+            var slOrder = BuildSlOrder(slDir, _liveTrade.Direction, newSlPrice, lots);
+            slOrder.Comment = BuildOrderComment("TR-SL", _liveTrade.Direction, lots);
+            SubmitOrderExact(slOrder, lots);
             _liveTrade.SlOrder = slOrder;
             _activeSlOrder = slOrder;
             _liveTrade.StopLoss = newSlPrice;

@@ -267,10 +267,9 @@ namespace ATAS.Strategies
         {
             var trade = _liveTrade;
             if (trade == null) return;
-            // This reads the marker that TryUpdateTrailingStop sets. When both run, the trailing
-            // update runs first and sets it to this bar, so this count is skipped. In
-            // CandleAndTrail mode the reversal count therefore does not advance.
-            if (trade.LastProcessedBar >= bar) return;
+            // The entry bar is never counted. The trailing update's LastProcessedBar marker is not
+            // read here, so in CandleAndTrail mode the count still advances after it.
+            if (bar <= trade.EntryBar) return;
 
             var candle = GetCandleSafe(bar);
             if (candle == null) return;
@@ -913,9 +912,9 @@ namespace ATAS.Strategies
 
         private void EnforceDailyLossLimit(int bar)
         {
-            // Returns early when the limit is disabled or already handled. Otherwise it counts the
-            // open loss at the bar close on top of realised losses.
-            if (_dailyMaxLoss <= 0m || (_dailyLimitHit && _dailyFlattenSubmitted))
+            // Returns early when the limit is disabled or already handled (offline, once hit).
+            // Otherwise it counts the open loss at the bar close on top of realised losses.
+            if (_dailyMaxLoss <= 0m || (_dailyLimitHit && (_dailyFlattenSubmitted || !IsStrategyRunning())))
                 return;
 
             if (_dailyLossAccum + GetUnrealizedLoss(bar) < _dailyMaxLoss)

@@ -144,6 +144,24 @@ public class LiveTradingTests
         Assert.Equal(TradeExit.BreakEven, Harness.Get<TradeExit?>(Card(bot, "_liveAnnotations"), "ExitType"));
     }
 
+    [Theory]
+    [InlineData(ExitMode.FixedTpSl, "TryUpdateBreakEven", "BE-SL")]
+    [InlineData(ExitMode.TrailingStop, "TryUpdateTrailingStop", "TR-SL")]
+    public void MovedStopIsSizedToTheHeldPositionNotThePlannedLots(ExitMode mode, string update, string role)
+    {
+        var (bot, host, account) = Live(settings: b => { b.LotSize = 2; b.ExitMode = mode; b.BreakEvenTicks = 4; b.TrailingStopTicks = 4; });
+        Signal(bot);
+        // Past the 15-second grace, the user closes one of the two lots by hand and the
+        // protection is reconciled to the one lot left.
+        Harness.Set(bot, "_protectionSubmittedUtc", DateTime.UtcNow.AddSeconds(-20));
+        account!.OpenOrder(new Order { Type = OrderTypes.Market, Direction = OrderDirections.Sell, QuantityToFill = 1m, Comment = "manual" });
+
+        host.AddBar(Harness.Candle(6, 100.5m, 102m, 100.25m, 101.5m));
+        Harness.Call(bot, update, 6);
+
+        Assert.Equal(1m, Role(account, role, OrderStates.Active).QuantityToFill);
+    }
+
     [Fact]
     public void RejectedEntryResetsAndSendsNoProtection()
     {

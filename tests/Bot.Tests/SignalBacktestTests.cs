@@ -221,6 +221,7 @@ public class SignalBacktestTests
     [InlineData("breakEven", TradeExit.BreakEven, 6, 0)]
     [InlineData("trailing", TradeExit.TrailingStop, 7, 8)]
     [InlineData("candleCount", TradeExit.CandleExit, 7, -3)]
+    [InlineData("candleAndTrail", TradeExit.CandleExit, 7, -3)]
     [InlineData("timeout", TradeExit.Timeout, 8, 4)]
     [InlineData("sessionEnd", TradeExit.SessionEnd, 7, 5)]
     [InlineData("sessionGap", TradeExit.SessionEnd, 7, 6)]
@@ -235,7 +236,7 @@ public class SignalBacktestTests
             "sameBarConservative" or "sameBarTargetFirst" => new[] { both },
             "breakEven" => new[] { new[] { 101.5m, 102m, 100.75m, 101m } },
             "trailing" => new[] { new[] { 103.5m, 104.5m, 103.25m, 104m }, new[] { 104m, 104.25m, 102.5m, 102.75m } },
-            "candleCount" => new[] { new[] { 101.5m, 101.75m, 100.5m, 100.75m }, new[] { 100.75m, 101m, 100m, 100.25m } },
+            "candleCount" or "candleAndTrail" => new[] { new[] { 101.5m, 101.75m, 100.5m, 100.75m }, new[] { 100.75m, 101m, 100m, 100.25m } },
             "timeout" => new[] { quiet, quiet, new[] { 101.5m, 102.25m, 101.25m, 102m } },
             // Session 22:00-22:37 at UTC+8: bar 7 (14:37 UTC) is the first bar outside.
             _ => new[] { new[] { 101.5m, 102.75m, 101.25m, 102.5m }, new[] { 102.5m, 102.75m, 101.75m, 102.25m } },
@@ -249,6 +250,8 @@ public class SignalBacktestTests
                 : rule == "sameBarIgnored" ? SameBarFillPolicy.IgnoreAmbiguous : SameBarFillPolicy.Conservative;
             if (rule == "trailing") { b.ExitMode = ExitMode.TrailingStop; b.TrailingStopTicks = 4; }
             if (rule == "candleCount") { b.ExitMode = ExitMode.CandleCount; b.ReversalCandlesRequired = 2; }
+            // A trail 40 ticks behind the close stays under the 96 stop and never moves.
+            if (rule == "candleAndTrail") { b.ExitMode = ExitMode.CandleAndTrail; b.ReversalCandlesRequired = 2; b.TrailingStopTicks = 40; }
             if (rule == "timeout") b.MaxLookaheadBars = 2;
             if (rule.StartsWith("session"))
             {
@@ -277,6 +280,18 @@ public class SignalBacktestTests
         Assert.Equal(ticks > 0, Harness.Get<int>(bot, "_wins") == 1);
         Assert.Equal(ticks < 0, Harness.Get<int>(bot, "_losses") == 1);
         Assert.Equal(rule == "breakEven", Harness.Get<int>(bot, "_breakEvens") == 1);
+    }
+
+    [Fact]
+    public void PredictiveBuyStopTouchedOnItsExpiryBarFills()
+    {
+        // C4 is bar 3; with one expiry bar, bar 4 is the last that may fill the buy stop at C4's
+        // close 98.5, and its high 101 reaches it.
+        var candles = Pattern();
+        var bot = Bot(candles);
+        Harness.Call(bot, "SetupPredictiveEntry", 3, TradeDirection.Long, candles[3]);
+        Harness.Call(bot, "ProcessPredictivePending", 4);
+        Assert.Equal(4, F<int>(Harness.Get<object>(bot, "_liveTrade"), "EntryBar"));
     }
 
     // One block a trade: the five pattern bars, the entry bar, then a red bar that hits the target
