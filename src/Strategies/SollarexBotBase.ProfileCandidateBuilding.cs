@@ -198,46 +198,46 @@ public abstract partial class SollarexBotBase : Indicator
         // signalBar starts at 5 so that signalBar - 5, the first pattern candle, is never
         // negative. The pattern is the five closed bars signalBar-5..signalBar-1, so the newest
         // pattern ends at CurrentBar - 1.
-        for (int signalBar = 5; signalBar <= base.CurrentBar; signalBar++)
+        for (int signalBar = 5; signalBar <= CurrentBar; signalBar++)
         {
-            int inBar = signalBar - 1;
-            IndicatorCandle candle = base.GetCandle(signalBar - 5);
-            IndicatorCandle candle2 = base.GetCandle(signalBar - 4);
-            IndicatorCandle candle3 = base.GetCandle(signalBar - 3);
-            IndicatorCandle candle4 = base.GetCandle(signalBar - 2);
-            IndicatorCandle candle5 = base.GetCandle(inBar);
-            int c1 = signalBar - 5;
-            decimal sumVol = candle.Volume + candle2.Volume + candle3.Volume + candle4.Volume + candle5.Volume;
-            decimal sumDelta = candle.Delta + candle2.Delta + candle3.Delta + candle4.Delta + candle5.Delta;
-            bool longSig = candle.Close < candle.Open
-                && candle2.Close < candle2.Open
-                && candle3.Close < candle3.Open
-                && candle4.Close > candle4.Open
-                && candle5.Close > candle5.Open
-                && candle5.Close > candle.Open;
+            int c5Bar = signalBar - 1;
+            IndicatorCandle c1 = GetCandle(signalBar - 5);
+            IndicatorCandle c2 = GetCandle(signalBar - 4);
+            IndicatorCandle c3 = GetCandle(signalBar - 3);
+            IndicatorCandle c4 = GetCandle(signalBar - 2);
+            IndicatorCandle c5 = GetCandle(c5Bar);
+            int c1Bar = signalBar - 5;
+            decimal sumVol = c1.Volume + c2.Volume + c3.Volume + c4.Volume + c5.Volume;
+            decimal sumDelta = c1.Delta + c2.Delta + c3.Delta + c4.Delta + c5.Delta;
+            bool longSig = c1.Close < c1.Open
+                && c2.Close < c2.Open
+                && c3.Close < c3.Open
+                && c4.Close > c4.Open
+                && c5.Close > c5.Open
+                && c5.Close > c1.Open;
             // Long needs a bearish first candle and short a bullish one, so at most one of the two
             // signals fires per bar.
-            bool shortSig = candle.Close > candle.Open
-                && candle2.Close > candle2.Open
-                && candle3.Close > candle3.Open
-                && candle4.Close < candle4.Open
-                && candle5.Close < candle5.Open
-                && candle5.Close < candle.Open;
+            bool shortSig = c1.Close > c1.Open
+                && c2.Close > c2.Open
+                && c3.Close > c3.Open
+                && c4.Close < c4.Open
+                && c5.Close < c5.Open
+                && c5.Close < c1.Open;
             if (longSig)
             {
-                // SignalBar is the fifth pattern candle (inBar), not the loop's signalBar. The
+                // SignalBar is the fifth pattern candle (c5Bar), not the loop's signalBar. The
                 // stop and entry references below are measured from it.
                 RawSignalFeature longFeat = new RawSignalFeature
                 {
-                    SignalBar = inBar,
-                    PatternStartBar = c1,
-                    PatternEndBar = inBar,
+                    SignalBar = c5Bar,
+                    PatternStartBar = c1Bar,
+                    PatternEndBar = c5Bar,
                     Direction = RawSignalDirection.Long,
                     SumVolume5 = sumVol,
                     SumDelta5 = sumDelta
                 };
-                ProfileCollectFootprintForPattern(c1, inBar, TradeDirection.Long, longFeat);
-                ProfileAssignStopLossTicks(longFeat, inBar, isLong: true);
+                ProfileCollectFootprintForPattern(c1Bar, c5Bar, TradeDirection.Long, longFeat);
+                ProfileAssignStopLossTicks(longFeat, c5Bar, isLong: true);
                 list.Add(longFeat);
             }
 
@@ -245,15 +245,15 @@ public abstract partial class SollarexBotBase : Indicator
             {
                 RawSignalFeature shortFeat = new RawSignalFeature
                 {
-                    SignalBar = inBar,
-                    PatternStartBar = c1,
-                    PatternEndBar = inBar,
+                    SignalBar = c5Bar,
+                    PatternStartBar = c1Bar,
+                    PatternEndBar = c5Bar,
                     Direction = RawSignalDirection.Short,
                     SumVolume5 = sumVol,
                     SumDelta5 = sumDelta
                 };
-                ProfileCollectFootprintForPattern(c1, inBar, TradeDirection.Short, shortFeat);
-                ProfileAssignStopLossTicks(shortFeat, inBar, isLong: false);
+                ProfileCollectFootprintForPattern(c1Bar, c5Bar, TradeDirection.Short, shortFeat);
+                ProfileAssignStopLossTicks(shortFeat, c5Bar, isLong: false);
                 list.Add(shortFeat);
             }
         }
