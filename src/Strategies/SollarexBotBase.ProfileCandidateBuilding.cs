@@ -332,8 +332,8 @@ public abstract partial class SollarexBotBase : Indicator
         {
             double mean = (double)dimensionStats.Mean;
             // This is the sample standard deviation (divided by n - 1).
-            double num = values.Sum((decimal v) => Math.Pow((double)v - mean, 2.0)) / (double)(values.Count - 1);
-            dimensionStats.StdDev = (decimal)Math.Sqrt(num);
+            double variance = values.Sum((decimal v) => Math.Pow((double)v - mean, 2.0)) / (values.Count - 1);
+            dimensionStats.StdDev = (decimal)Math.Sqrt(variance);
         }
         // With a single value or all-equal values the deviation is 0. The fallback max(1, range/4)
         // keeps sigma steps from collapsing onto one value.
@@ -382,15 +382,15 @@ public abstract partial class SollarexBotBase : Indicator
         }
         // This interpolates linearly over an ascending list. For [10,20,30,40] at 25, the position
         // is 0.75, which gives 17.5.
-        double num = ((double)(sorted.Count - 1) * percentile / 100.0);
-        int num2 = (int)Math.Floor(num);
-        int num3 = (int)Math.Ceiling(num);
-        if (num2 == num3)
+        double position = (sorted.Count - 1) * percentile / 100.0;
+        int lowerIndex = (int)Math.Floor(position);
+        int upperIndex = (int)Math.Ceiling(position);
+        if (lowerIndex == upperIndex)
         {
-            return sorted[num2];
+            return sorted[lowerIndex];
         }
-        double num4 = num - (double)num2;
-        return sorted[num2] + (decimal)num4 * (sorted[num3] - sorted[num2]);
+        double fraction = position - lowerIndex;
+        return sorted[lowerIndex] + (decimal)fraction * (sorted[upperIndex] - sorted[lowerIndex]);
     }
 
     private static List<decimal> TrimPool(List<decimal> sorted, bool strictHigher, int trimPercent)
@@ -402,14 +402,14 @@ public abstract partial class SollarexBotBase : Indicator
         int count = sorted.Count;
         // For 10 values at 15%, 1.5 rounds away from zero to 2 trimmed. The trim is clamped so at
         // least one value survives.
-        int num = (int)Math.Round((double)count * (double)trimPercent / 100.0, MidpointRounding.AwayFromZero);
-        num = Math.Max(0, Math.Min(count - 1, num));
+        int trimCount = (int)Math.Round((double)count * trimPercent / 100.0, MidpointRounding.AwayFromZero);
+        trimCount = Math.Max(0, Math.Min(count - 1, trimCount));
         if (strictHigher)
         {
             // For >= filters, the largest values are dropped. Otherwise the smallest are dropped.
-            return sorted.Take(Math.Max(1, count - num)).ToList();
+            return sorted.Take(Math.Max(1, count - trimCount)).ToList();
         }
-        return sorted.Skip(num).Take(Math.Max(1, count - num)).ToList();
+        return sorted.Skip(trimCount).Take(Math.Max(1, count - trimCount)).ToList();
     }
 
     private static double PassRatePct(IReadOnlyList<decimal> values, decimal threshold, bool strictHigher)
@@ -419,8 +419,8 @@ public abstract partial class SollarexBotBase : Indicator
             return 0.0;
         }
         // Both comparisons are inclusive: a value equal to the threshold passes.
-        int num = ((!strictHigher) ? values.Count((decimal v) => v <= threshold) : values.Count((decimal v) => v >= threshold));
-        return 100.0 * (double)num / (double)values.Count;
+        int passCount = ((!strictHigher) ? values.Count((decimal v) => v <= threshold) : values.Count((decimal v) => v >= threshold));
+        return 100.0 * passCount / values.Count;
     }
 
     private static string FormatPassRateNotes(IReadOnlyList<decimal> sourceValues, IReadOnlyList<decimal> candidates, bool strictHigher)
@@ -581,12 +581,12 @@ public abstract partial class SollarexBotBase : Indicator
         {
             data.Add(stats.Max);
         }
-        decimal decimal2 = stats.Mean + 3m * std;
+        decimal meanPlus3Std = stats.Mean + 3m * std;
         if (cap.HasValue)
         {
-            decimal2 = Math.Min(cap.Value, decimal2);
+            meanPlus3Std = Math.Min(cap.Value, meanPlus3Std);
         }
-        data.Add(floor.HasValue ? Math.Max(floor.Value, Math.Round(decimal2, 2)) : Math.Round(decimal2, 2));
+        data.Add(floor.HasValue ? Math.Max(floor.Value, Math.Round(meanPlus3Std, 2)) : Math.Round(meanPlus3Std, 2));
         return data.ToList();
     }
 
@@ -607,12 +607,12 @@ public abstract partial class SollarexBotBase : Indicator
             data.Add(Math.Round(raw, 2));
         }
         data.Add(stats.Min);
-        decimal decimal3 = stats.Mean - 3m * std;
+        decimal meanMinus3Std = stats.Mean - 3m * std;
         if (cap.HasValue)
         {
-            decimal3 = Math.Max(cap.Value, decimal3);
+            meanMinus3Std = Math.Max(cap.Value, meanMinus3Std);
         }
-        data.Add(Math.Round(decimal3, 2));
+        data.Add(Math.Round(meanMinus3Std, 2));
         // This is returned descending so the loosest (<=) threshold comes first.
         return data.OrderByDescending(x => x).ToList();
     }
