@@ -313,8 +313,7 @@ namespace ATAS.Strategies
 				applied = ApplyConfigDictionarySilent(cfg);
 			}
 
-			var shouldResetVisuals = _deferredFootprintVisualReset;
-			if (shouldResetVisuals)
+			if (_deferredFootprintVisualReset)
 				ResetFootprintVisualsOnly();
 
 			_deferredFootprintVisualReset = false;
@@ -694,7 +693,7 @@ namespace ATAS.Strategies
 			var wEv = weights.Ev / total * 100d;
 			var wSt = weights.Stability / total * 100d;
 
-			var netList = results.Select(r => (double)(double)r.NetUsd).ToList();
+			var netList = results.Select(r => (double)r.NetUsd).ToList();
 			var wrList = results.Select(r => (double)r.WinRatePct).ToList();
 			var ddList = results.Select(r => (double)r.MaxDrawdownUsd).ToList();
 			var evList = results.Select(r => (double)r.EvAllTicks).ToList();

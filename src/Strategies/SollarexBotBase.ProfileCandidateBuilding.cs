@@ -447,12 +447,7 @@ public abstract partial class SollarexBotBase : Indicator
             return candidates.ToList();
         }
 
-        static double PassRate(IReadOnlyList<decimal> vals, decimal c, bool hi)
-        {
-            return PassRatePct(vals, c, hi);
-        }
-
-        List<double> rounded = candidates.Select(c => Math.Round(PassRate(sourceValues, c, strictHigher), 0, MidpointRounding.AwayFromZero)).Distinct().ToList();
+        List<double> rounded = candidates.Select(c => Math.Round(PassRatePct(sourceValues, c, strictHigher), 0, MidpointRounding.AwayFromZero)).Distinct().ToList();
         // Candidates collapse only when every one of them rounds to the same pass rate. Any
         // difference returns the list unchanged.
         if (rounded.Count != 1)

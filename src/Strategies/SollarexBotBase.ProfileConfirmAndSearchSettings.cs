@@ -254,8 +254,7 @@ namespace ATAS.Strategies
 
             if (_aiSearchParameterSource == AiSearchParameterSourceMode.ManualCartesian)
             {
-                var cart = BuildManualDimensions();
-                return cart.Dimensions;
+                return BuildManualDimensions().Dimensions;
             }
 
             // Chart profiling is the default source; when too few signals exist it falls back to
