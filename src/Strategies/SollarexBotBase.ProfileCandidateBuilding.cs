@@ -271,8 +271,8 @@ public abstract partial class SollarexBotBase : Indicator
             return;
         }
         IndicatorCandle? execCandle = GetCandleSafe(execBar);
-        IndicatorCandle? sigCandle = GetCandleSafe(signalBar - 1);
-        if (execCandle is null || sigCandle is null)
+        IndicatorCandle? stopCandle = GetCandleSafe(signalBar - 1);
+        if (execCandle is null || stopCandle is null)
         {
             feat.StopLossTicks = 0;
             return;
@@ -281,7 +281,7 @@ public abstract partial class SollarexBotBase : Indicator
         // before the signal, which is the fourth pattern candle. For example, an entry at 100.50,
         // a stop at 99.75 and a tick of 0.25 give 3 ticks.
         decimal entryRef = execCandle.Open;
-        decimal stopRef = isLong ? sigCandle.Low : sigCandle.High;
+        decimal stopRef = isLong ? stopCandle.Low : stopCandle.High;
         decimal tickSize = GetTickSize();
         if (tickSize <= 0m)
         {
