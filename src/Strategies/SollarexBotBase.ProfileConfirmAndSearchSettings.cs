@@ -296,17 +296,17 @@ namespace ATAS.Strategies
             // lengths; for example three lists of 4 and the rest of 1 gives 64 configs. Any empty
             // list yields no configs at all.
             foreach (var rr in dims.RiskRewardRatio)
-            foreach (var lb in dims.MaxLookaheadBars)
+            foreach (var lookahead in dims.MaxLookaheadBars)
             foreach (var side in dims.SideModes)
             foreach (var vwap in dims.VwapModes)
             foreach (var fp in dims.FootprintModes)
-            foreach (var imbr in dims.ImbalanceRatioPct)
-            foreach (var iminv in dims.MinImbalanceVolume)
-            foreach (var stk in dims.StackedImbalanceLevels)
-            foreach (var aep in dims.AbsorptionEdgePct)
-            foreach (var aminv in dims.MinAbsorptionVolume)
-            foreach (var acr in dims.AbsorptionCloseRejectPct)
-            foreach (var udc in dims.UseDeltaConfirm)
+            foreach (var imbRatio in dims.ImbalanceRatioPct)
+            foreach (var minImbVol in dims.MinImbalanceVolume)
+            foreach (var stackedLevels in dims.StackedImbalanceLevels)
+            foreach (var absEdge in dims.AbsorptionEdgePct)
+            foreach (var minAbsVol in dims.MinAbsorptionVolume)
+            foreach (var absCloseRej in dims.AbsorptionCloseRejectPct)
+            foreach (var useDelta in dims.UseDeltaConfirm)
             foreach (var vol in dims.MinTotalVolume)
             foreach (var dlMin in dims.DeltaLongMin)
             foreach (var dsMax in dims.DeltaShortMax)
@@ -314,17 +314,17 @@ namespace ATAS.Strategies
                 configs.Add(new ParamSearchTrialConfig
                 {
                     RiskRewardRatio = rr,
-                    MaxLookaheadBars = lb,
+                    MaxLookaheadBars = lookahead,
                     SideMode = side,
                     VwapMode = vwap,
                     FootprintFilterMode = fp,
-                    ImbalanceRatioPct = imbr,
-                    MinImbalanceVolume = iminv,
-                    StackedImbalanceLevels = stk,
-                    AbsorptionEdgePct = aep,
-                    MinAbsorptionVolume = aminv,
-                    AbsorptionCloseRejectPct = acr,
-                    UseDeltaConfirmForAbsorption = udc,
+                    ImbalanceRatioPct = imbRatio,
+                    MinImbalanceVolume = minImbVol,
+                    StackedImbalanceLevels = stackedLevels,
+                    AbsorptionEdgePct = absEdge,
+                    MinAbsorptionVolume = minAbsVol,
+                    AbsorptionCloseRejectPct = absCloseRej,
+                    UseDeltaConfirmForAbsorption = useDelta,
                     EnableVolumeFilter = dims.SearchEnableVolumeFilter ?? _enableVolumeFilterForSearch,
                     MinTotalVolume = vol,
                     EnableDeltaLongFilter = dims.SearchEnableDeltaLongFilter ?? _enableDeltaLongFilterForSearch,
