@@ -17,8 +17,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows;
-using System.Windows.Controls;
 using ATAS.Strategies;
 
 namespace ATAS.Strategies

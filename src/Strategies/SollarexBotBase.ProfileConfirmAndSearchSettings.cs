@@ -12,11 +12,9 @@ using ATAS.Indicators;
 using ATAS.Strategies.Chart;
 using OFT.Attributes;
 using OFT.Attributes.Editors;
-using O = OFT.Rendering.Context;
 using OFT.Rendering.Settings;
 using OFT.Rendering.Tools;
 using Color = System.Drawing.Color;
-using DColor = System.Drawing.Color;
 using ATAS.Strategies;
 
 #nullable enable
