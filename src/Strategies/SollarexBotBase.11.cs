@@ -13,18 +13,18 @@ public abstract partial class SollarexBotBase : Indicator
 
         // C1 is c4Bar - 3, C2 is c4Bar - 2, C3 is c4Bar - 1. For example, a C4 at bar 50 checks
         // bars 47 to 50.
-        int entryPatternStart = c4Bar - 3;
-        int confirmationBar = c4Bar - 2;
-        int reversalBar = c4Bar - 1;
+        int c1Bar = c4Bar - 3;
+        int c2Bar = c4Bar - 2;
+        int c3Bar = c4Bar - 1;
         // Checking only the two ends is enough, because the bars in between lie inside that range.
-        if (!IsValidBarIndex(entryPatternStart) || !IsValidBarIndex(c4Bar))
+        if (!IsValidBarIndex(c1Bar) || !IsValidBarIndex(c4Bar))
             return;
 
         // When none of the four bars has any footprint level, the fail-open setting alone decides:
         // fail-closed blocks both sides and fail-open leaves them unchanged.
-        if (GetFootprintLevels(entryPatternStart).Count == 0 &&
-            GetFootprintLevels(confirmationBar).Count == 0 &&
-            GetFootprintLevels(reversalBar).Count == 0 &&
+        if (GetFootprintLevels(c1Bar).Count == 0 &&
+            GetFootprintLevels(c2Bar).Count == 0 &&
+            GetFootprintLevels(c3Bar).Count == 0 &&
             GetFootprintLevels(c4Bar).Count == 0)
         {
             if (!_footprintFailOpen)
@@ -37,10 +37,10 @@ public abstract partial class SollarexBotBase : Indicator
 
         // Every detector gets the same four bar indices, and C4 is passed twice. Its extra out
         // values are ignored here.
-        bool hasLongAbs = HasAnyLongAbsorptionInPattern(entryPatternStart, confirmationBar, reversalBar, c4Bar, c4Bar, out _);
-        bool hasShortAbs = HasAnyShortAbsorptionInPattern(entryPatternStart, confirmationBar, reversalBar, c4Bar, c4Bar, out _);
-        bool hasBuyImb = HasAnyBuyImbalanceInPattern(entryPatternStart, confirmationBar, reversalBar, c4Bar, c4Bar, out _, out _);
-        bool hasSellImb = HasAnySellImbalanceInPattern(entryPatternStart, confirmationBar, reversalBar, c4Bar, c4Bar, out _, out _);
+        bool hasLongAbs = HasAnyLongAbsorptionInPattern(c1Bar, c2Bar, c3Bar, c4Bar, c4Bar, out _);
+        bool hasShortAbs = HasAnyShortAbsorptionInPattern(c1Bar, c2Bar, c3Bar, c4Bar, c4Bar, out _);
+        bool hasBuyImb = HasAnyBuyImbalanceInPattern(c1Bar, c2Bar, c3Bar, c4Bar, c4Bar, out _, out _);
+        bool hasSellImb = HasAnySellImbalanceInPattern(c1Bar, c2Bar, c3Bar, c4Bar, c4Bar, out _, out _);
         bool c4LongDisplacement = c4.Delta > 0;
         bool c4ShortDisplacement = c4.Delta < 0;
 
@@ -85,8 +85,8 @@ public abstract partial class SollarexBotBase : Indicator
             return result;
         }
 
-        int entryPatternStart = c4Bar - 3;
-        if (!IsValidBarIndex(entryPatternStart) || !IsValidBarIndex(c4Bar))
+        int c1Bar = c4Bar - 3;
+        if (!IsValidBarIndex(c1Bar) || !IsValidBarIndex(c4Bar))
         {
             result.Status = FootprintCheckStatus.DataNotReady;
             result.Reason = "InvalidBars";
@@ -95,7 +95,7 @@ public abstract partial class SollarexBotBase : Indicator
 
         // All four bars must have cluster data ready. The first bar that is not ready decides the
         // reason, and later bars are not checked.
-        for (int i = entryPatternStart; i <= c4Bar; i++)
+        for (int i = c1Bar; i <= c4Bar; i++)
         {
             if (!IsClusterDataReady(i, out var notReady))
             {
@@ -108,7 +108,7 @@ public abstract partial class SollarexBotBase : Indicator
         bool allowLong = true, allowShort = true;
         // The filter reads the pattern bars by index, so the candles passed in here only need to
         // match those indices.
-        ApplyFootprintFiltersC1ToC4(c4Bar, GetCandle(entryPatternStart), GetCandle(c4Bar - 2), GetCandle(c4Bar - 1), c4, ref allowLong, ref allowShort);
+        ApplyFootprintFiltersC1ToC4(c4Bar, GetCandle(c1Bar), GetCandle(c4Bar - 2), GetCandle(c4Bar - 1), c4, ref allowLong, ref allowShort);
         bool pass = direction == TradeDirection.Long ? allowLong : allowShort;
         result.Status = pass ? FootprintCheckStatus.Pass : FootprintCheckStatus.Reject;
         result.Reason = pass ? "Pass" : "ConditionsNotMet";
