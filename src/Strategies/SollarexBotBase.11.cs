@@ -729,8 +729,7 @@ public abstract partial class SollarexBotBase : Indicator
                 : ToTicks(fillPrice - tpActual, tick);
         }
 
-        int slip = slippageTicks;
-        LogStrategy($"Actual fill vs predicted slippage: {slip} ticks");
+        LogStrategy($"Actual fill vs predicted slippage: {slippageTicks} ticks");
         LogStrategy("Protective SL/TP submitted");
         SetRuntimeState(TradeRuntimeState.EntryFilled, "predictive stop filled");
         // The stop-loss and take-profit are submitted only after _liveTrade exists with the
