@@ -220,7 +220,7 @@ namespace ATAS.Strategies
             // as an orphan.
             bool flat = _runtimeState == TradeRuntimeState.Flat || _runtimeState == TradeRuntimeState.Halted;
 
-            // ── C. Session no-entry / force flatten ──
+            // ── Session no-entry / force flatten ──
             if (IsValidBarIndex(CurrentBar) && ShouldForceFlatForSession(CurrentBar, out _))
             {
                 _healthStatus = "WARN";
@@ -229,7 +229,7 @@ namespace ATAS.Strategies
                 return;
             }
 
-            // ── A. Flat but position exists ──
+            // ── Flat but position exists ──
             if (flat && actualLots > 0)
             {
                 _healthStatus = "ERROR";
@@ -240,7 +240,7 @@ namespace ATAS.Strategies
                 return;
             }
 
-            // ── B. WaitingFlat timeout ──
+            // ── WaitingFlat timeout ──
             if (_runtimeState == TradeRuntimeState.WaitingFlat)
             {
                 double el = (now - _stateChangedUtc).TotalSeconds;
@@ -278,7 +278,7 @@ namespace ATAS.Strategies
                 }
             }
 
-            // ── D. ExitSubmitted timeout ──
+            // ── ExitSubmitted timeout ──
             if (_runtimeState == TradeRuntimeState.ExitSubmitted)
             {
                 double el = (now - _stateChangedUtc).TotalSeconds;
@@ -304,7 +304,7 @@ namespace ATAS.Strategies
                 }
             }
 
-            // ── E. Flat with stale protection ──
+            // ── Flat with stale protection ──
             if (flat && actualLots == 0)
             {
                 // Protective orders left after going flat are cancelled so they cannot open a new
@@ -317,10 +317,10 @@ namespace ATAS.Strategies
                 }
             }
 
-            // ── F. Predictive pending checks ──
+            // ── Predictive pending checks ──
             HealthCheckPredictivePending(now);
 
-            // ── G. InPosition without protection ──
+            // ── InPosition without protection ──
             if (HasAnyOpenPosition() && _liveTrade != null &&
                 (_runtimeState == TradeRuntimeState.EntryFilled ||
                  _runtimeState == TradeRuntimeState.ProtectionSubmitted ||
@@ -446,7 +446,7 @@ namespace ATAS.Strategies
         {
             base.OnRecalculate();
 
-            // FP-REGR-02/03: 静默 WFO 的 OnRecalculate 不得清空外层已预计算的核心数组；
+            // 静默 WFO 的 OnRecalculate 不得清空外层已预计算的核心数组；
             // 外层用 _silentBacktestBarLoopActive 守卫，仅在 loop 之外才重置。
             if (_silentBacktestMode)
             {
@@ -483,7 +483,7 @@ namespace ATAS.Strategies
             _submittedEntryBarQueue.Clear();
             _chartTypeDetected = false;
 
-            // ── P2 Reset statistics ──
+            // ── Reset statistics ──
             _totalTrades = 0; _wins = 0; _losses = 0; _breakEvens = 0; _timeouts = 0; _sessionEndExits = 0;
             _netTicks = 0; _sumWinTicks = 0; _sumLossTicks = 0;
             _netDollarPnL = 0; _fillDollarPnL = 0; _slippageDollarPnL = 0; _commissionDollarPnL = 0;
@@ -542,7 +542,7 @@ namespace ATAS.Strategies
         private void WarmVwapFromHistory()
         {
             if (_vwapWarmedFromHistory) return;
-            // P4-FIX: ensure the custom algo VWAP segment id is recomputed
+            // Ensure the custom algo VWAP segment id is recomputed
             // against the *current* OnCalculate session. Otherwise an indicator
             // restart within the same ATAS process keeps the previous segment
             // id and refuses to accumulate over the fresh history this loop
@@ -572,7 +572,7 @@ namespace ATAS.Strategies
         /// </summary>
         private void PrimeVwapForSilentTrial(int loopStart)
         {
-            // P4 修复点：与 WarmVwapFromHistory 对称，强制下一次 GetCustomAlgoSegmentId
+            // 与 WarmVwapFromHistory 对称，强制下一次 GetCustomAlgoSegmentId
             // 重算 session 起点。否则 trial 2 复用 trial 1 缓存的 segment id，
             // 由于新数组系列更短，UpdateVwapForBar 在 warm-up 段会被跳过累计，
             // 导致 trial #2 起点 VWAP 由 bar-0 兜底值 + 极少量 accumulator 决定（即 0/earlier 相关失配的真因）。
