@@ -243,8 +243,8 @@ namespace ATAS.Strategies
             // ── WaitingFlat timeout ──
             if (_runtimeState == TradeRuntimeState.WaitingFlat)
             {
-                double el = (now - _stateChangedUtc).TotalSeconds;
-                if (el > _waitingFlatTimeoutSeconds)
+                double elapsedSeconds = (now - _stateChangedUtc).TotalSeconds;
+                if (elapsedSeconds > _waitingFlatTimeoutSeconds)
                 {
                     if (actualLots > 0)
                     {
@@ -281,10 +281,10 @@ namespace ATAS.Strategies
             // ── ExitSubmitted timeout ──
             if (_runtimeState == TradeRuntimeState.ExitSubmitted)
             {
-                double el = (now - _stateChangedUtc).TotalSeconds;
+                double elapsedSeconds = (now - _stateChangedUtc).TotalSeconds;
                 // The timeout is measured from the last state change. No flatten is attempted when
                 // the broker is already flat, only the warning is set.
-                if (el > _exitSubmittedTimeoutSeconds)
+                if (elapsedSeconds > _exitSubmittedTimeoutSeconds)
                 {
                     _healthStatus = "WARN";
                     _healthAction = "ExitSubmitted timeout";
