@@ -25,35 +25,35 @@ namespace ATAS.Strategies
             if (bar < 5)
                 return;
 
-            // i0 is the bar whose open is the entry price, and i2 is the last candle of the
-            // pattern (C5).
-            var i0 = bar;
-            var i2 = bar - 1;
+            // entryBar is the bar whose open is the entry price, and signalBar is the last candle
+            // of the pattern (C5).
+            var entryBar = bar;
+            var signalBar = bar - 1;
 
-            var c39 = GetCandleSafe(bar - 5);
-            var c40 = GetCandleSafe(bar - 4);
-            var c41 = GetCandleSafe(bar - 3);
-            var c42 = GetCandleSafe(bar - 2);
-            var c43 = GetCandleSafe(i2);
+            var c1 = GetCandleSafe(bar - 5);
+            var c2 = GetCandleSafe(bar - 4);
+            var c3 = GetCandleSafe(bar - 3);
+            var c4 = GetCandleSafe(bar - 2);
+            var c5 = GetCandleSafe(signalBar);
 
-            if (c39 == null || c40 == null || c41 == null || c42 == null || c43 == null)
+            if (c1 == null || c2 == null || c3 == null || c4 == null || c5 == null)
                 return;
 
-            var c39Red = c39.Close < c39.Open;
-            var c40Red = c40.Close < c40.Open;
-            var c41Gray = c41.Close < c41.Open;
-            var c42Green = c42.Close > c42.Open;
-            var c43Green = c43.Close > c43.Open;
+            var c1Red = c1.Close < c1.Open;
+            var c2Red = c2.Close < c2.Open;
+            var c3Red = c3.Close < c3.Open;
+            var c4Green = c4.Close > c4.Open;
+            var c5Green = c5.Close > c5.Open;
 
             // A long also needs C5 to close above C1's open, so the two green candles must recover
             // the whole red run.
-            var bullRaw = c39Red && c40Red && c41Gray && c42Green && c43Green && c43.Close > c39.Open;
-            var bearRaw = c39.Close > c39.Open
-                && c40.Close > c40.Open
-                && c41.Close > c41.Open
-                && c42.Close < c42.Open
-                && c43.Close < c43.Open
-                && c43.Close < c39.Open;
+            var bullRaw = c1Red && c2Red && c3Red && c4Green && c5Green && c5.Close > c1.Open;
+            var bearRaw = c1.Close > c1.Open
+                && c2.Close > c2.Open
+                && c3.Close > c3.Open
+                && c4.Close < c4.Open
+                && c5.Close < c5.Open
+                && c5.Close < c1.Open;
 
             // Match Pine: strategy bull/bear require EnableLong / EnableShort inside macd_red_red_gray_green_green_candel.
             var bullRawStrategy = EnableLong && bullRaw;
@@ -67,15 +67,15 @@ namespace ATAS.Strategies
             if (_silentBacktestMode)
                 _funnelCounters.TotalRawSignals++;
 
-            // The filters are evaluated on the signal bar (i2), not on the entry bar, so they see
-            // only completed candles.
+            // The filters are evaluated on the signal bar, not on the entry bar, so they see only
+            // completed candles.
             if (!FiltersAllow(
-                    i2,
-                    c39,
-                    c40,
-                    c41,
-                    c42,
-                    c43,
+                    signalBar,
+                    c1,
+                    c2,
+                    c3,
+                    c4,
+                    c5,
                     out var allowLong,
                     out var allowShort))
                 return;
@@ -89,21 +89,21 @@ namespace ATAS.Strategies
                 }
 
                 // Entry is the open of the bar after the pattern. While the strategy runs, that
-                // open is known on the first tick of i0.
-                var c5L = GetCandleSafe(i0);
-                if (c5L == null)
+                // open is known on the first tick of entryBar.
+                var c6L = GetCandleSafe(entryBar);
+                if (c6L == null)
                     return;
 
-                var entry = c5L.Open;
+                var entry = c6L.Open;
                 // The stop sits at C4's extreme, not at C5's. For a long: entry 100, C4 low 98,
                 // R:R 2 gives target 104.
-                var sl = c42.Low;
+                var sl = c4.Low;
                 var tp = entry + (entry - sl) * _riskRewardRatio;
                 // This offset only places the signal arrow: 40% of C5's range away from the
                 // candle.
-                var arrowOffset = (c43.High - c43.Low) * 0.4m;
+                var arrowOffset = (c5.High - c5.Low) * 0.4m;
 
-                TryEnterAfterPatternC6Open(i2, i0, TradeDirection.Long, entry, sl, tp, c43, arrowOffset);
+                TryEnterAfterPatternC6Open(signalBar, entryBar, TradeDirection.Long, entry, sl, tp, c5, arrowOffset);
                 return;
             }
 
@@ -115,16 +115,16 @@ namespace ATAS.Strategies
                     return;
                 }
 
-                var c5S = GetCandleSafe(i0);
-                if (c5S == null)
+                var c6S = GetCandleSafe(entryBar);
+                if (c6S == null)
                     return;
 
-                var entry = c5S.Open;
-                var sl = c42.High;
+                var entry = c6S.Open;
+                var sl = c4.High;
                 var tp = entry - (sl - entry) * _riskRewardRatio;
-                var arrowOffset = (c43.High - c43.Low) * 0.4m;
+                var arrowOffset = (c5.High - c5.Low) * 0.4m;
 
-                TryEnterAfterPatternC6Open(i2, i0, TradeDirection.Short, entry, sl, tp, c43, arrowOffset);
+                TryEnterAfterPatternC6Open(signalBar, entryBar, TradeDirection.Short, entry, sl, tp, c5, arrowOffset);
             }
         }
 
