@@ -93,17 +93,17 @@ namespace ATAS.Strategies
             if (CurrentBar >= 4 && _footprintFilterMode != FootprintFilterMode.Off)
             {
                 int c5 = CurrentBar;
-                int c4 = c5 - 4;
-                int c3 = c5 - 3;
-                int c2 = c5 - 2;
-                int c1 = c5 - 1;
+                int c1 = c5 - 4;
+                int c2 = c5 - 3;
+                int c3 = c5 - 2;
+                int c4 = c5 - 1;
 
                 // Only the out tags are used here; the return values are ignored because these
                 // rows are observational and do not gate entries.
-                HasAnyLongAbsorptionInPattern(c4, c3, c2, c1, c5, out var lAbsTag);
-                HasAnyShortAbsorptionInPattern(c4, c3, c2, c1, c5, out var sAbsTag);
-                HasAnyBuyImbalanceInPattern(c4, c3, c2, c1, c5, out var lBuyTag, out var _);
-                HasAnySellImbalanceInPattern(c4, c3, c2, c1, c5, out var sSellTag, out var _);
+                HasAnyLongAbsorptionInPattern(c1, c2, c3, c4, c5, out var lAbsTag);
+                HasAnyShortAbsorptionInPattern(c1, c2, c3, c4, c5, out var sAbsTag);
+                HasAnyBuyImbalanceInPattern(c1, c2, c3, c4, c5, out var lBuyTag, out var _);
+                HasAnySellImbalanceInPattern(c1, c2, c3, c4, c5, out var sSellTag, out var _);
 
                 rows.Add(("FP C1-C5 L", "Abs:" + lAbsTag + " BI:" + lBuyTag));
                 rows.Add(("FP C1-C5 S", "Abs:" + sAbsTag + " SI:" + sSellTag));
@@ -143,12 +143,12 @@ namespace ATAS.Strategies
                 rows.Add(("BE", _liveTrade.BreakEvenApplied ? "✓" : "—"));
 
                 // TP expected
-                decimal tpt    = GetTickSize();
+                decimal tickSize = GetTickSize();
                 // Ticks are measured in the profitable direction for each side, so a take-profit
                 // beyond entry comes out positive for both longs and shorts.
                 int tpTicks    = _liveTrade.Direction == TradeDirection.Long
-                    ? ToTicks(_liveTrade.TakeProfit  - _liveTrade.EntryPrice, tpt)
-                    : ToTicks(_liveTrade.EntryPrice  - _liveTrade.TakeProfit, tpt);
+                    ? ToTicks(_liveTrade.TakeProfit  - _liveTrade.EntryPrice, tickSize)
+                    : ToTicks(_liveTrade.EntryPrice  - _liveTrade.TakeProfit, tickSize);
                 // Filled lots win over model lots once any are filled; the floor of 1 keeps the
                 // expected figure nonzero before a fill. Example: 8 ticks, 2 filled lots, 12.5 per
                 // tick gives 16t and $200.00.
@@ -163,11 +163,11 @@ namespace ATAS.Strategies
                 decimal exitRef = _liveTrade.ActualExitAvgPrice > 0m ? _liveTrade.ActualExitAvgPrice : _liveTrade.ActualExitPrice;
                 // An exit price of zero means no exit fill yet; a zero tick size is also excluded
                 // before converting to ticks.
-                if (exitRef > 0m && tpt > 0m)
+                if (exitRef > 0m && tickSize > 0m)
                 {
                     int tpActTicks = _liveTrade.Direction == TradeDirection.Long
-                        ? ToTicks(exitRef - entryRef, tpt)
-                        : ToTicks(entryRef - exitRef, tpt);
+                        ? ToTicks(exitRef - entryRef, tickSize)
+                        : ToTicks(entryRef - exitRef, tickSize);
                     // Exit quantity is used when known; otherwise the entry lot count from above
                     // is reused.
                     int tpActLots = Math.Max(1, _liveTrade.ExitFilledQty > 0 ? _liveTrade.ExitFilledQty : tpLotsEff);
