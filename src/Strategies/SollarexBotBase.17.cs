@@ -89,7 +89,7 @@ namespace ATAS.Strategies
             // reads can only reach back that far. A bar can be enqueued more than once if this
             // runs repeatedly for the same bar.
             _domStrengthHistory.Enqueue(point);
-            while (_domStrengthHistory.Count > 500)
+            while (_domStrengthHistory.Count > MaxDomHistoryPoints)
                 _domStrengthHistory.Dequeue();
         }
 
