@@ -175,10 +175,10 @@ namespace ATAS.Strategies
         /// outside. For example, with start 18:00 and end 17:00, 2024-03-05 02:00 gives 20240304.
         /// The grace period lets a bar stamped up to 30 seconds before start count as in-session.
         /// </summary>
-        static int GetSessionSegmentId(DateTime china, TimeSpan start, TimeSpan end)
+        static int GetSessionSegmentId(DateTime wallTime, TimeSpan start, TimeSpan end)
         {
-            var time = china.TimeOfDay;
-            var date = china.Date;
+            var time = wallTime.TimeOfDay;
+            var date = wallTime.Date;
             var grace = TimeSpan.FromSeconds(30);
 
             // A session that starts and ends on the same day. A time in [start - grace, end) maps
