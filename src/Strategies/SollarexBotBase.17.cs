@@ -563,11 +563,11 @@ namespace ATAS.Strategies
             // 上一根在成交流上已补齐，刷新刚封口的那根末位快照（S1092 类滞后）
             if (_lastFootprintLiveBar >= 0 && CurrentBar != _lastFootprintLiveBar)
             {
-                int barOpen = CurrentBar - 1;
-                if (barOpen >= 0 && IsValidBarIndex(barOpen))
+                int closedBar = CurrentBar - 1;
+                if (closedBar >= 0 && IsValidBarIndex(closedBar))
                 {
-                    _footprintLevelsCache.Remove(barOpen);
-                    changed |= UpdateFootprintMarkersForBar(barOpen);
+                    _footprintLevelsCache.Remove(closedBar);
+                    changed |= UpdateFootprintMarkersForBar(closedBar);
                 }
             }
 
@@ -720,10 +720,8 @@ namespace ATAS.Strategies
 
             ClearFootprintSessionSnapshot();
 
-            int maxBar = endBar;
-
-            var snap = new Dictionary<int, List<FootprintLevel>>(maxBar + 1);
-            for (int b = 0; b <= maxBar; b++)
+            var snap = new Dictionary<int, List<FootprintLevel>>(endBar + 1);
+            for (int b = 0; b <= endBar; b++)
             {
                 if (!IsValidBarIndex(b))
                     continue;
@@ -732,7 +730,7 @@ namespace ATAS.Strategies
             }
 
             _footprintSessionSnapshot = snap;
-            _footprintSessionSnapshotEndBar = maxBar;
+            _footprintSessionSnapshotEndBar = endBar;
         }
 
         private void ClearFootprintSessionSnapshot()
