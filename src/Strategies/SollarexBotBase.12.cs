@@ -418,14 +418,14 @@ namespace ATAS.Strategies
 
         private void ApplyEsSessionPresetsFromEastern()
         {
-            var (si1S, si1E, si2S, si2E, si3S, si3E) =
+            var (s1Start, s1End, s2Start, s2End, s3Start, s3End) =
                 TradingSessionPresets.ApplyEsPresets(_sessionWallUtcOffset);
-            _session1Start = si1S;
-            _session1End = si1E;
-            _session2Start = si2S;
-            _session2End = si2E;
-            _session3Start = si3S;
-            _session3End = si3E;
+            _session1Start = s1Start;
+            _session1End = s1End;
+            _session2Start = s2Start;
+            _session2End = s2End;
+            _session3Start = s3Start;
+            _session3End = s3End;
             // Applying presets always enables all three sessions, overriding any toggles the user
             // set.
             _session1Enabled = _session2Enabled = _session3Enabled = true;
@@ -749,10 +749,10 @@ namespace ATAS.Strategies
 
             var slPoints = slTicks * _pricePerTick;
             var kellyRiskPerTrade = equityForRisk * Math.Max(0m, _kellyFractionForNextTrade);
-            var maxWinRiskPerTrade = equityForRisk * (_kellyMaxRiskPct / 100m);
+            var maxRiskPerTrade = equityForRisk * (_kellyMaxRiskPct / 100m);
             var targetRiskPerTrade = _kellyFractionForNextTrade > 0
-                ? Math.Min(kellyRiskPerTrade, maxWinRiskPerTrade)
-                : maxWinRiskPerTrade;
+                ? Math.Min(kellyRiskPerTrade, maxRiskPerTrade)
+                : maxRiskPerTrade;
             if (slPoints <= 0)
             {
                 _lastKellyLots = 0;
@@ -761,7 +761,7 @@ namespace ATAS.Strategies
 
             // If even one lot's stop risk exceeds the max-risk percentage, the trade is skipped
             // regardless of the skip setting.
-            if (maxWinRiskPerTrade < slPoints)
+            if (maxRiskPerTrade < slPoints)
             {
                 _lastKellyLots = 0;
                 return 0;
