@@ -65,7 +65,7 @@ namespace ATAS.Strategies
                 ? AnnotationDetailMode.Compact
                 : _tradeCardDetail;
 
-            var rowsByX = new Dictionary<string, int>();
+            var stackByGroup = new Dictionary<string, int>();
             foreach (var item in cards)
             {
                 var a = item.A;
@@ -88,12 +88,12 @@ namespace ATAS.Strategies
                 // anchors the card, so it is still drawn near the trade.
                 try
                 {
-                    var ca = GetCandle(a.EntryBar);
+                    var entryCandle = GetCandle(a.EntryBar);
                     // Four ticks beyond the extreme keep the card off the wick: longs below the
                     // low, shorts above the high.
                     decimal anchor = isLong
-                        ? ca.Low - (GetTickSize() * 4)
-                        : ca.High + (GetTickSize() * 4);
+                        ? entryCandle.Low - (GetTickSize() * 4)
+                        : entryCandle.High + (GetTickSize() * 4);
                     coreY = pcc.GetYByPrice(anchor);
                 }
                 catch { coreY = pcc.GetYByPrice(a.StopLoss); }
@@ -101,8 +101,8 @@ namespace ATAS.Strategies
                 // with the same direction stack instead of overlapping. Longs and shorts in one
                 // bucket stack independently.
                 string groupKey = $"{item.A.EntryBar / 3}:{item.A.Direction}";
-                rowsByX.TryGetValue(groupKey, out int stack);
-                rowsByX[groupKey] = stack + 1;
+                stackByGroup.TryGetValue(groupKey, out int stack);
+                stackByGroup[groupKey] = stack + 1;
                 // Each earlier card in the bucket pushes this one a further panelH + 4 px away
                 // from the candle, downward for longs and upward for shorts.
                 int panelTop = isLong ? coreY + 8 + stack * (panelH + 4) : coreY - panelH - 8 - stack * (panelH + 4);
@@ -127,7 +127,7 @@ namespace ATAS.Strategies
                     continue;
                 }
 
-                int ytB = panelTop + 5;
+                int rowY = panelTop + 5;
                 // A custom card label takes precedence over the LIVE/MODEL source tag.
                 var type = !string.IsNullOrEmpty(a.CardLabel)
                     ? a.CardLabel
@@ -142,15 +142,15 @@ namespace ATAS.Strategies
                 string amb = a.IsAmbiguousFill && _showAmbiguousMarker ? " AMB" : "";
                 string orderType = string.IsNullOrEmpty(a.EntryOrderType) ? "" : " " + a.EntryOrderType;
                 context.DrawString($"{type}{runM} {(isLong ? "LONG" : "SHORT")} x{a.Lots}{orderType}  {stateT}{amb}", font,
-                    isLong ? colLong : colShort, baseX, ytB);
-                ytB += rowH;
+                    isLong ? colLong : colShort, baseX, rowY);
+                rowY += rowH;
 
                 if (detail == AnnotationDetailMode.Full)
                 {
                     if (a.IsPredictivePending)
                     {
-                        context.DrawString($"Pred  {a.PredictedEntryPrice:F2}  C4 {a.C4ReferencePrice:F2}", fontSmall, colEntry, baseX, ytB); ytB += rowH;
-                        if (a.ExpiryBar.HasValue) { context.DrawString($"Exp   bar {a.ExpiryBar}", fontSmall, LabelColor, baseX, ytB); ytB += rowH; }
+                        context.DrawString($"Pred  {a.PredictedEntryPrice:F2}  C4 {a.C4ReferencePrice:F2}", fontSmall, colEntry, baseX, rowY); rowY += rowH;
+                        if (a.ExpiryBar.HasValue) { context.DrawString($"Exp   bar {a.ExpiryBar}", fontSmall, LabelColor, baseX, rowY); rowY += rowH; }
                     }
                     else if (a.Source == AnnotationSource.Live)
                     {
@@ -158,19 +158,19 @@ namespace ATAS.Strategies
                         // filled. "Entry" repeats the prediction only when there is no fill yet.
                         if (a.PredictedEntryPrice.HasValue)
                         {
-                            context.DrawString($"Pred  {a.PredictedEntryPrice:F2}", fontSmall, colEntry, baseX, ytB); ytB += rowH;
+                            context.DrawString($"Pred  {a.PredictedEntryPrice:F2}", fontSmall, colEntry, baseX, rowY); rowY += rowH;
                         }
                         if (a.ActualFillPrice.HasValue)
                         {
-                            context.DrawString($"Fill  {a.ActualFillPrice:F2}", fontSmall, colEntry, baseX, ytB); ytB += rowH;
+                            context.DrawString($"Fill  {a.ActualFillPrice:F2}", fontSmall, colEntry, baseX, rowY); rowY += rowH;
                             if (a.SlippageTicks.HasValue)
                             {
-                                context.DrawString($"Slip  {a.SlippageTicks}t", fontSmall, LabelColor, baseX, ytB); ytB += rowH;
+                                context.DrawString($"Slip  {a.SlippageTicks}t", fontSmall, LabelColor, baseX, rowY); rowY += rowH;
                             }
                         }
                         else if (a.PredictedEntryPrice.HasValue)
                         {
-                            context.DrawString($"Entry {a.PredictedEntryPrice:F2}", fontSmall, colEntry, baseX, ytB); ytB += rowH;
+                            context.DrawString($"Entry {a.PredictedEntryPrice:F2}", fontSmall, colEntry, baseX, rowY); rowY += rowH;
                         }
                     }
                     else
@@ -179,31 +179,31 @@ namespace ATAS.Strategies
                         // otherwise the plain entry price is shown.
                         if (a.ActualFillPrice.HasValue && a.PredictedEntryPrice.HasValue)
                         {
-                            context.DrawString($"Fill  {a.ActualFillPrice:F2}  Pred {a.PredictedEntryPrice:F2}", fontSmall, colEntry, baseX, ytB); ytB += rowH;
-                            if (a.SlippageTicks.HasValue) { context.DrawString($"Slip  {a.SlippageTicks}t", fontSmall, LabelColor, baseX, ytB); ytB += rowH; }
+                            context.DrawString($"Fill  {a.ActualFillPrice:F2}  Pred {a.PredictedEntryPrice:F2}", fontSmall, colEntry, baseX, rowY); rowY += rowH;
+                            if (a.SlippageTicks.HasValue) { context.DrawString($"Slip  {a.SlippageTicks}t", fontSmall, LabelColor, baseX, rowY); rowY += rowH; }
                         }
-                        else { context.DrawString($"Entry {a.EntryPrice:F2}", fontSmall, colEntry, baseX, ytB); ytB += rowH; }
+                        else { context.DrawString($"Entry {a.EntryPrice:F2}", fontSmall, colEntry, baseX, rowY); rowY += rowH; }
                     }
 
-                    context.DrawString($"SL    {a.StopLoss:F2}  -{a.StopLossTicks}t", fontSmall, colSl, baseX, ytB); ytB += rowH;
+                    context.DrawString($"SL    {a.StopLoss:F2}  -{a.StopLossTicks}t", fontSmall, colSl, baseX, rowY); rowY += rowH;
                     // The pre-trade target falls back to the current take profit when no
                     // prediction was recorded, and so do its ticks.
                     var preTp = a.PredictedTakeProfit ?? a.TakeProfit;
                     var preTt = a.PreTakeProfitTicks ?? a.TakeProfitTicks;
-                    context.DrawString($"PreTP {preTp:F2}  +{preTt}t", fontSmall, colTp, baseX, ytB); ytB += rowH;
+                    context.DrawString($"PreTP {preTp:F2}  +{preTt}t", fontSmall, colTp, baseX, rowY); rowY += rowH;
                     if (a.ActualTakeProfit.HasValue && a.ActTakeProfitTicks.HasValue)
-                    { context.DrawString($"ActTP {a.ActualTakeProfit:F2}  +{a.ActTakeProfitTicks}t", fontSmall, System.Drawing.Color.White, baseX, ytB); ytB += rowH; }
+                    { context.DrawString($"ActTP {a.ActualTakeProfit:F2}  +{a.ActTakeProfitTicks}t", fontSmall, System.Drawing.Color.White, baseX, rowY); rowY += rowH; }
                     if (a.CancelReason != PredictiveCancelReason.None && !string.IsNullOrEmpty(a.CancelReasonText))
-                    { context.DrawString("Why  " + a.CancelReasonText, fontSmall, LabelColor, baseX, ytB); ytB += rowH; }
+                    { context.DrawString("Why  " + a.CancelReasonText, fontSmall, LabelColor, baseX, rowY); rowY += rowH; }
                 }
 
                 // Closed trades show results instead of the Risk/State rows below, which is why
                 // this branch ends with continue.
                 if (a.ExitType.HasValue)
                 {
-                    var (txt, colNew) = BuildResultCardText(a, colWin, colLoss, colBe, colTrail);
-                    context.DrawString(txt, font, colNew, baseX, ytB);
-                    ytB += rowH;
+                    var (txt, resultCol) = BuildResultCardText(a, colWin, colLoss, colBe, colTrail);
+                    context.DrawString(txt, font, resultCol, baseX, rowY);
+                    rowY += rowH;
 
                     if (detail == AnnotationDetailMode.Full && a.Source == AnnotationSource.Live)
                     {
@@ -211,14 +211,14 @@ namespace ATAS.Strategies
                         {
                             // The "+0;-0" format forces an explicit sign, for example +12 or -8;
                             // missing dollar amounts print as +0/-0 rather than being left out.
-                            context.DrawString($"PrePnL {a.ModelPnLTicks:+0;-0}t  ${a.ModelPnLUsd ?? 0:+0;-0}", fontSmall, LabelColor, baseX, ytB);
-                            ytB += rowH;
+                            context.DrawString($"PrePnL {a.ModelPnLTicks:+0;-0}t  ${a.ModelPnLUsd ?? 0:+0;-0}", fontSmall, LabelColor, baseX, rowY);
+                            rowY += rowH;
                         }
                         if (a.ActPnLTicks.HasValue)
                         {
                             var net = a.ActNetPnLUsd.HasValue ? $"  Net ${a.ActNetPnLUsd.Value:+0;-0}" : "";
-                            context.DrawString($"ActPnL {a.ActPnLTicks:+0;-0}t  ${a.FillPnLUsd ?? 0:+0;-0}  Fee ${a.CommissionUsd ?? 0:0}{net}", fontSmall, LabelColor, baseX, ytB);
-                            ytB += rowH;
+                            context.DrawString($"ActPnL {a.ActPnLTicks:+0;-0}t  ${a.FillPnLUsd ?? 0:+0;-0}  Fee ${a.CommissionUsd ?? 0:0}{net}", fontSmall, LabelColor, baseX, rowY);
+                            rowY += rowH;
                         }
                     }
 
@@ -228,23 +228,23 @@ namespace ATAS.Strategies
                     {
                     if (a.WinRateAfter.HasValue)
                     {
-                        context.DrawString($"WR    {a.WinRateAfter.Value:P1}", fontSmall, LabelColor, baseX, ytB);
-                        ytB += rowH;
+                        context.DrawString($"WR    {a.WinRateAfter.Value:P1}", fontSmall, LabelColor, baseX, rowY);
+                        rowY += rowH;
                     }
                     if (_showModelVsFillOnCards && a.FillPnLUsd.HasValue)
                     {
-                        // This is the last row, so ytB is not advanced.
-                        context.DrawString($"Fill ${a.FillPnLUsd.Value:+0;-0} Slip ${a.SlippageUsd ?? 0:+0;-0} Fee ${a.CommissionUsd ?? 0:0}", fontSmall, LabelColor, baseX, ytB);
+                        // This is the last row, so rowY is not advanced.
+                        context.DrawString($"Fill ${a.FillPnLUsd.Value:+0;-0} Slip ${a.SlippageUsd ?? 0:+0;-0} Fee ${a.CommissionUsd ?? 0:0}", fontSmall, LabelColor, baseX, rowY);
                     }
                     }
                     continue;
                 }
 
                 // Reached only for trades without an exit.
-                context.DrawString($"Risk  {a.StopLossTicks}t", fontSmall, LabelColor, baseX, ytB);
-                ytB += rowH;
+                context.DrawString($"Risk  {a.StopLossTicks}t", fontSmall, LabelColor, baseX, rowY);
+                rowY += rowH;
                 if (a.Source != AnnotationSource.Live)
-                    context.DrawString($"State {a.Status}", font, LabelColor, baseX, ytB);
+                    context.DrawString($"State {a.Status}", font, LabelColor, baseX, rowY);
             }
         }
 
