@@ -159,7 +159,7 @@ namespace ATAS.Strategies
 
             // A failed footprint check still marks the signal as processed, so the same pattern is
             // never re-evaluated on later ticks of the entry bar.
-            if ((int)_funnelStageCap >= (int)FunnelStageLevel.AfterFootprint
+            if (_funnelStageCap >= FunnelStageLevel.AfterFootprint
                 && !FootprintValidatedByEntryFilters()
                 && CheckFootprint(signalBar, direction, c5).Status != FootprintCheckStatus.Pass)
             {
