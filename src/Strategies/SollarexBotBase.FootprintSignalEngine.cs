@@ -410,21 +410,21 @@ namespace ATAS.Strategies
                 return;
 
             // C1-C5 对应 bar-4 到 bar
-            var i1 = bar - 4;
-            var i2 = bar - 3;
-            var i3 = bar - 2;
-            var i4 = bar - 1;
-            var i5 = bar;
+            var c1Bar = bar - 4;
+            var c2Bar = bar - 3;
+            var c3Bar = bar - 2;
+            var c4Bar = bar - 1;
+            var c5Bar = bar;
 
-            if (!IsValidBarIndex(i1) || !IsValidBarIndex(i2) || !IsValidBarIndex(i3) || !IsValidBarIndex(i4) || !IsValidBarIndex(i5))
+            if (!IsValidBarIndex(c1Bar) || !IsValidBarIndex(c2Bar) || !IsValidBarIndex(c3Bar) || !IsValidBarIndex(c4Bar) || !IsValidBarIndex(c5Bar))
                 return;
 
             var hasClusterData =
-                (GetFootprintLevels(i1).Count > 0) ||
-                (GetFootprintLevels(i2).Count > 0) ||
-                (GetFootprintLevels(i3).Count > 0) ||
-                (GetFootprintLevels(i4).Count > 0) ||
-                (GetFootprintLevels(i5).Count > 0);
+                (GetFootprintLevels(c1Bar).Count > 0) ||
+                (GetFootprintLevels(c2Bar).Count > 0) ||
+                (GetFootprintLevels(c3Bar).Count > 0) ||
+                (GetFootprintLevels(c4Bar).Count > 0) ||
+                (GetFootprintLevels(c5Bar).Count > 0);
 
             // With no levels in any of the five bars, the fail-open setting decides whether
             // entries stay allowed or both sides are blocked; the bypass is audited either way.
@@ -439,11 +439,11 @@ namespace ATAS.Strategies
                 return;
             }
 
-            var absLongAny = HasAnyLongAbsorptionInPattern(i1, i2, i3, i4, i5, out _);
-            var absShortAny = HasAnyShortAbsorptionInPattern(i1, i2, i3, i4, i5, out _);
+            var absLongAny = HasAnyLongAbsorptionInPattern(c1Bar, c2Bar, c3Bar, c4Bar, c5Bar, out _);
+            var absShortAny = HasAnyShortAbsorptionInPattern(c1Bar, c2Bar, c3Bar, c4Bar, c5Bar, out _);
 
-            var buyImbAny = HasAnyBuyImbalanceInPattern(i1, i2, i3, i4, i5, out _, out _);
-            var sellImbAny = HasAnySellImbalanceInPattern(i1, i2, i3, i4, i5, out _, out _);
+            var buyImbAny = HasAnyBuyImbalanceInPattern(c1Bar, c2Bar, c3Bar, c4Bar, c5Bar, out _, out _);
+            var sellImbAny = HasAnySellImbalanceInPattern(c1Bar, c2Bar, c3Bar, c4Bar, c5Bar, out _, out _);
 
             var deltaPos = c5.Delta > 0m;
             var deltaNeg = c5.Delta < 0m;
