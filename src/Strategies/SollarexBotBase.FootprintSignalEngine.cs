@@ -535,8 +535,8 @@ namespace ATAS.Strategies
 
             var imbalanceUpColor = Color.FromArgb(230, 0, 230, 118);
             var imbalanceDownColor = Color.FromArgb(230, 255, 23, 68);
-            var absorptionLowColor = Color.FromArgb(230, 64, 196, 255);
-            var absorptionHighColor = Color.FromArgb(230, 255, 193, 7);
+            var absorptionHighColor = Color.FromArgb(230, 64, 196, 255);
+            var absorptionLowColor = Color.FromArgb(230, 255, 193, 7);
 
             if (buyImbalance)
             {
@@ -560,15 +560,13 @@ namespace ATAS.Strategies
                 });
             }
 
-            // Low absorption is drawn in the colour held in absorptionHighColor and high
-            // absorption in absorptionLowColor; swapping them changes the chart's colours.
             if (hasLowAbs)
             {
                 _footprintMarkers.Add(new FootprintMarker
                 {
                     Bar = bar,
                     Text = "ABS-L",
-                    Color = absorptionHighColor,
+                    Color = absorptionLowColor,
                     Top = false
                 });
             }
@@ -579,7 +577,7 @@ namespace ATAS.Strategies
                 {
                     Bar = bar,
                     Text = "ABS-H",
-                    Color = absorptionLowColor,
+                    Color = absorptionHighColor,
                     Top = true
                 });
             }
