@@ -707,7 +707,7 @@ namespace ATAS.Strategies
             if (_protectionSubmittedUtc == DateTime.MinValue) return false;
             // The grace period lasts 15 seconds from the last protection submit. The MinValue
             // sentinel means none has happened yet.
-            return (DateTime.UtcNow - _protectionSubmittedUtc).TotalSeconds < 15.0;
+            return (DateTime.UtcNow - _protectionSubmittedUtc).TotalSeconds < ProtectionAckGraceSeconds;
         }
 
         private bool HasPositionSizeChanged()

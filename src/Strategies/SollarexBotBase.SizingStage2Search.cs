@@ -204,7 +204,7 @@ namespace ATAS.Strategies
             var total = dims.GridSize;
             // Grids over 500 trials are refused here as well as in the dialog path, so a direct
             // caller can't start an oversized run.
-            if (total > 500)
+            if (total > MaxStage2Trials)
                 return null;
 
             var done = 0;
@@ -422,9 +422,9 @@ namespace ATAS.Strategies
             if (dialogResult == null || !dialogResult.Confirmed)
                 return;
 
-            if (dialogResult.Dimensions.GridSize > 500)
+            if (dialogResult.Dimensions.GridSize > MaxStage2Trials)
             {
-                AddAlert($"二阶网格过大（{dialogResult.Dimensions.GridSize}），请缩小至 {500} 以内。");
+                AddAlert($"二阶网格过大（{dialogResult.Dimensions.GridSize}），请缩小至 {MaxStage2Trials} 以内。");
                 return;
             }
 
