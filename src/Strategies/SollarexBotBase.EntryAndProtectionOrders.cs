@@ -503,7 +503,7 @@ namespace ATAS.Strategies
             // A configured offset of 0 or less falls back to 2 ticks. Example: a tick of 0.25
             // gives a 0.50 limit offset.
             decimal offset = _predictiveStopLimitOffsetTicks > 0
-                ? (decimal)_predictiveStopLimitOffsetTicks * tick
+                ? _predictiveStopLimitOffsetTicks * tick
                 : 2m * tick;
             // Long stop limit sits below the stop price, short stop limit above it.
             return tradeDir == TradeDirection.Long ? sl - offset : sl + offset;
