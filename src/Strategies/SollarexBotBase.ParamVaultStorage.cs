@@ -9,13 +9,7 @@ using ATAS.DataFeedsCore;
 using ATAS.Indicators;
 using Color = System.Drawing.Color;
 using Pen = System.Drawing.Pen;
-using RenderFont = System.Drawing.Font;
-using RenderRectangle = System.Drawing.Rectangle;
 using SolidBrush = System.Drawing.SolidBrush;
-
-using WpfControl = System.Windows.Controls.Control;
-using WpfGrid = System.Windows.Controls.Grid;
-using OptimizationTypes = System.Collections.Generic.Dictionary<System.Reflection.PropertyInfo, System.Collections.Generic.IEnumerable<object>>;
 
 
 namespace ATAS.Strategies
