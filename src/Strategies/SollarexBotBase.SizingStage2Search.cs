@@ -114,12 +114,12 @@ namespace ATAS.Strategies
             var win = n / (decimal)lookback;
             // A non-positive reward ratio is treated as 1 so the division never hits zero or flips
             // sign.
-            var rrr = rr <= 0m ? 1m : rr;
+            var effectiveRr = rr <= 0m ? 1m : rr;
             var lose = 1m - win;
             // This is the Kelly fraction (b·p − q) / b. For example, 6 wins in 10 trades with rr 2
             // gives (2·0.6 − 0.4) / 2 = 0.4, and 4 wins in 10 with rr 1 gives −0.2, which is
             // rejected.
-            return (rrr * win - lose) / rrr;
+            return (effectiveRr * win - lose) / effectiveRr;
         }
 
         /// <summary>
@@ -282,11 +282,11 @@ namespace ATAS.Strategies
                 foreach (var t in trials)
                 {
                     var netN = NormalizeMetric((double)t.NetUsd, nets.Min(), nets.Max(), true);
-                    var dddN = NormalizeMetric((double)t.MaxDrawdownUsd, dds.Min(), dds.Max(), false);
+                    var ddN = NormalizeMetric((double)t.MaxDrawdownUsd, dds.Min(), dds.Max(), false);
                     // The weighted sum is divided by the total weight and scaled to 0–100.
                     // Math.Max(1, …) keeps the division defined when both weights are 0, and every
                     // score is then 0.
-                    t.Score = ((dims.WeightNet * netN) + (dims.WeightDrawdown * dddN)) / wSum * 100d;
+                    t.Score = ((dims.WeightNet * netN) + (dims.WeightDrawdown * ddN)) / wSum * 100d;
                 }
 
                 // Ties on score fall back to higher net, then lower drawdown, so the pick is
