@@ -503,7 +503,7 @@ namespace ATAS.Strategies
             // A configured offset of 0 or less falls back to 2 ticks. Example: a tick of 0.25
             // gives a 0.50 limit offset.
             decimal offset = _predictiveStopLimitOffsetTicks > 0
-                ? (decimal)_predictiveStopLimitOffsetTicks * tick
+                ? _predictiveStopLimitOffsetTicks * tick
                 : 2m * tick;
             // Long stop limit sits below the stop price, short stop limit above it.
             return tradeDir == TradeDirection.Long ? sl - offset : sl + offset;
@@ -707,7 +707,7 @@ namespace ATAS.Strategies
             if (_protectionSubmittedUtc == DateTime.MinValue) return false;
             // The grace period lasts 15 seconds from the last protection submit. The MinValue
             // sentinel means none has happened yet.
-            return (DateTime.UtcNow - _protectionSubmittedUtc).TotalSeconds < 15.0;
+            return (DateTime.UtcNow - _protectionSubmittedUtc).TotalSeconds < ProtectionAckGraceSeconds;
         }
 
         private bool HasPositionSizeChanged()
