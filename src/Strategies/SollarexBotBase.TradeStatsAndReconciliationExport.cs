@@ -7,7 +7,6 @@ using System.Text;
 using ATAS.Indicators;
 using OFT.Attributes;
 using Color = System.Drawing.Color;
-using NumberRect = System.Windows.Rect;
 
 namespace ATAS.Strategies
 {
@@ -206,9 +205,9 @@ namespace ATAS.Strategies
                     : _reconciliationChartType.Trim();
                 var periodDays = _reconciliationPeriodDays > 0 ? _reconciliationPeriodDays : InferPeriodDaysFromAnnotations();
 
-                var bundle = BuildReconciliationFileStem(symbol, chartTag, periodDays);
+                var fileStem = BuildReconciliationFileStem(symbol, chartTag, periodDays);
 
-                var sb = new List<string>
+                var lines = new List<string>
                 {
                     "BatchId,Symbol,ChartType,PeriodDays,Timezone,DataSource,Platform,StrategyVersion,TemplateName,RunMode,RiskRewardRatio,MaxLookaheadBars,VwapMode,FootprintMode,ImbalanceRatioPct,MinImbalanceVolume,StackedImbalanceLevels,AbsorptionEdgePct,MinAbsorptionVolume,AbsorptionCloseRejectPct,UseDeltaConfirm,MinTotalVolume,DeltaLongMin,DeltaShortMax,Session1,Session2,Session3,AllowSameBarEntry,EntryModel,ExitModel,OrderFillModel,TradeId,Direction,SignalBarTime,EntryBarTime,ExitBarTime,EntryPrice,StopPrice,TakeProfitPrice,ExitPrice,ExitReason,NetTicks,NetUsd,RawSignals,AfterVolume,AfterDelta,AfterVwap,AfterFootprint,AfterStopFilter,Notes"
                 };
@@ -301,18 +300,18 @@ namespace ATAS.Strategies
                         Csv("auto-exported from sollarexBot.CN")
                     };
 
-                    sb.Add(string.Join(",", values));
+                    lines.Add(string.Join(",", values));
                 }
 
-                var tradesFileName = bundle + "_atas_compare_trades.csv";
+                var tradesFileName = fileStem + "_atas_compare_trades.csv";
                 var tradesPath = Path.Combine(folder, tradesFileName);
                 // The file is written with a byte-order mark and replaces any earlier file that
                 // has the same stem.
-                File.WriteAllText(tradesPath, string.Join(Environment.NewLine, sb), new UTF8Encoding(true));
-                TryExportReconciliationBundle(folder, bundle, batchId, symbol, chartTag, periodDays);
+                File.WriteAllText(tradesPath, string.Join(Environment.NewLine, lines), new UTF8Encoding(true));
+                TryExportReconciliationBundle(folder, fileStem, batchId, symbol, chartTag, periodDays);
 
                 var bundleNote = _exportReconciliationDataBundle
-                    ? $" | bundle: {bundle}__top1_params.csv + _bars.csv + _footprint_levels.csv"
+                    ? $" | bundle: {fileStem}__top1_params.csv + _bars.csv + _footprint_levels.csv"
                     : "";
                 var ok = $"OK | trades={closed.Count} | {tradesPath}{bundleNote}";
                 WriteReconciliationExportStatus(folder, ok);
@@ -350,15 +349,15 @@ namespace ATAS.Strategies
 
         private string GetCurrentVwapModeName()
         {
-            var custom = _vwapPlusInnerLong || _vwapMinusInnerLong || _vwapPlus12Long || _vwapMinus12Long ||
-                         _vwapPlus23Long || _vwapMinus23Long || _vwapPlusBeyondLong || _vwapMinusBeyondLong;
+            var longFlags = _vwapPlusInnerLong || _vwapMinusInnerLong || _vwapPlus12Long || _vwapMinus12Long ||
+                            _vwapPlus23Long || _vwapMinus23Long || _vwapPlusBeyondLong || _vwapMinusBeyondLong;
             var shortFlags = _vwapPlusInnerShort || _vwapMinusInnerShort || _vwapPlus12Short || _vwapMinus12Short ||
                              _vwapPlus23Short || _vwapMinus23Short || _vwapPlusBeyondShort || _vwapMinusBeyondShort;
             // The label depends on the enable flag first. When the filter is on, any single band
             // flag for either side gives "Custom", and only all flags off gives "VwapOff".
             if (!_enableVwapFilter) return "VwapOff";
-            if (custom && shortFlags) return "Custom";
-            if (!custom && !shortFlags) return "VwapOff";
+            if (longFlags && shortFlags) return "Custom";
+            if (!longFlags && !shortFlags) return "VwapOff";
             return "Custom";
         }
 
