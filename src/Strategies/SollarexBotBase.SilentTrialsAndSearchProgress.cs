@@ -122,7 +122,6 @@ namespace ATAS.Strategies
 
         private static FunnelStageMetrics BuildStageMetrics(FunnelStageLevel stage, ParamSearchTrialResult trial)
         {
-            var f = trial.Funnel;
             return new FunnelStageMetrics
             {
                 Stage = stage,
@@ -136,7 +135,7 @@ namespace ATAS.Strategies
                     FunnelStageLevel.AfterStop => "Stop",
                     _ => "Trades",
                 },
-                SignalCount = FunnelSignalCountForStage(f, stage),
+                SignalCount = FunnelSignalCountForStage(trial.Funnel, stage),
                 Trades = trial.TotalTrades,
                 Wins = trial.Wins,
                 Losses = trial.Losses,
@@ -318,8 +317,8 @@ namespace ATAS.Strategies
             if (_dailyLimitHit)
                 return;
 
-            var entryBar = GetCandleSafe(bar);
-            if (entryBar == null || !IsWithinTradingSession(entryBar.Time))
+            var entryCandle = GetCandleSafe(bar);
+            if (entryCandle == null || !IsWithinTradingSession(entryCandle.Time))
                 return;
 
             if (UsesC5CloseEntry())
