@@ -448,18 +448,18 @@ namespace ATAS.Strategies
                 if (ci == null) return;
 
                 var tf = ci.TimeFrame;
-                var tfType = tf?.ToString() ?? "(null)";
-                var tfTypeUpper = tfType.ToUpperInvariant();
+                var tfText = tf?.ToString() ?? "(null)";
+                var tfTextUpper = tfText.ToUpperInvariant();
 
                 // The range-chart flag comes from substring matches on the TimeFrame text. Any
                 // text containing "RANGE", "RENKO" or "RNG" counts, whatever else it says.
-                _isRangeChart = tfTypeUpper.Contains("RANGE") || tfTypeUpper.Contains("RENKO") || tfTypeUpper.Contains("RNG");
+                _isRangeChart = tfTextUpper.Contains("RANGE") || tfTextUpper.Contains("RENKO") || tfTextUpper.Contains("RNG");
 
                 _rangeSize = 0;
                 // The size is taken from a number that directly precedes the keyword. For example,
                 // "10 RANGE" gives 10 and "RNG10" gives 0, leaving the reflection probe below to
                 // find it.
-                var rngMatch = System.Text.RegularExpressions.Regex.Match(tfTypeUpper, @"(\d+)\s*(RANGE|RENKO|RNG)");
+                var rngMatch = System.Text.RegularExpressions.Regex.Match(tfTextUpper, @"(\d+)\s*(RANGE|RENKO|RNG)");
                 if (rngMatch.Success && int.TryParse(rngMatch.Groups[1].Value, out var rs)) _rangeSize = rs;
 
                 if (tf != null)
@@ -551,13 +551,9 @@ namespace ATAS.Strategies
             _arrowsUp.RenderColor = LongArrowColor;
             _arrowsDown.RenderColor = ShortArrowColor;
 
-            var entryC = EntryLineColor;
-            var slC = SlLineColor;
-            var tpC = TpLineColor;
-
-            _longEntry.RenderColor = _shortEntry.RenderColor = entryC;
-            _slLong.RenderColor = _slShort.RenderColor = slC;
-            _tpLong.RenderColor = _tpShort.RenderColor = tpC;
+            _longEntry.RenderColor = _shortEntry.RenderColor = EntryLineColor;
+            _slLong.RenderColor = _slShort.RenderColor = SlLineColor;
+            _tpLong.RenderColor = _tpShort.RenderColor = TpLineColor;
             _actTpLong.RenderColor = _actTpShort.RenderColor = Color.White;
 
             // All entry, SL and TP lines are drawn dashed. The active-TP lines are always white,
@@ -657,7 +653,7 @@ namespace ATAS.Strategies
             if (!IsStrategyRunning())
                 return;
 
-            // ❶ 优先判断：仓位为 0 = 已完全平仓，必须立即清理一切活跃订单/状态
+            // 优先判断：仓位为 0 = 已完全平仓，必须立即清理一切活跃订单/状态
             //    不能放在末尾——早期 return 会跳过所有 SetRuntimeState(Flat)
             if (position.Volume == 0m)
             {
