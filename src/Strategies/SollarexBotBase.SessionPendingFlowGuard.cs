@@ -21,15 +21,15 @@ namespace ATAS.Strategies
 
             // Copies the configured sessions into windows for the boundary helper; whether a
             // position is open is passed along with them.
-            var bands = new[] { new SessionWindow[_sessions.Count] };
+            var windows = new SessionWindow[_sessions.Count];
             for (var i = 0; i < _sessions.Count; i++)
-                bands[0][i] = new SessionWindow { Start = _sessions[i].Start, End = _sessions[i].End };
+                windows[i] = new SessionWindow { Start = _sessions[i].Start, End = _sessions[i].End };
 
             return SessionBoundaryHelper.DidLeaveSessionBetween(
                 prev.Time,
                 curr.Time,
                 _liveTrade != null || HasAnyOpenPosition(),
-                bands[0],
+                windows,
                 ToSessionWallTime);
         }
 
@@ -83,8 +83,7 @@ namespace ATAS.Strategies
                 return false;
 
             // Never touch live broker state while recovery is in progress.
-            var rs = _runtimeState;
-            if (rs == TradeRuntimeState.Recovering)
+            if (_runtimeState == TradeRuntimeState.Recovering)
                 return false;
 
             // Already handled this bar — avoid double-close from backtest + live OnCalculate.
