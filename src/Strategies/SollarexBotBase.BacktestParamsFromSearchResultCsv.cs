@@ -440,7 +440,7 @@ namespace ATAS.Strategies
                 try
                 {
                     var candle = GetCandle(bar);
-                    var dtEt = ToSessionWallTime(candle.Time);
+                    var dtWall = ToSessionWallTime(candle.Time);
                     // Candle times without a kind are taken as already UTC rather than converted
                     // from local time.
                     var dtUtc = candle.Time.Kind switch
@@ -452,22 +452,22 @@ namespace ATAS.Strategies
 
                     // Segment id below zero means the wall time lies outside the window; the
                     // export and VWAP windows are classified separately.
-                    var exportSessionSegmentId = GetSessionSegmentId(dtEt, sessionStart, sessionEnd);
-                    var vwapSessionSegmentId = GetSessionSegmentId(dtEt, vwapStart, vwapEnd);
+                    var exportSessionSegmentId = GetSessionSegmentId(dtWall, sessionStart, sessionEnd);
+                    var vwapSessionSegmentId = GetSessionSegmentId(dtWall, vwapStart, vwapEnd);
                     var isInExportSession = exportSessionSegmentId >= 0;
                     var isInVwapSession = vwapSessionSegmentId >= 0;
 
                     var footprintLevels = GetFootprintLevels(bar);
-                    var ibVol = Math.Max(0, candle.Volume);
-                    var ibDelta = candle.Delta;
-                    var ibSource = "Candle";
+                    var barVolume = Math.Max(0, candle.Volume);
+                    var barDelta = candle.Delta;
+                    var ohlcSource = "Candle";
                     // When the candle reports no volume or zero delta but footprint data exists,
                     // both are rebuilt from the levels and the source tag records that.
-                    if (footprintLevels.Count > 0 && (ibVol <= 0 || ibDelta == 0m))
+                    if (footprintLevels.Count > 0 && (barVolume <= 0 || barDelta == 0m))
                     {
-                        ibVol = footprintLevels.Sum(x => x.Volume);
-                        ibDelta = footprintLevels.Sum(x => x.Ask - x.Bid);
-                        ibSource = "CandleWithFootprintVolDelta";
+                        barVolume = footprintLevels.Sum(x => x.Volume);
+                        barDelta = footprintLevels.Sum(x => x.Ask - x.Bid);
+                        ohlcSource = "CandleWithFootprintVolDelta";
                     }
 
                     var vwap = 0m;
@@ -498,14 +498,14 @@ namespace ATAS.Strategies
                     {
                         BarIndex = bar,
                         DateTimeUtc = dtUtc,
-                        DateTimeGMT8 = dtEt,
+                        DateTimeGMT8 = dtWall,
                         Open = candle.Open,
                         High = candle.High,
                         Low = candle.Low,
                         Close = candle.Close,
-                        Volume = ibVol,
-                        Delta = ibDelta,
-                        OhlcSource = ibSource,
+                        Volume = barVolume,
+                        Delta = barDelta,
+                        OhlcSource = ohlcSource,
                         FootprintLevelCount = footprintLevels.Count,
                         ExportSessionSegmentId = exportSessionSegmentId,
                         VwapSessionSegmentId = vwapSessionSegmentId,
