@@ -244,7 +244,7 @@ namespace ATAS.Strategies
             string chartType,
             int periodDays)
         {
-            // Local functions Meta, PD and Stat below append to this list; rows appear in the
+            // Local functions Meta, Config and Stat below append to this list; rows appear in the
             // order they are called.
             var rows = new List<string> { "section,key,value" };
 
@@ -262,74 +262,74 @@ namespace ATAS.Strategies
             Meta("platform", "ATAS");
             Meta("run_mode", GetEffectiveRunMode().ToString());
 
-            PD("RiskRewardRatio", RiskRewardRatio);
-            PD("MaxLookaheadBars", MaxLookaheadBars);
-            PD("ExitMode", ExitMode);
-            PD("ReversalCandlesRequired", ReversalCandlesRequired);
-            PD("TrailingStopTicks", TrailingStopTicks);
-            PD("EntryBarBuffer", EntryBarBuffer);
-            PD("SizingMode", SizingMode);
-            PD("LotSize", LotSize);
-            PD("MaxPositionLots", MaxPositionLots);
-            PD("BreakEvenTicks", BreakEvenTicks);
-            PD("BreakEvenTicksAddition", BreakEvenTicksAddition);
-            PD("BreakEvenMinStopDistanceTicks", BreakEvenMinStopDistanceTicks);
-            PD("MinBarsBetweenEntries", MinBarsBetweenEntries);
-            PD("DailyMaxLoss", DailyMaxLoss);
-            PD("InitialCapital", InitialCapital);
-            PD("PricePerTick", PricePerTick);
-            PD("KellyLookbackTrades", KellyLookbackTrades);
-            PD("KellyMaxRiskPct", KellyMaxRiskPct);
-            PD("MaxMartingaleLots", MaxMartingaleLots);
-            PD("MaxMartingaleDebtUsd", MaxMartingaleDebtUsd);
-            PD("KellyCanSkipTrade", KellyCanSkipTrade);
-            PD("Session1Enabled", Session1Enabled);
-            PD("Session1Start", Session1Start);
-            PD("Session1End", Session1End);
-            PD("Session2Enabled", Session2Enabled);
-            PD("Session2Start", Session2Start);
-            PD("Session2End", Session2End);
-            PD("Session3Enabled", Session3Enabled);
-            PD("Session3Start", Session3Start);
-            PD("Session3End", Session3End);
-            PD("SideMode", GetCurrentSideMode());
-            PD("VwapMode", GetCurrentVwapModeName());
-            PD("EnableVwapFilter", EnableVwapFilter);
-            PD("VwapPlusInnerLong", VwapPlusInnerLong);
-            PD("VwapPlusInnerShort", VwapPlusInnerShort);
-            PD("VwapMinusInnerLong", VwapMinusInnerLong);
-            PD("VwapMinusInnerShort", VwapMinusInnerShort);
-            PD("VwapPlus12Long", VwapPlus12Long);
-            PD("VwapPlus12Short", VwapPlus12Short);
-            PD("VwapMinus12Long", VwapMinus12Long);
-            PD("VwapMinus12Short", VwapMinus12Short);
-            PD("VwapPlus23Long", VwapPlus23Long);
-            PD("VwapPlus23Short", VwapPlus23Short);
-            PD("VwapMinus23Long", VwapMinus23Long);
-            PD("VwapMinus23Short", VwapMinus23Short);
-            PD("VwapPlusBeyondLong", VwapPlusBeyondLong);
-            PD("VwapPlusBeyondShort", VwapPlusBeyondShort);
-            PD("VwapMinusBeyondLong", VwapMinusBeyondLong);
-            PD("VwapMinusBeyondShort", VwapMinusBeyondShort);
-            PD("MinStopTicks", MinStopTicks);
-            PD("MaxStopTicks", MaxStopTicks);
-            PD("EnableVolumeFilter", EnableVolumeFilter);
-            PD("MinTotalVolume", MinTotalVolume);
-            PD("EnableDeltaLongFilter", EnableDeltaLongFilter);
-            PD("DeltaLongMinThreshold", DeltaLongMinThreshold);
-            PD("EnableDeltaShortFilter", EnableDeltaShortFilter);
-            PD("DeltaShortMaxThreshold", DeltaShortMaxThreshold);
-            PD("FootprintFilterMode", FootprintFilterMode);
-            PD("ImbalanceRatioPct", ImbalanceRatioPct);
-            PD("MinImbalanceVolume", MinImbalanceVolume);
-            PD("StackedImbalanceLevels", StackedImbalanceLevels);
-            PD("AbsorptionEdgePct", AbsorptionEdgePct);
-            PD("MinAbsorptionVolume", MinAbsorptionVolume);
-            PD("AbsorptionCloseRejectPct", AbsorptionCloseRejectPct);
-            PD("UseDeltaConfirmForAbsorption", UseDeltaConfirmForAbsorption);
-            PD("FootprintFailOpen", FootprintFailOpen);
-            PD("MarginPerContract", MarginPerContract);
-            PD("SameBarFillPolicy", SameBarFillPolicy);
+            Config("RiskRewardRatio", RiskRewardRatio);
+            Config("MaxLookaheadBars", MaxLookaheadBars);
+            Config("ExitMode", ExitMode);
+            Config("ReversalCandlesRequired", ReversalCandlesRequired);
+            Config("TrailingStopTicks", TrailingStopTicks);
+            Config("EntryBarBuffer", EntryBarBuffer);
+            Config("SizingMode", SizingMode);
+            Config("LotSize", LotSize);
+            Config("MaxPositionLots", MaxPositionLots);
+            Config("BreakEvenTicks", BreakEvenTicks);
+            Config("BreakEvenTicksAddition", BreakEvenTicksAddition);
+            Config("BreakEvenMinStopDistanceTicks", BreakEvenMinStopDistanceTicks);
+            Config("MinBarsBetweenEntries", MinBarsBetweenEntries);
+            Config("DailyMaxLoss", DailyMaxLoss);
+            Config("InitialCapital", InitialCapital);
+            Config("PricePerTick", PricePerTick);
+            Config("KellyLookbackTrades", KellyLookbackTrades);
+            Config("KellyMaxRiskPct", KellyMaxRiskPct);
+            Config("MaxMartingaleLots", MaxMartingaleLots);
+            Config("MaxMartingaleDebtUsd", MaxMartingaleDebtUsd);
+            Config("KellyCanSkipTrade", KellyCanSkipTrade);
+            Config("Session1Enabled", Session1Enabled);
+            Config("Session1Start", Session1Start);
+            Config("Session1End", Session1End);
+            Config("Session2Enabled", Session2Enabled);
+            Config("Session2Start", Session2Start);
+            Config("Session2End", Session2End);
+            Config("Session3Enabled", Session3Enabled);
+            Config("Session3Start", Session3Start);
+            Config("Session3End", Session3End);
+            Config("SideMode", GetCurrentSideMode());
+            Config("VwapMode", GetCurrentVwapModeName());
+            Config("EnableVwapFilter", EnableVwapFilter);
+            Config("VwapPlusInnerLong", VwapPlusInnerLong);
+            Config("VwapPlusInnerShort", VwapPlusInnerShort);
+            Config("VwapMinusInnerLong", VwapMinusInnerLong);
+            Config("VwapMinusInnerShort", VwapMinusInnerShort);
+            Config("VwapPlus12Long", VwapPlus12Long);
+            Config("VwapPlus12Short", VwapPlus12Short);
+            Config("VwapMinus12Long", VwapMinus12Long);
+            Config("VwapMinus12Short", VwapMinus12Short);
+            Config("VwapPlus23Long", VwapPlus23Long);
+            Config("VwapPlus23Short", VwapPlus23Short);
+            Config("VwapMinus23Long", VwapMinus23Long);
+            Config("VwapMinus23Short", VwapMinus23Short);
+            Config("VwapPlusBeyondLong", VwapPlusBeyondLong);
+            Config("VwapPlusBeyondShort", VwapPlusBeyondShort);
+            Config("VwapMinusBeyondLong", VwapMinusBeyondLong);
+            Config("VwapMinusBeyondShort", VwapMinusBeyondShort);
+            Config("MinStopTicks", MinStopTicks);
+            Config("MaxStopTicks", MaxStopTicks);
+            Config("EnableVolumeFilter", EnableVolumeFilter);
+            Config("MinTotalVolume", MinTotalVolume);
+            Config("EnableDeltaLongFilter", EnableDeltaLongFilter);
+            Config("DeltaLongMinThreshold", DeltaLongMinThreshold);
+            Config("EnableDeltaShortFilter", EnableDeltaShortFilter);
+            Config("DeltaShortMaxThreshold", DeltaShortMaxThreshold);
+            Config("FootprintFilterMode", FootprintFilterMode);
+            Config("ImbalanceRatioPct", ImbalanceRatioPct);
+            Config("MinImbalanceVolume", MinImbalanceVolume);
+            Config("StackedImbalanceLevels", StackedImbalanceLevels);
+            Config("AbsorptionEdgePct", AbsorptionEdgePct);
+            Config("MinAbsorptionVolume", MinAbsorptionVolume);
+            Config("AbsorptionCloseRejectPct", AbsorptionCloseRejectPct);
+            Config("UseDeltaConfirmForAbsorption", UseDeltaConfirmForAbsorption);
+            Config("FootprintFailOpen", FootprintFailOpen);
+            Config("MarginPerContract", MarginPerContract);
+            Config("SameBarFillPolicy", SameBarFillPolicy);
 
             // Break-evens, timeouts and session ends are left out of the win-rate base; with 6
             // wins and 4 losses the rate is 100*6/10 = 60, and 0 when none are decided.
@@ -352,7 +352,7 @@ namespace ATAS.Strategies
 
             void Meta(string key, string value) => rows.Add("meta," + ParamCsv(key) + "," + ParamCsv(value));
 
-            void PD(string key, object val) =>
+            void Config(string key, object val) =>
                 rows.Add("config," + ParamCsv(key) + "," +
                     ParamCsv(Convert.ToString(val, CultureInfo.InvariantCulture) ?? ""));
 
