@@ -47,20 +47,20 @@ public sealed class SearchWorkloadEstimate
         var stage2Bars = Math.Max(20, (int)(bars * 0.35));
         // At least 10 trials are counted. For example, 200 trials over 1,000 bars gives 200,000
         // passes, and the second stage adds 60 × 350 = 21,000, for a total of 221,000.
-        var stage1 = (long)Math.Max(10, maxTrials) * bars;
+        var barPasses = (long)Math.Max(10, maxTrials) * bars;
         if (useTwoStage && maxTrials > 80 && bars > 40)
-            stage1 += (long)(maxTrials * 0.3) * stage2Bars;
+            barPasses += (long)(maxTrials * 0.3) * stage2Bars;
 
         var level = SearchWorkloadLevel.Ok;
         var blockParts = new List<string>();
 
         // Any one of these limits is enough to require confirmation. The bar limit is tested on
         // the zero-based index, not on the counted bars.
-        if (stage1 > ConfirmBarPasses || barIndex > ConfirmBarCount || maxTrials > ConfirmMaxTrials)
+        if (barPasses > ConfirmBarPasses || barIndex > ConfirmBarCount || maxTrials > ConfirmMaxTrials)
         {
             level = SearchWorkloadLevel.ConfirmRequired;
-            if (stage1 > ConfirmBarPasses)
-                blockParts.Add($"bar-pass≈{stage1:N0}");
+            if (barPasses > ConfirmBarPasses)
+                blockParts.Add($"bar-pass≈{barPasses:N0}");
             if (maxTrials > ConfirmMaxTrials)
                 blockParts.Add($"MaxTrials={maxTrials}（上限 {ConfirmMaxTrials}）");
             if (barIndex > ConfirmBarCount)
@@ -73,9 +73,9 @@ public sealed class SearchWorkloadEstimate
 
         // The estimate never goes below half a minute. For example, 221,000 passes at 2,000,000
         // per minute gives 0.5 minutes.
-        var minutes = Math.Max(0.5, stage1 / PassesPerMinute);
-        var summary = $"工作量≈{stage1:N0} bar-pass | Grid≈{gridSize:N0} | MaxTrials={maxTrials} | K线={bars:N0} | 预估≥{minutes:F0} 分钟";
-        var timeLine = $"\n预估耗时 ≥ {minutes:F0} 分钟 | bar-pass≈{stage1:N0} | Grid≈{gridSize:N0}（无上限，仅供参考）";
+        var minutes = Math.Max(0.5, barPasses / PassesPerMinute);
+        var summary = $"工作量≈{barPasses:N0} bar-pass | Grid≈{gridSize:N0} | MaxTrials={maxTrials} | K线={bars:N0} | 预估≥{minutes:F0} 分钟";
+        var timeLine = $"\n预估耗时 ≥ {minutes:F0} 分钟 | bar-pass≈{barPasses:N0} | Grid≈{gridSize:N0}（无上限，仅供参考）";
         var statusPart = level == SearchWorkloadLevel.ConfirmRequired
             ? "\n工作量较大，点击「确认并开始扫参」后将弹出确认框。"
             : "\n可直接开始扫参。";
@@ -87,7 +87,7 @@ public sealed class SearchWorkloadEstimate
         return new SearchWorkloadEstimate
         {
             Level = level,
-            BarPasses = stage1,
+            BarPasses = barPasses,
             GridSize = gridSize,
             MaxTrials = maxTrials,
             CurrentBar = barIndex,
