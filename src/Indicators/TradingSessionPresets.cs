@@ -193,8 +193,7 @@ public static class TradingSessionPresets
     {
         // This pairs the Asia start with the US end. Since 16:00 is before 18:00, the end rolls to
         // the next day. In winter at UTC+8 this gives 07:00-05:00.
-        var tp = ConvertEtSessionToDisplay(EsSessions[0].EtStart, EsSessions[2].EtEnd, utcOffsetHours);
-        return tp;
+        return ConvertEtSessionToDisplay(EsSessions[0].EtStart, EsSessions[2].EtEnd, utcOffsetHours);
     }
 
     public static (string vwapStart, string vwapEnd) ApplyFullDayVwapWindow(SessionUtcOffsetHours utcOffset) =>
