@@ -580,7 +580,7 @@ namespace ATAS.Strategies
 
         private decimal ShrinkPrice(decimal price) => AlignPriceToTick(price, GetTickSize());
 
-        private static readonly Lazy<(string Asia, string Europe, string NyAm, string IxicLast, string Gc, string Cl)> DefaultEsSessions =
+        private static readonly Lazy<(string s1Start, string s1End, string s2Start, string s2End, string s3Start, string s3End)> DefaultEsSessions =
             new(() => TradingSessionPresets.ApplyEsPresets(SessionUtcOffsetHours.UtcPlus8));
 
         private static readonly Lazy<(string Start, string End)> DefaultVwapWindow =

@@ -274,11 +274,11 @@ namespace ATAS.Strategies
             }
 
             // ---- EV ----
-            var (evTicksAll, _, avgWinAll, avgLossAll, evTotalAll) = CalcEV(_wins, _losses, _sumWinTicks, _sumLossTicks);
+            var (evTicksAll, _, avgWinAll, avgLossAll, evTotalAll) = CalcEvStats(_wins, _losses, _sumWinTicks, _sumLossTicks);
             // EV is computed separately for all trades, longs and shorts from win/loss counts and
             // tick sums.
-            var (evTicksLong, winRateLong, avgWinLong, avgLossLong, evTotalLong) = CalcEV(_longWins, _longLosses, _longSumWinTicks, _longSumLossTicks);
-            var (evTicksShort, winRateShort, avgWinShort, avgLossShort, evTotalShort) = CalcEV(_shortWins, _shortLosses, _shortSumWinTicks, _shortSumLossTicks);
+            var (evTicksLong, winRateLong, avgWinLong, avgLossLong, evTotalLong) = CalcEvStats(_longWins, _longLosses, _longSumWinTicks, _longSumLossTicks);
+            var (evTicksShort, winRateShort, avgWinShort, avgLossShort, evTotalShort) = CalcEvStats(_shortWins, _shortLosses, _shortSumWinTicks, _shortSumLossTicks);
             // Fewer than 30 decided trades flags the EV as a small sample.
             string warnAll = evTotalAll < 30 ? $" ⚠n={evTotalAll}" : "";
 

@@ -118,7 +118,7 @@ namespace ATAS.Strategies
             }
         }
 
-        private (decimal ev, decimal wr, decimal avgWin, decimal avgLoss, int total) CalcEV(int wins, int losses, long sumWinTicks, long sumLossTicks)
+        private (decimal ev, decimal wr, decimal avgWin, decimal avgLoss, int total) CalcEvStats(int wins, int losses, long sumWinTicks, long sumLossTicks)
         {
             // Breakevens are left out, so the win rate and expectancy only cover decided trades.
             var total = wins + losses;
