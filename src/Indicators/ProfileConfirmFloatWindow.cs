@@ -619,23 +619,23 @@ public sealed class ProfileConfirmFloatWindow : Window
         error = "";
         // Parsing uses the current culture and accepts negative integers. Only the total of 100 is
         // enforced, so 120 and -20 among the others would pass.
-        if (!int.TryParse(_wWinRate.Text, out var a)
-            || !int.TryParse(_wTradeCount.Text, out var b)
-            || !int.TryParse(_wNetProfit.Text, out var c)
-            || !int.TryParse(_wDrawdown.Text, out var d)
-            || !int.TryParse(_wEv.Text, out var e)
-            || !int.TryParse(_wStability.Text, out var f))
+        if (!int.TryParse(_wWinRate.Text, out var winRate)
+            || !int.TryParse(_wTradeCount.Text, out var tradeCount)
+            || !int.TryParse(_wNetProfit.Text, out var netProfit)
+            || !int.TryParse(_wDrawdown.Text, out var drawdown)
+            || !int.TryParse(_wEv.Text, out var ev)
+            || !int.TryParse(_wStability.Text, out var stability))
         {
             error = "权重须为整数";
             return false;
         }
 
-        weights.WinRate = a;
-        weights.TradeCount = b;
-        weights.NetProfit = c;
-        weights.Drawdown = d;
-        weights.Ev = e;
-        weights.Stability = f;
+        weights.WinRate = winRate;
+        weights.TradeCount = tradeCount;
+        weights.NetProfit = netProfit;
+        weights.Drawdown = drawdown;
+        weights.Ev = ev;
+        weights.Stability = stability;
 
         if (weights.Sum != 100)
         {
