@@ -512,7 +512,7 @@ public sealed class ProfileConfirmFloatWindow : Window
             _startSearchButton.IsEnabled = true;
             _startSearchButton.Opacity = 1;
             _startSearchButton.ToolTip = estimate.Level == SearchWorkloadLevel.ConfirmRequired
-                ? ("\n工作量较大，点击「确认并开始扫参」后将弹出确认框。").Trim()
+                ? "工作量较大，点击「确认并开始扫参」后将弹出确认框。"
                 : null;
         }
     }
@@ -560,7 +560,7 @@ public sealed class ProfileConfirmFloatWindow : Window
             row.CandidatesText = _candidateBoxes[idx].Text ?? "";
             if (string.IsNullOrWhiteSpace(row.CandidatesText))
             {
-                System.Windows.MessageBox.Show(this, $"{row.DisplayName}{" 候选列表不能为空"}", "校验失败",
+                System.Windows.MessageBox.Show(this, $"{row.DisplayName} 候选列表不能为空", "校验失败",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
