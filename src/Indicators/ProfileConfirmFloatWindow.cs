@@ -222,7 +222,7 @@ public sealed class ProfileConfirmFloatWindow : Window
             {
                 Text = row.CandidatesText,
                 IsReadOnly = !row.Editable,
-                Background = row.Editable ? BrushFrom("#0D1117") : BrushFrom("#0D1117"),
+                Background = BrushFrom("#0D1117"),
                 Foreground = ValueBrush,
                 BorderBrush = BrushFrom("#30363D"),
                 FontFamily = new FontFamily("Consolas"),
