@@ -391,7 +391,7 @@ namespace ATAS.Indicators
             // Spreads points evenly by index, not by time. The first point is at x=44 and the last
             // at 44+chartW. The caller guarantees at least two points, so the divisor is never
             // zero.
-            double MapX(int i) => 44 + ((double)i / (double)(points.Count - 1)) * chartW;
+            double MapX(int i) => 44 + ((double)i / (points.Count - 1)) * chartW;
 
             // Draws the dashed initial-capital line only when it falls inside the padded range.
             // Outside that range MapY would place it off the clipped canvas.

@@ -206,7 +206,7 @@ public sealed class ThreeCurveComparePanel : FrameworkElement
             {
                 // With maxTrade 0 every point sits on the left axis. Otherwise x = padL + plotW *
                 // TradeIndex / maxTrade, so trade 50 of 100 lands mid-plot.
-                var x = padL + (maxTrade > 0 ? plotW * (double)p.TradeIndex / maxTrade : 0);
+                var x = padL + (maxTrade > 0 ? plotW * p.TradeIndex / maxTrade : 0);
                 // Screen y grows downward, so 1 - fraction puts minEq at the bottom and maxEq at
                 // the top.
                 var y = padT + plotH * (1 - ((double)p.Equity - minEq) / (maxEq - minEq));
