@@ -30,8 +30,8 @@ namespace ATAS.Indicators
         private readonly TextBlock _titleText;
         private readonly StackPanel _rowsHost;
         private readonly Canvas _equityCanvas;
-        private readonly TextBlock _minEquityText;
-        private readonly TextBlock _maxEquityText;
+        private readonly TextBlock _footerLeftText;
+        private readonly TextBlock _timeSpanText;
         private readonly TextBlock _currentEquityText;
 
         private int _lastTotalTrades = 0;
@@ -183,24 +183,24 @@ namespace ATAS.Indicators
             equityPanel.Children.Add(_equityCanvas);
 
             var equityFooter = new DockPanel();
-            _minEquityText = new TextBlock
+            _footerLeftText = new TextBlock
             {
                 Foreground = LabelBrush,
                 FontSize = 9,
                 FontFamily = new FontFamily("Consolas"),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            DockPanel.SetDock(_minEquityText, Dock.Left);
-            equityFooter.Children.Add(_minEquityText);
-            _maxEquityText = new TextBlock
+            DockPanel.SetDock(_footerLeftText, Dock.Left);
+            equityFooter.Children.Add(_footerLeftText);
+            _timeSpanText = new TextBlock
             {
                 Foreground = LabelBrush,
                 FontSize = 9,
                 FontFamily = new FontFamily("Consolas"),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            DockPanel.SetDock(_maxEquityText, Dock.Right);
-            equityFooter.Children.Add(_maxEquityText);
+            DockPanel.SetDock(_timeSpanText, Dock.Right);
+            equityFooter.Children.Add(_timeSpanText);
             Grid.SetRow(equityFooter, 2);
             equityPanel.Children.Add(equityFooter);
 
@@ -351,8 +351,8 @@ namespace ATAS.Indicators
             // points clears the header and footer texts and shows only a placeholder.
             if (points == null || points.Count < 2)
             {
-                _minEquityText.Text = "";
-                _maxEquityText.Text = "";
+                _footerLeftText.Text = "";
+                _timeSpanText.Text = "";
                 _currentEquityText.Text = "";
                 var tb = new TextBlock
                 {
@@ -503,8 +503,8 @@ namespace ATAS.Indicators
 
             // The footer's left slot is left empty, its right slot shows the time span, and the
             // header repeats the current value in the up or down colour.
-            _minEquityText.Text = "";
-            _maxEquityText.Text = timeSpan;
+            _footerLeftText.Text = "";
+            _timeSpanText.Text = timeSpan;
             _currentEquityText.Text = lastText;
             _currentEquityText.Foreground = isUp ? AccentBrush : DownBrush;
         }
