@@ -302,7 +302,7 @@ public sealed class DomStrengthFloatWindow : Window
         var rowH = chartH / maxLevels;
         // This is pixels per unit of volume, so the largest volume on either side reaches exactly
         // half the chart width. The maxVol <= 0 check above keeps this from dividing by zero.
-        var halfW = chartW / 2 / (double)maxVol;
+        var pxPerVolume = chartW / 2 / (double)maxVol;
 
         // Bid side (left of center).
         if (data.BidVolumes is { Count: > 0 })
@@ -317,9 +317,9 @@ public sealed class DomStrengthFloatWindow : Window
             for (int i = 0; i < data.BidVolumes.Count; i++)
             {
                 var y   = 12 + i * rowH + rowH / 2;
-                var barW = (double)data.BidVolumes[i] * halfW;
+                var barW = (double)data.BidVolumes[i] * pxPerVolume;
                 // Bid level i plots left of the center line at a distance proportional to its
-                // volume. With chartW 264 and maxVol 500, halfW is 0.264, so a volume of 250 sits
+                // volume. With chartW 264 and maxVol 500, pxPerVolume is 0.264, so a volume of 250 sits
                 // 66 px left of center.
                 var px   = centerX - barW;
                 bidLine.Points.Add(new Point(px, y));
@@ -346,9 +346,9 @@ public sealed class DomStrengthFloatWindow : Window
             for (int i = 0; i < data.AskVolumes.Count; i++)
             {
                 var y    = 12 + i * rowH + rowH / 2;
-                var barW = (double)data.AskVolumes[i] * halfW;
+                var barW = (double)data.AskVolumes[i] * pxPerVolume;
                 // Ask volumes grow right of center, the mirror of the bid side. They use the same
-                // halfW, so the two sides are directly comparable.
+                // pxPerVolume, so the two sides are directly comparable.
                 var px   = centerX + barW;
                 askLine.Points.Add(new Point(px, y));
                 askPoints.Add(new Point(px, y));
