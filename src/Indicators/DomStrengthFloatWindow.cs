@@ -403,7 +403,7 @@ public sealed class DomStrengthFloatWindow : Window
 
     private TextBlock MakeSectionHeader(string text)
     {
-        var tb = new TextBlock
+        return new TextBlock
         {
             Text = text,
             Foreground = AccentBrush,
@@ -412,7 +412,6 @@ public sealed class DomStrengthFloatWindow : Window
             FontFamily = UiFont,
             Margin = new Thickness(0, 0, 0, 4)
         };
-        return tb;
     }
 
     /// <summary>
