@@ -295,8 +295,7 @@ public abstract partial class SollarexBotBase : Indicator
         List<double> list = new List<double>();
         // Tokens that don't parse are dropped. The values are not clamped or deduplicated, and
         // order is kept.
-        string[] array = (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        foreach (string s in array)
+        foreach (string s in (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
             {
@@ -354,8 +353,7 @@ public abstract partial class SollarexBotBase : Indicator
     private static double[] ParsePercentileSteps(string text)
     {
         List<double> list = new List<double>();
-        string[] array = (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        foreach (string s in array)
+        foreach (string s in (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
             {
